@@ -1,0 +1,22 @@
+using CLRTools;
+using Krypton;
+using System;
+
+namespace App.Analysis
+{
+  interface IDocumentCollection
+  {
+    event Action<DocumentChange> Added;
+    event Action<DocumentChange> Removed;
+    event Action<DocumentChange> Cleared;
+    event Action<DocumentChange> Renamed;
+    void Register(IChangeableDocument document, DocumentChangeType changeType);
+    void Register(DocumentChange change);
+    void Unregister(IChangeableDocument document);
+    DocumentChange[] Documents { get; }
+    bool Contains(IChangeableDocument document);
+    bool Remove(IChangeableDocument document);
+    bool IsRegistered(IChangeableDocument document);
+    void Clear();
+  }
+}

@@ -1,0 +1,9 @@
+using Geometry;
+
+namespace App.Analysis
+{
+	interface IMeshSourcesConsumer
+	{
+		MeshModel AnalysisInput { set; }
+	}
+}

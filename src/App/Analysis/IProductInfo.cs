@@ -1,0 +1,25 @@
+using System;
+
+using CLRTools;
+using CLRTools.Win32;
+using Geometry;
+using Krypton;
+using Krypton.ExportService;
+using Krypton.Rules;
+using KryptonUI;
+
+namespace App.Analysis
+{
+	interface IProductInfo
+	{
+		System.Uri HelpUrl { get; }
+
+		string Title { get; }
+
+		bool IsEnabled { get; }
+
+		EventHandler Changed { get; }
+
+		bool IsVisible { get; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace App.Analysis
+{
+	interface IValidatable
+	{
+    bool IsValid();
+	}
+}

@@ -1,0 +1,262 @@
+using System;
+using System.Collections.Generic;
+
+using Geometry;
+
+using Krypton;
+using Krypton.Rules;
+using KryptonRes.Properties;
+
+namespace App.Analysis
+{
+    class DraftAngleRule : GenericRule, IMeshSourcesConsumer
+    {
+        #region Constructor
+
+        public DraftAngleRule()
+            : base(1.0d)
+        {
+            DataRanges Ranges;
+            if (DataRangeManager.GetManager().GetRanges(Id, out Ranges))
+            {
+                m_Ranges = Ranges;
+            }
+            else
+            {
+                m_Ranges = CreateDraftRanges();
+            }
+        }
+
+        #endregion
+
+        #region Attributes
+
+        public override Krypton.IModel Model
+        {
+            set { m_Model = value; }
+        }
+
+        public override void SetupDefaultAction()
+        {
+            //store the defaultaction for the future
+            RuleActionHandler Handler = DefaultAction.Execute;
+
+            //only highlight if a problem exists
+            if (!HasSteepDraft)
+            {
+                List<KeyValuePair<String, String>> Values = new List<KeyValuePair<string, string>>();
+                Values.Add(new KeyValuePair<string, string>(Resources.NoDraftAngles, string.Empty));
+                
+                DialogActionDetails Details = new DialogActionDetails(this.Name, Values, this.IndicatorValue);
+                DefaultAction = new ShowDialogAction(this, Details, this.Name, Resources.DraftAngleDesc);
+            }
+            else
+            {
+                HighlightDetails Details = new HighlightDetails(m_MeshModel.Faces, m_Model.FacetRep, m_Model.Mesh,  m_Model.Results, m_Model.Plastic);
+                DefaultAction = new HighlightAction(this, this.Name, Details, Resources.DraftAngleDesc);
+            }
+            
+            //restore the stored
+            DefaultAction.Execute = Handler;
+        }
+
+        public override bool Run()
+        {
+            bool Success = base.Run();
+
+            return m_MeshModel != null;
+        }
+
+        #endregion
+        #region IRule Members
+
+        public override string Id
+        {
+            get
+            {
+                return RuleIds.DraftAngle;
+            }
+        }
+
+        public override string Name
+        {
+            get
+            {
+                return Resources.DraftAngle;
+            }
+        }
+
+        public override string Description
+        {
+            get
+            {
+                return Resources.DraftAngleDesc;
+            }
+        }
+
+        public override string KeyFactor
+        {
+            get
+            {
+                return Resources.DraftAngleKeyFactor;
+            }
+        }
+
+        public double DraftAngle
+        {
+            get 
+            {
+                if (m_MeshModel == null)
+                {
+                    return 0.0d;
+                }
+
+                double Angle = 0.0d;
+
+                switch (m_MeshModel.Axis)
+                {
+                    case Axis.X:
+                        Angle = m_MeshModel.XScale;
+                        break;
+                    case Axis.Y:
+                        Angle = m_MeshModel.YScale;
+                        break;
+                    case Axis.Z:
+                        Angle = m_MeshModel.ZScale;
+                        break;
+                }
+                return Angle;
+            }
+        }
+
+        public override uint IndicatorValue
+        {
+            get 
+            {
+                if (m_Ranges == null) return 0;
+                return m_Ranges.GetIndicatorVal(this.DraftAngle);
+            }
+        }
+        #endregion
+
+        #region Private Methods
+
+        public bool HasSteepDraft
+        {
+            get 
+            {
+                double Angle = this.DraftAngle;
+                return Angle > 0.1;
+            }
+        }
+
+        #endregion
+
+        #region IRuleBase Members
+
+
+        public override bool HasAlerts
+        {
+            get
+            {
+                if (IndicatorValue >= 100)
+                {
+                    return false;
+                }
+
+                else if ((m_MeshModel == null) || (m_MeshModel.Faces == null) || (m_Model == null))
+                {
+                    return false;
+                }
+
+                return true;
+            }
+        }
+
+        public override IList<Alert> Alerts
+        {
+            get
+            {
+                if (!HasAlerts)
+                {
+                    return null;
+                }
+
+                if (HasCachedAlerts)
+                {
+                    return this.CachedAlerts;
+                }
+
+                if ((m_MeshModel == null) || (m_MeshModel.Faces == null) || (m_Model == null))
+                {
+                    return null;
+                }
+
+                
+                String Tip;
+
+                uint i = IndicatorValue;
+
+                if (i >= 80)
+                {
+                    Tip = Resources.DraftAngleTip_Low;
+                }
+                else if (i >= 60)
+                {
+                    Tip = Resources.DraftAngleTip_Mid;
+                }
+                else
+                {
+                    Tip = Resources.DraftAngleTip_High;
+                }
+                
+
+                List<Alert> Alerts = new List<Alert>();
+
+                HighlightDetails Details = new HighlightDetails(m_MeshModel.Faces, m_Model.FacetRep, m_Model.Mesh, m_Model.Results, m_Model.Plastic);
+                HighlightAction Action = new HighlightAction(this, this.Name, Details, Tip);
+                Action.Execute = DefaultAction.Execute;
+
+                Alert DraftAngle = new Alert(Action);
+                Alerts.Add(DraftAngle);
+
+                CachedAlerts = Alerts;
+
+                return Alerts;
+            }
+        }
+
+        public MeshModel AnalysisInput
+        {
+            set { m_MeshModel = value; }
+        }
+
+        #endregion
+
+        #region Methods
+
+        public static DataRanges CreateDraftRanges()
+        {
+            DataRanges Range = new DataRanges();
+
+            Range.Add(new DataRange(0, 1.0, 100));
+            Range.Add(new DataRange(1, 5, 80));
+            Range.Add(new DataRange(5, 15, 60));
+            Range.Add(new DataRange(15, 25, 40));
+            //add undefined
+            Range.Default = 20;
+
+            return Range;
+        }
+
+        #endregion
+
+        #region Member Variables
+
+        private MeshModel m_MeshModel;
+        private DataRanges m_Ranges;
+        private IModel m_Model;
+
+        #endregion
+    }
+}

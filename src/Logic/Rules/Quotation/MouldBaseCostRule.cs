@@ -1,0 +1,216 @@
+namespace App.Analysis {
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using Krypton.Rules;
+
+    using KR = KryptonRes.Properties.Resources;
+    using Geometry;
+
+    using Krypton;
+
+    public class MouldBaseCostRule : GenericRule, IMeshSourcesConsumer {
+        private const double HeightCostFactor = 20000.0;
+        private const double AreaCostFactor = 500000.0;
+        private const double ComplexityCostFactor = 2500.0;
+        private const double BaseCost = 6000.0;
+        private const double LowOffset = 1.0;
+        private const double MediumOffset = 15.0;
+        private const double HighOffset = 30.0;
+        private const int LowFacetCount = 5000;
+        private const int MediumFacetCount = 10000;
+        private const int HighFacetCount = 20000;
+        private double mouldBaseCost;
+        private Krypton.IModel model;
+        private MeshModel meshModel;
+        private DataRanges dataRanges;
+        public MouldBaseCostRule()
+            : base(1.0) {
+            DataRanges dataRanges;
+            if (DataRangeManager.GetManager().TryGetRanges(this.Id, out dataRanges)) {
+                this.dataRanges = dataRanges;
+                return;
+            }
+            this.dataRanges = CreateMouldBaseRanges();
+        }
+        public static DataRanges CreateMouldBaseRanges() {
+            var dataRanges = new DataRanges();
+            dataRanges.Add(new DataRange(0.0, 30000.0, 100u));
+            dataRanges.Add(new DataRange(30000.0, 60000.0, 80u));
+            dataRanges.Add(new DataRange(60000.0, 100000.0, 60u));
+            dataRanges.Add(new DataRange(100000.0, 150000.0, 40u));
+            dataRanges.Default = 20u;
+            return dataRanges;
+        }
+        public override IModel Model {
+            set {
+                this.model = value;
+            }
+        }
+        public MeshModel AnalysisInput {
+            set {
+                this.meshModel = value;
+            }
+        }
+        public override string Name => KR.MouldBaseCost;
+        public override string Id => RuleIds.MouldBaseCost;
+        public override string Description => KR.MouldBaseCostDesc;
+        public override string KeyFactor => KR.MouldBaseCost;
+        private uint OffsetComplexity {
+            get {
+                double num = 0.0;
+                switch (this.meshModel.Axis) {
+                    case Axis.X:
+                        num = this.meshModel.XOffset;
+                        break;
+                    case Axis.Y:
+                        num = this.meshModel.YOffset;
+                        break;
+                    case Axis.Z:
+                        num = this.meshModel.ZOffset;
+                        break;
+                }
+                if (num < 1.0) {
+                    return 0u;
+                }
+                if (num < 15.0) {
+                    return 1u;
+                }
+                if (num < 30.0) {
+                    return 2u;
+                }
+                return 3u;
+            }
+        }
+        private uint FacetComplexity {
+            get {
+                if (this.model.FacetRep.FacetsCount < 5000) {
+                    return 0u;
+                }
+                if (this.model.FacetRep.FacetsCount < 10000) {
+                    return 1u;
+                }
+                if (this.model.FacetRep.FacetsCount < 20000) {
+                    return 2u;
+                }
+                return 3u;
+            }
+        }
+        private uint Complexity => Math.Min(4u, this.OffsetComplexity + this.FacetComplexity);
+        public override void SetupDefaultAction() {
+            var ruleActionHandler = this.DefaultAction.Execute;
+            var dialogActionDetails = new DialogActionDetails(this.Name, this.GetCostDetails(), this.IndicatorValue);
+            this.DefaultAction = new ShowDialogAction(this, dialogActionDetails, this.Name, this.Description);
+            this.DefaultAction.Execute = ruleActionHandler;
+        }
+
+        private double PartHeight {
+            get {
+                switch (this.meshModel.Axis) {
+                    case Axis.X:
+                        return this.model.Attribs.BoundingBox.Width;
+                    case Axis.Y:
+                        return this.model.Attribs.BoundingBox.Height;
+                    case Axis.Z:
+                        return this.model.Attribs.BoundingBox.Depth;
+                    default:
+                        return this.model.Attribs.BoundingBox.Depth;
+                }
+            }
+        }
+        private double ProjectedArea {
+            get {
+                switch (this.meshModel.Axis) {
+                    case Axis.X:
+                        return this.model.Attribs.BoundingBox.Height * this.model.Attribs.BoundingBox.Depth;
+                    case Axis.Y:
+                        return this.model.Attribs.BoundingBox.Width * this.model.Attribs.BoundingBox.Depth;
+                    case Axis.Z:
+                        return this.model.Attribs.BoundingBox.Width * this.model.Attribs.BoundingBox.Height;
+                    default:
+                        return this.model.Attribs.BoundingBox.Width * this.model.Attribs.BoundingBox.Height;
+                }
+            }
+        }
+        public override bool Run() {
+            if (this.meshModel == null || (this.model == null || this.model.Attribs == null || this.model.Attribs.BoundingBox == null || this.model.FacetRep == null)) {
+                return false;
+            }
+            this.mouldBaseCost = 20000.0 * this.PartHeight + 500000.0 * this.ProjectedArea + 2500.0 * this.Complexity + 6000.0;
+            return base.Run();
+        }
+        public override uint IndicatorValue {
+            get {
+                if (this.dataRanges == null) {
+                    return 0u;
+                }
+                return this.dataRanges.GetIndicatorVal(this.mouldBaseCost);
+            }
+        }
+        private List<KeyValuePair<string, string>> GetCostDetails() {
+            var list = new List<KeyValuePair<string, string>>();
+            string text = KR.VeryLarge;
+            double num = this.PartHeight;
+            if (num < 0.05) {
+                text = KR.VerySmall;
+            } else if (num < 0.1) {
+                text = KR.Small;
+            } else if (num < 0.2) {
+                text = KR.Med;
+            } else if (num < 0.4) {
+                text = KR.Large;
+            }
+            list.Add(new KeyValuePair<string, string>(KR.PartHeight, text));
+            string text2 = KR.VeryLarge;
+            double num2 = this.ProjectedArea;
+            if (num2 < 0.025) {
+                text2 = KR.VerySmall;
+            } else if (num2 < 0.05) {
+                text2 = KR.Small;
+            } else if (num2 < 0.1) {
+                text2 = KR.Med;
+            } else if (num2 < 0.2) {
+                text2 = KR.Large;
+            }
+            list.Add(new KeyValuePair<string, string>(KR.PartProjectedArea, text2));
+            string text3 = KR.Med;
+            switch (this.Complexity) {
+                case 0u:
+                    text3 = KR.VeryLow;
+                    break;
+                case 1u:
+                    text3 = KR.Low;
+                    break;
+                case 2u:
+                    text3 = KR.Med;
+                    break;
+                case 3u:
+                    text3 = KR.High;
+                    break;
+                case 4u:
+                    text3 = KR.VeryHigh;
+                    break;
+            }
+            list.Add(new KeyValuePair<string, string>(KR.PartComplexity, text3));
+            return list;
+        }
+        public override bool HasAlerts => this.IndicatorValue <= 40u;
+        public override IList<Alert> Alerts {
+            get {
+                if (!this.HasAlerts) {
+                    return null;
+                }
+                if (this.HasCachedAlerts) {
+                    return this.CachedAlerts;
+                }
+                var dialogActionDetails = new DialogActionDetails(this.Name, this.GetCostDetails(), this.IndicatorValue);
+                RuleAction ruleAction = new ShowDialogAction(this, dialogActionDetails, KR.MouldBaseCostAction_High, KR.MouldBaseCostTip_High);
+                ruleAction.Execute = this.DefaultAction.Execute;
+                var list = new List<Alert>();
+                list.Add(new Alert(ruleAction));
+                this.CachedAlerts = list;
+                return list;
+            }
+        }
+    }
+}

@@ -1,0 +1,767 @@
+using System;
+
+namespace App.Analysis
+{
+    internal class MouldAnalyzer
+    {
+        private Krypton.IModel model;
+        private readonly IndicatorModel document;
+        private Krypton.Rules.Manager ruleManager;
+        private MouldAnalyzer.AnalysisMode mode = MouldAnalyzer.AnalysisMode.None;
+        private Geometry.Axis pullDirection = Geometry.Axis.Z;
+        private double totalLength = 1;
+
+        public MouldAnalyzer(IChangeableDocument changeableDocument)
+        {
+            document = new IndicatorModel(changeableDocument);
+        }
+
+        public Krypton.IModel Model
+        {
+            get { return model; }
+            set { model = value; }
+        }
+
+        public IndicatorModel Document
+        {
+            get { return document; }
+        }
+
+        public Geometry.Axis PullDirection
+        {
+            get { return pullDirection; }
+            set { pullDirection = value; }
+        }
+
+        public string DocumentName
+        {
+            set { document.DocumentName = value; }
+        }
+
+        public MouldAnalyzer.AnalysisMode Mode
+        {
+            get { return mode; }
+        }
+
+        public void Reset()
+        {
+            model = null;
+            if (ruleManager != null)
+            {
+                ruleManager.SaveProblem -= OnIoProblem;
+                ruleManager.LoadProblem -= OnIoProblem;
+                ruleManager = null;
+            }
+            RuleEvaluated = null;
+            IoProblem = null;
+            HighlightRequested = null;
+            ResultsRequested = null;
+            HelpRequested = null;
+            InjectionAdjustRequested = null;
+            RunningChanged = null;
+            Started = null;
+            Finished = null;
+            Failed = null;
+            Cancelled = null;
+            AnimationRequested = null;
+            AnimationChanged = null;
+            AnimationStarted = null;
+            AnimationStopped = null;
+            ControlColorChanged = null;
+            Closing = null;
+            DialogRequested = null;
+            ProcessStarting = null;
+            StatusChanged = null;
+            IndicatorsUpdated = null;
+            Preparing = null;
+            Skipped = null;
+            Prepared = null;
+            Scoring = null;
+            Scored = null;
+        }
+
+        private void InitializeRules()
+        {
+            if (ruleManager != null)
+                return;
+
+            var rules = new Krypton.Rules.RuleCollection();
+
+            foreach (var rule in Krypton.Rules.RuleFactory.CreateAllRules(Krypton.IndicatorType.Manufacturability))
+            {
+                rules.Add(rule, Krypton.IndicatorType.Manufacturability);
+            }
+
+            foreach (var rule in Krypton.Rules.RuleFactory.CreateAllRules(Krypton.IndicatorType.Cost))
+            {
+                rules.Add(rule, Krypton.IndicatorType.Cost);
+            }
+
+            foreach (var rule in Krypton.Rules.RuleFactory.CreateAllRules(Krypton.IndicatorType.Sustainability))
+            {
+                rules.Add(rule, Krypton.IndicatorType.Sustainability);
+            }
+
+            foreach (var rule in Krypton.Rules.RuleFactory.CreateAllRules(Krypton.IndicatorType.Processability))
+            {
+                rules.Add(rule, Krypton.IndicatorType.Processability);
+            }
+
+            foreach (Krypton.Rules.IRuleBase rule in rules)
+            {
+                rule.DefaultAction = new Krypton.Rules.ShowHelpAction(rule, rule.Name, rule.Description);
+                rule.DefaultAction.Execute = HandleRuleAction;
+            }
+
+            ruleManager = new Krypton.Rules.Manager(rules);
+            ruleManager.LoadProblem += OnIoProblem;
+            ruleManager.SaveProblem += OnIoProblem;
+            ReloadConfig();
+            document.Rules = rules;
+        }
+
+        public void ReloadConfig()
+        {
+            if (ruleManager == null)
+                return;
+
+            ruleManager.LoadConfig();
+            Krypton.Rules.DataRangeManager.GetManager().Init();
+        }
+
+        public MouldAnalyzer.AnalysisStatus Analyze(MouldAnalyzer.AnalysisMode analysisMode)
+        {
+            using (new RunningScope(this))
+            {
+                Raise(ProcessStarting);
+                mode = analysisMode;
+
+                // Initialize Rules
+                InitializeRules();
+
+                // No model, nothing to do.
+                if (Model == null)
+                {
+                    Raise(StatusChanged, AnalysisStatus.Failed);
+                    return AnalysisStatus.Failed;
+                }
+
+                try
+                {
+                    // Convert units and/or create mesh
+                    Raise(Preparing);
+                    PrepareModel(analysisMode);
+                    Raise(Prepared);
+                }
+                catch (InvalidOperationException)
+                {
+                    Raise(StatusChanged, AnalysisStatus.Cancelled);
+                    return AnalysisStatus.Cancelled;
+                }
+
+                if (!SimulationDfmService.FillingPreview)
+                {
+                    Raise(Scoring);
+                    CalculateScores();
+                    Raise(Scored);
+                }
+                else
+                {
+                    Raise(Skipped);
+                }
+            }
+
+
+            Raise(StatusChanged, AnalysisStatus.Success);
+
+            if (!SimulationDfmService.FillingPreview)
+            {
+                Raise(IndicatorsUpdated, document);
+            }
+
+            return AnalysisStatus.Success;
+        }
+
+        protected void PrepareModel(MouldAnalyzer.AnalysisMode analysisMode)
+        {
+            // Convert model to mm
+            ConvertUnits(analysisMode);
+
+            // Create Mesh
+            if (analysisMode == MouldAnalyzer.AnalysisMode.Full || model.Mesh == null)
+            {
+                if (!CreateMesh())
+                    throw new InvalidOperationException();
+            }
+
+            if (!SimulationDfmService.FillingPreview && analysisMode == MouldAnalyzer.AnalysisMode.Full)
+            {
+                // Rules
+                InspectMould();
+            }
+
+            // Injection, Plastic and VoxelStrip
+            UpdateVoxelStrip();
+
+            // Hand the model to the rules
+            if (!SimulationDfmService.FillingPreview)
+            {
+                foreach (IModelRule rule in ruleManager)
+                {
+                    rule.Model = model;
+                    Krypton.Rules.IInjectionRule injectionRule = rule as Krypton.Rules.IInjectionRule;
+                    if (injectionRule != null)
+                    {
+                        injectionRule.VoxelMeshResults = model.Results;
+                    }
+                }
+            }
+        }
+
+        private void UpdateVoxelStrip()
+        {
+            // Injection location
+            System.Collections.Generic.IList<Geometry.MeshCoord> injectionVoxels = new CLRTools.Collections.PagedList<Geometry.MeshCoord>();
+
+            if (model.InjectionLocations != null && model.InjectionLocations.Count > 0)
+            {
+                // Find a proper surface voxel, user input data might not be good.
+                for (int i = 0; i < model.InjectionLocations.Count; i++)
+                {
+                    Geometry.MeshCoord meshCoord = new Geometry.MeshCoord();
+                    if (model.Mesh.GetMeshCoord(model.InjectionLocations[i], ref meshCoord))
+                    {
+                        meshCoord = model.Mesh.FindSurfaceCoord(meshCoord);
+                        injectionVoxels.Add(meshCoord);
+                    }
+                }
+            }
+
+
+            CLRTools.DebugJobTimer timer = new CLRTools.DebugJobTimer(@"Create Voxel Strip");
+            timer.Start(@" Construct Voxel Strip");
+            var constructor = new StripBuilder(model.Mesh, model.Plastic);
+            var voxelStrip = constructor.BuildVoxelStrip(PullDirection, injectionVoxels, totalLength);
+            timer.Stop();
+            // Rebuild the strip when its measured length differs by more than 10%
+            using (var length = new VolumeMeasurement(model))
+            {
+                length.Measure(voxelStrip);
+                double newTotalLength = length.TotalLength;
+                if (Math.Abs((newTotalLength - totalLength) / (newTotalLength + totalLength)) > 0.1)
+                {
+                    timer.Start(@" Construct Voxel Strip");
+                    voxelStrip = constructor.BuildVoxelStrip(PullDirection, injectionVoxels, newTotalLength);
+                    length.Measure(voxelStrip);
+                    timer.Stop();
+                }
+                totalLength = length.TotalLength;
+            }
+
+            // Copy results to Krypton Data.
+            model.Results = voxelStrip.Results;
+            model.Results.InjectionCoordinates = model.InjectionLocations;
+            model.Results.InjectionVoxels = injectionVoxels;
+        }
+
+        private bool CreateMesh()
+        {
+            Model.Mesh = new Geometry.MeshFactory().CreateMesh(Model.FacetRep);
+            return Model.Mesh != null;
+        }
+
+        private void InspectMould()
+        {
+            // Evaluate rules
+            var measurements = new MeshModel();
+
+            var rt2 = new CLRTools.DebugJobTimer(@"Rule Timer");
+
+            // Set UseKnifeEdge stage
+            bool useKnifeEdge = true;
+            foreach (IModelRule rule in ruleManager)
+                if (rule.Id == Krypton.Rules.RuleIds.KnifeEdge)
+                {
+                    useKnifeEdge = rule.ShouldRun;
+                    break;
+                }
+
+            rt2.Start(@" Inspectors");
+            // initialize all for proper error reporting...
+            using (var mouldInspect = Geometry.Inspectors.MouldingInspectorsFactory.Create(Model.Mesh, Model.FacetRep))
+            {
+                // Undercut
+                mouldInspect.InspectUndercuts();
+                measurements.XOffset = mouldInspect.UndercutPercent(Geometry.Axis.X);
+                measurements.YOffset = mouldInspect.UndercutPercent(Geometry.Axis.Y);
+                measurements.ZOffset = mouldInspect.UndercutPercent(Geometry.Axis.Z);
+
+                var pullInspector = Geometry.Inspectors.PullDirectionInspectorFactory.Create(Model.Mesh, measurements.XOffset, measurements.YOffset, measurements.ZOffset);
+                PullDirection = pullInspector.GetPullDirection();
+                measurements.Axis = PullDirection;
+
+                measurements.Vertices = mouldInspect.GetUndercutVoxels(measurements.Axis);
+
+                // Draft
+                mouldInspect.InspectDraftAngle();
+                measurements.XScale = mouldInspect.GetLowDraftAnglePrecentage(Geometry.Axis.X);
+                measurements.YScale = mouldInspect.GetLowDraftAnglePrecentage(Geometry.Axis.Y);
+                measurements.ZScale = mouldInspect.GetLowDraftAnglePrecentage(Geometry.Axis.Z);
+
+                measurements.Faces = mouldInspect.GetLowDraftTriangles(PullDirection);
+
+                // Thickness
+                mouldInspect.InspectThickness();
+                measurements.Edges = mouldInspect.GetExtermeThinVoxels();
+                measurements.Centers = mouldInspect.GetExtremeThickVoxels();
+                measurements.Normals = mouldInspect.GetTooThinVoxels();
+                measurements.Tangents = mouldInspect.GetTooThickVoxels();
+                measurements.Uvs = mouldInspect.GetFarTooThinVoxels();
+                measurements.Corners = mouldInspect.GetFarTooThickVoxels();
+
+                // Knife Edge - if used.
+                if (useKnifeEdge)
+                {
+                    mouldInspect.InspectKnifeEdges();
+                    measurements.Bounds = mouldInspect.GetKnifeEdges();
+                }
+            }
+
+            // Split Mold
+            var splitMoldInspect = new CoolingTimeCalculator(Model.Mesh, Model.Plastic);
+            splitMoldInspect.UpdateThickness();
+            measurements.Spacing = splitMoldInspect.MaximumThickness;
+            // Stop timer
+            rt2.Stop();
+
+            // Process rules
+            foreach (IModelRule rule in ruleManager)
+            {
+                IMeshSourcesConsumer r1;
+                if ((r1 = rule as IMeshSourcesConsumer) != null)
+                    r1.AnalysisInput = measurements;
+            }
+        }
+
+        private void ConvertUnits(MouldAnalyzer.AnalysisMode analysisMode)
+        {
+            if (model.Units == Geometry.UnitLengthType.Millimetres)
+                return;   // already mm...
+
+
+            if (model.Units != Geometry.UnitLengthType.NotSet)
+            {
+                if (analysisMode == MouldAnalyzer.AnalysisMode.Full)
+                {
+                    model.ConvertModelUnits();
+                    model.ConvertInjectionUnits();
+                    model.Units = Geometry.UnitLengthType.Millimetres;
+                }
+
+                else if (analysisMode == MouldAnalyzer.AnalysisMode.Injection)
+                {
+                    model.ConvertInjectionUnits();
+                    model.Units = Geometry.UnitLengthType.Millimetres;
+                }
+            }
+        }
+
+        public void UpdateRuleStates()
+        {
+            foreach (IModelRule rule in ruleManager)
+            {
+                IValidatable ruleWrapper;
+                if ((ruleWrapper = rule as IValidatable) != null)
+                {
+                    bool res = ruleWrapper.IsValid();
+                }
+            }
+        }
+
+        protected void CalculateScores()
+        {
+            var krypton = document;
+
+            krypton.Cost = krypton.Manufacturability = krypton.Sustainability = 0;
+
+            uint countCost = 0, countManufacturability = 0, countSustain = 0;
+            uint minCost = UInt32.MaxValue, minManufacturability = UInt32.MaxValue, minSustain = UInt32.MaxValue;
+
+            uint total = 0, ran = 0;
+
+            foreach (IModelRule rule in ruleManager)
+            {
+                total++;
+                if (rule.ShouldRun && rule.Run())
+                {
+                    if (rule.Weight > 0)
+                    {
+                        switch (ruleManager.Rules.GetType(rule))
+                        {
+                            case Krypton.IndicatorType.Cost:
+                                countCost++;
+                                krypton.Cost += (uint)(rule.IndicatorValue * rule.Weight);
+                                if (rule.DominantValue)
+                                    minCost = Math.Min(minCost, (uint)(rule.IndicatorValue * rule.Weight));
+                                break;
+                            case Krypton.IndicatorType.Manufacturability:
+                                countManufacturability++;
+                                krypton.Manufacturability += (uint)(rule.IndicatorValue * rule.Weight);
+                                if (rule.DominantValue)
+                                    minManufacturability = Math.Min(minManufacturability, (uint)(rule.IndicatorValue * rule.Weight));
+                                break;
+                            case Krypton.IndicatorType.Sustainability:
+                                countSustain++;
+                                krypton.Sustainability += (uint)(rule.IndicatorValue * rule.Weight);
+                                if (rule.DominantValue)
+                                    minSustain = Math.Min(minSustain, (uint)(rule.IndicatorValue * rule.Weight));
+                                break;
+                        }
+                    }
+                    ran++;
+                }
+                else
+                    OnRuleEvaluated(rule);
+            }
+
+            if (countCost > 0)
+            {
+                krypton.Cost /= countCost;
+                if (minCost < UInt32.MaxValue)
+                    krypton.Cost = Math.Min(minCost, krypton.Cost);
+            }
+            if (countManufacturability > 0)
+            {
+                krypton.Manufacturability /= countManufacturability;
+                if (minManufacturability < UInt32.MaxValue)
+                    krypton.Manufacturability = Math.Min(minManufacturability, krypton.Manufacturability);
+            }
+            if (countSustain > 0)
+            {
+                krypton.Sustainability /= countSustain;
+                if (minSustain < UInt32.MaxValue)
+                    krypton.Sustainability = Math.Min(minSustain, krypton.Sustainability);
+            }
+        }
+
+        #region Events
+
+        /// <summary>
+        /// Fires for each rule that is skipped or fails to run while scoring.
+        /// </summary>
+        public event Action<Krypton.Rules.IRuleBase> RuleEvaluated;
+
+        /// <summary>
+        /// Fires whenever the rule configuration cannot be loaded or saved.
+        /// </summary>
+        public event Krypton.Rules.Manager.IOProblemHandler IoProblem;
+
+        /// <summary>
+        /// Fires when a rule action requests a highlight.
+        /// </summary>
+        public event Krypton.Rules.RuleActionHandler HighlightRequested;
+
+        /// <summary>
+        /// Fires when a rule action requests its analysis results to be shown.
+        /// </summary>
+        public event Krypton.Rules.RuleActionHandler ResultsRequested;
+
+        /// <summary>
+        /// Fires when a rule action requests help for its rule.
+        /// </summary>
+        public event Action<Krypton.Rules.IRuleBase> HelpRequested;
+
+        /// <summary>
+        /// Fires when a rule wants to Adjust the Injection Locations.
+        /// </summary>
+        public event Krypton.Rules.RuleActionHandler InjectionAdjustRequested;
+
+        public event EventHandler<CLRTools.EventArgs<bool>> RunningChanged;
+
+        public event EventHandler Started;
+
+        public event EventHandler Finished;
+
+        public event EventHandler Failed;
+
+        public event EventHandler Cancelled;
+
+        public event Krypton.Rules.RuleActionHandler AnimationRequested;
+
+        public event EventHandler<CLRTools.AnimationEventArgs> AnimationChanged;
+
+        public event EventHandler AnimationStarted;
+
+        public event EventHandler AnimationStopped;
+
+        public event EventHandler<CLRTools.ControlColEventArgs> ControlColorChanged;
+
+        public event EventHandler Closing;
+
+        public event Action<Krypton.Rules.ShowDialogAction> DialogRequested;
+
+        public event EventHandler ProcessStarting;
+
+        public event Action<MouldAnalyzer, MouldAnalyzer.AnalysisStatus> StatusChanged;
+
+        public event Action<MouldAnalyzer, KryptonUI.IIndicatorData> IndicatorsUpdated;
+
+        public event EventHandler Preparing;
+
+        public event EventHandler Skipped;
+
+        public event EventHandler Prepared;
+
+        public event EventHandler Scoring;
+
+        public event EventHandler Scored;
+        #endregion
+
+        #region Protected Methods
+
+        private void Raise(System.EventHandler handler)
+        {
+            if (handler != null)
+                handler(this, null);
+        }
+
+        private void Raise(System.Action<MouldAnalyzer, AnalysisStatus> handler, AnalysisStatus status)
+        {
+            if (handler != null)
+                handler(this, status);
+        }
+
+        private void Raise(System.Action<MouldAnalyzer, KryptonUI.IIndicatorData> handler, KryptonUI.IIndicatorData indicators)
+        {
+            if (handler != null)
+                handler(this, indicators);
+        }
+
+        /// <summary>
+        /// Fires for a rule that is skipped or fails to run while scoring.
+        /// </summary>
+        protected virtual void OnRuleEvaluated(IModelRule rule)
+        {
+            if (RuleEvaluated != null)
+                RuleEvaluated(rule);
+        }
+
+        /// <summary>
+        /// Fires whenever the rule configuration cannot be loaded or saved.
+        /// </summary>
+        protected virtual void OnIoProblem(object sender, string message)
+        {
+            if (IoProblem != null)
+                IoProblem(this, message);
+        }
+
+        private void HandleRuleAction(Krypton.Rules.RuleActionEventArgs e)
+        {
+            if (e.Value is Krypton.Rules.ShowHelpAction)
+                OnHelpRequested(e.Value.Rule);
+
+            else if (e.Value is Krypton.Rules.ShowAnalysisResultsAction)
+                OnResultsRequested(e);
+
+            else if (e.Value is Krypton.Rules.AnimationAction)
+                OnAnimationRequested(e);
+
+            else if (e.Value is Krypton.Rules.HighlightAction)
+                OnHighlightRequested(e);
+
+            else if (e.Value is Krypton.Rules.AdjustInjectionLocationsAction)
+                OnInjectionAdjustRequested(e);
+
+            else if (e.Value is Krypton.Rules.ShowDialogAction)
+                OnDialogRequested(e.Value as Krypton.Rules.ShowDialogAction);
+        }
+        /// <summary>
+        /// Fires when a rule action requests help for its rule.
+        /// </summary>
+        protected virtual void OnHelpRequested(Krypton.Rules.IRuleBase rule)
+        {
+            if (HelpRequested != null)
+                HelpRequested(rule);
+        }
+
+        /// <summary>
+        /// Fires when a rule action requests a highlight.
+        /// </summary>
+        protected virtual void OnHighlightRequested(Krypton.Rules.RuleActionEventArgs e)
+        {
+            if (HighlightRequested != null)
+                HighlightRequested(e);
+        }
+
+        /// <summary>
+        /// Fires when a rule about to change the Injection Locations.
+        /// </summary>
+        protected virtual void OnInjectionAdjustRequested(Krypton.Rules.RuleActionEventArgs e)
+        {
+            if (InjectionAdjustRequested != null)
+                InjectionAdjustRequested(e);
+        }
+
+        /// <summary>
+        /// Fires when a rule action requests its analysis results to be shown.
+        /// </summary>
+        protected virtual void OnResultsRequested(Krypton.Rules.RuleActionEventArgs e)
+        {
+            if (ResultsRequested != null)
+                ResultsRequested(e);
+        }
+
+        protected virtual void OnRunningChanged(CLRTools.EventArgs<bool> e)
+        {
+            if (RunningChanged != null)
+                RunningChanged(this, e);
+        }
+        protected virtual void OnStarted()
+        {
+            if (Started != null)
+                Started(this, null);
+        }
+
+        protected virtual void OnFinished()
+        {
+            if (Finished != null)
+                Finished(this, null);
+        }
+
+        protected virtual void OnFailed()
+        {
+            if (Failed != null)
+                Failed(this, null);
+        }
+
+        protected virtual void OnCancelled()
+        {
+            if (Cancelled != null)
+                Cancelled(this, null);
+        }
+
+
+        public void HandleStarted(object sender, System.EventArgs e)
+        {
+            OnStarted();
+        }
+
+        public void HandleFinished(object sender, System.EventArgs e)
+        {
+            OnFinished();
+        }
+
+        public void HandleFailed(object sender, System.EventArgs e)
+        {
+            OnFailed();
+        }
+
+        public void HandleCancelled(object sender, System.EventArgs e)
+        {
+            OnCancelled();
+        }
+
+        public void HandleRunningChanged(object sender, CLRTools.EventArgs<bool> e)
+        {
+            OnRunningChanged(e);
+        }
+        protected virtual void OnAnimationRequested(Krypton.Rules.RuleActionEventArgs e)
+        {
+            if (AnimationRequested != null)
+                AnimationRequested(e);
+        }
+
+        protected virtual void OnAnimationChanged(CLRTools.AnimationEventArgs e)
+        {
+            if (AnimationChanged != null)
+                AnimationChanged(this, e);
+        }
+
+        protected virtual void OnAnimationStarted()
+        {
+            if (AnimationStarted != null)
+                AnimationStarted(this, null);
+        }
+
+        protected virtual void OnAnimationStopped()
+        {
+            if (AnimationStopped != null)
+                AnimationStopped(this, null);
+        }
+
+        protected virtual void OnControlColorChanged(CLRTools.ControlColEventArgs e)
+        {
+            if (ControlColorChanged != null)
+                ControlColorChanged(this, e);
+        }
+
+        protected virtual void OnClosing()
+        {
+            if (Closing != null)
+                Closing(this, null);
+        }
+
+
+        public void HandleAnimationChanged(object sender, CLRTools.AnimationEventArgs args)
+        {
+            OnAnimationChanged(args);
+        }
+
+        public void HandleAnimationStarted(object sender, System.EventArgs args)
+        {
+            OnAnimationStarted();
+        }
+
+        public void HandleAnimationStopped(object sender, System.EventArgs args)
+        {
+            OnAnimationStopped();
+        }
+
+        public void HandleControlColorChanged(object sender, CLRTools.ControlColEventArgs args)
+        {
+            OnControlColorChanged(args);
+        }
+
+        public void HandleClosing(object sender, System.EventArgs args)
+        {
+            OnClosing();
+        }
+
+        protected virtual void OnDialogRequested(Krypton.Rules.ShowDialogAction action)
+        {
+            if (DialogRequested != null)
+                DialogRequested(action);
+        }
+        #endregion
+        #region Nested
+        private class RunningScope : System.IDisposable
+        {
+            private readonly MouldAnalyzer analyzer;
+            public RunningScope(MouldAnalyzer owner)
+            {
+                analyzer = owner;
+                analyzer.Document.Running = true;
+            }
+            public void Dispose()
+            {
+                analyzer.Document.Running = false;
+                GC.SuppressFinalize(this);
+            }
+        }
+        public enum AnalysisMode : byte
+        {
+            Full,
+            Update,
+            Injection,
+            None,
+        }
+        public enum AnalysisStatus : byte
+        {
+            Success,
+            Failed,
+            Cancelled,
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+using System.Diagnostics;
+
+using Geometry;
+
+internal sealed partial class VoxelMeshHolder {
+
+    public VoxelMeshHolder(VoxelMesh aMesh) {
+
+        if(aMesh == null) {
+            Trace.WriteLine("Null VoxglMesh passed to BridgeUndercutInspector");
+            throw new ArgumentNullException();
+        }
+        mMesh = aMesh;
+    }
+}

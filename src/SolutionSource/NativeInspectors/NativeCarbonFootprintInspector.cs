@@ -1,0 +1,7 @@
+using System.Diagnostics;
+
+internal sealed class TraceWriter {
+    private void Log(string aMsg) {
+        Trace.WriteLine(aMsg, "Carbon Footprint");
+    }
+}
