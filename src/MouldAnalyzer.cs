@@ -260,7 +260,7 @@ namespace App.Analysis
 
             // Copy results to Krypton Data.
             model.Results = voxelStrip.Results;
-            model.Results.InjectionCoordinates = model.InjectionLocations;
+            model.Results.InjectionLocations = model.InjectionLocations;
             model.Results.InjectionVoxels = injectionVoxels;
         }
 
@@ -345,8 +345,8 @@ namespace App.Analysis
 
         private void ConvertUnits(MouldAnalyzer.AnalysisMode analysisMode)
         {
-            if (model.Units == Geometry.UnitLengthType.Millimetres)
-                return;   // already mm...
+            if (model.Units == Geometry.UnitLengthType.Metres)
+                return;   // already metres...
 
 
             if (model.Units != Geometry.UnitLengthType.NotSet)
@@ -355,13 +355,13 @@ namespace App.Analysis
                 {
                     model.ConvertModelUnits();
                     model.ConvertInjectionUnits();
-                    model.Units = Geometry.UnitLengthType.Millimetres;
+                    model.Units = Geometry.UnitLengthType.Metres;
                 }
 
                 else if (analysisMode == MouldAnalyzer.AnalysisMode.Injection)
                 {
                     model.ConvertInjectionUnits();
-                    model.Units = Geometry.UnitLengthType.Millimetres;
+                    model.Units = Geometry.UnitLengthType.Metres;
                 }
             }
         }

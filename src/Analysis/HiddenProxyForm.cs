@@ -90,7 +90,7 @@ namespace App.Analysis
         {
             get
             {
-                UnsupportedDataReason result = UnsupportedDataReason.None;
+                UnsupportedDataReason result = UnsupportedDataReason.NO_REASON;
                 if (this.InvokeRequired)
                 {
                     this.Invoke(new MethodInvoker(() => result = mProvider.HasSupportedData));
@@ -107,7 +107,7 @@ namespace App.Analysis
         {
             get
             {
-                UnitLengthType result = UnitLengthType.Millimeter;
+                UnitLengthType result = UnitLengthType.Millimetres;
                 if (this.InvokeRequired)
                 {
                     this.Invoke(new MethodInvoker(() => result = mProvider.Units));
@@ -124,7 +124,7 @@ namespace App.Analysis
         {
             get
             {
-                UnitLengthType result = UnitLengthType.Millimeter;
+                UnitLengthType result = UnitLengthType.Millimetres;
                 if (this.InvokeRequired)
                 {
                     this.Invoke(new MethodInvoker(() => result = mProvider.DisplayLengthUnits));

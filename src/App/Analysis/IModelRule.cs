@@ -1,7 +1,5 @@
 using CLRTools.Collections;
-using CLRTools.Logging;
 using Geometry;
-using Geometry.ModelAccess;
 using Krypton.Rules;
 
 namespace App.Analysis

@@ -1,10 +1,8 @@
 using System;
 
 using CLRTools;
-using CLRTools.Win32;
 using Geometry;
 using Krypton;
-using Krypton.ExportService;
 using Krypton.Rules;
 using KryptonUI;
 

@@ -15,7 +15,7 @@ namespace App.Analysis
 
 		public WeldLineRule() : base(1.0)
 		{
-			if (DataRangeManager.GetManager().Retrieve(Id, out DataRanges ranges))
+			if (DataRangeManager.GetManager().TryGetRange(Id, out DataRanges ranges))
 			{
 				_dataRanges = ranges;
 			}

@@ -526,8 +526,8 @@ namespace App.Analysis {
             float tooThickThickness = voxelMesh.ThicknessAttributes.Nominal * (float)TooThickRatio;
             float min_extreme_thick_mm = 0.49f;
             float max_extreme_thick_mm = 8.01f;
-            min_extreme_thick_mm = (float)CADToSILength(min_extreme_thick_mm, UnitLengthType.eMillimetre);
-            max_extreme_thick_mm = (float)CADToSILength(max_extreme_thick_mm, UnitLengthType.eMillimetre);
+            min_extreme_thick_mm = (float)CADToSILength(min_extreme_thick_mm, UnitLengthType.Millimetres);
+            max_extreme_thick_mm = (float)CADToSILength(max_extreme_thick_mm, UnitLengthType.Millimetres);
 
             float[] anVoxelThicknesses = voxelMesh.ThicknessAttributes.Thicknesses.Block;
             NativeInspectThickness(inspectorsHandle, anVoxelThicknesses, mouldMinThickness, tooThinThickness, mouldMinThicknessFar,

@@ -22,7 +22,7 @@ namespace Krypton.Rules
                     rules.Add(new ShortShotRule());
                     rules.Add(new KnifeEdgeRule());
                     break;
-                case IndicatorType.Production:
+                case IndicatorType.Cost:
                     rules.Add(new MouldBaseCostRule());
                     rules.Add(new MaterialCostRule());
                     rules.Add(new ProductionCostRule());

@@ -1,4 +1,4 @@
-namespace Krypton.Properties {
+namespace KryptonRes.Properties {
     using System;
     
     
@@ -29,7 +29,7 @@ namespace Krypton.Properties {
         public static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Krypton.Properties.Resources", typeof(Resources).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("KryptonRes.Properties.Resources", typeof(Resources).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
@@ -105,6 +105,15 @@ namespace Krypton.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Unable to preallocate the memory blocks the analysis needs..
+        /// </summary>
+        public static string CantPreallocateMemory {
+            get {
+                return ResourceManager.GetString("CantPreallocateMemory", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Carbon Footprint.
         /// </summary>
         public static string CarbonFootprint {
@@ -146,6 +155,15 @@ namespace Krypton.Properties {
         public static string CarbonFootprintTip_High {
             get {
                 return ResourceManager.GetString("CarbonFootprintTip_High", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to CTM files (*.ctm)|*.ctm.
+        /// </summary>
+        public static string CTMFileType {
+            get {
+                return ResourceManager.GetString("CTMFileType", resourceCulture);
             }
         }
         
@@ -307,6 +325,33 @@ namespace Krypton.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to DMSExe_ProcessCheckedOutLicenses.
+        /// </summary>
+        public static string EventDMSExe_ProcessCheckedOutLicenses {
+            get {
+                return ResourceManager.GetString("EventDMSExe_ProcessCheckedOutLicenses", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to DMSExe_ReleaseLicenses.
+        /// </summary>
+        public static string EventDMSExeReleaseLicenses {
+            get {
+                return ResourceManager.GetString("EventDMSExeReleaseLicenses", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to ExpFormMain.
+        /// </summary>
+        public static string EventExpFormMain {
+            get {
+                return ResourceManager.GetString("EventExpFormMain", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Fill Pressure.
         /// </summary>
         public static string FillPressureTitle {
@@ -357,6 +402,43 @@ namespace Krypton.Properties {
         public static string InvalidConfigFile {
             get {
                 return ResourceManager.GetString("InvalidConfigFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Knife Edge.
+        /// </summary>
+        public static string KnifeEdge {
+            get {
+                return ResourceManager.GetString("KnifeEdge", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Knife edges are thin, sharp edges where two faces of the part meet at an acute angle. They are hard to fill, and the thin steel they need in the mold wears and breaks easily..
+        /// </summary>
+        public static string KnifeEdgeDesc {
+            get {
+                return ResourceManager.GetString("KnifeEdgeDesc", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Influential parameters include part geometry, the angle between adjoining faces, and wall thickness near the edges..
+        /// </summary>
+        public static string KnifeEdgeKeyFactor {
+            get {
+                return ResourceManager.GetString("KnifeEdgeKeyFactor", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized resource of type System.Drawing.Icon similar to (Icon).
+        /// </summary>
+        public static global::System.Drawing.Icon KryptonIcon {
+            get {
+                object obj = ResourceManager.GetObject("KryptonIcon", resourceCulture);
+                return ((global::System.Drawing.Icon)(obj));
             }
         }
         
@@ -520,6 +602,15 @@ namespace Krypton.Properties {
         public static string NoDraftAngles {
             get {
                 return ResourceManager.GetString("NoDraftAngles", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to No knife edges to inspect..
+        /// </summary>
+        public static string NoKnifeEdge {
+            get {
+                return ResourceManager.GetString("NoKnifeEdge", resourceCulture);
             }
         }
         
@@ -746,6 +837,24 @@ namespace Krypton.Properties {
         public static string RecyclabilityKeyFactor {
             get {
                 return ResourceManager.GetString("RecyclabilityKeyFactor", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Displays regions that are difficult to eject without complex tooling..
+        /// </summary>
+        public static string RegionsDifficultToEjectWithoutComplexTooling {
+            get {
+                return ResourceManager.GetString("RegionsDifficultToEjectWithoutComplexTooling", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Displays regions that are problematic for mold design..
+        /// </summary>
+        public static string RegionsProblematicForMouldDesign {
+            get {
+                return ResourceManager.GetString("RegionsProblematicForMouldDesign", resourceCulture);
             }
         }
         

@@ -17,7 +17,7 @@ namespace App.Analysis
         {
             DataRanges ranges;
 
-            if (DataRangeManager.GetManager().cf9e7a9f220e2252d9e38188217b5319d(Id, out ranges))
+            if (DataRangeManager.GetManager().TryGetRange(Id, out ranges))
             {
                 mDataRanges = ranges;
                 ranges = null;
@@ -128,7 +128,7 @@ namespace App.Analysis
         private KeyValuePair<string, string> CreateFootprintDetail()
         {
             string units = (mModel.ImpliedUnitSystem ==
-                Geometry.UnitSystem.English) ? KryptonRes.Properties.Resources.UnitWeightRatio_Imp
+                Geometry.UnitSystem.Imperial) ? KryptonRes.Properties.Resources.WeightUnit_Imp
                                     : KryptonRes.Properties.Resources.WeightUnit_Met;
 
             string val = Geometry.Unit.SIToMass(mCarbonFootprint, mModel.ImpliedUnitSystem).ToString(StringResources.DecryptString(7422));

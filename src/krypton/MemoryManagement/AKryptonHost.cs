@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using CLRTools;
 using CLRTools.Collections;
-using KryptonUI.Properties;
 
 namespace App.Analysis
 {

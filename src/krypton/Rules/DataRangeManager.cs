@@ -123,7 +123,7 @@ namespace Krypton.Rules
       {
         mRules = new List<RuleEntry>();
 
-        mRules.Add(new RuleEntry(RuleIds.MouldBaseCost, MouldBaseCostRule.CreateCostRanges()));
+        mRules.Add(new RuleEntry(RuleIds.MouldBaseCost, MouldBaseCostRule.CreateMouldBaseRanges()));
         mRules.Add(new RuleEntry(RuleIds.CarbonFootprint, CarbonFootprintRule.CreateDataRanges()));
         mRules.Add(new RuleEntry(RuleIds.EmbodiedEnergy, EmbodiedEnergyRule.CreateEnergyRanges()));
         mRules.Add(new RuleEntry(RuleIds.Recyclability, RecyclabilityRule.CreateRecyclabilityRanges()));

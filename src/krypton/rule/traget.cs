@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing; using CLRTools.Logging; using System.IO; using System.Linq; using CLRTools; using CLRTools.Collections; using Geometry; using Geometry.ModelAccess;
+using System.Drawing; using System.IO; using System.Linq; using CLRTools; using CLRTools.Collections; using Geometry;
 using Krypton.Rules;
 using KryptonUI;
 using Material;
@@ -220,7 +220,8 @@ namespace Krypton
     {
 		Geometry = 0x01,
 		Material = 0x02,
-		Inject = 0x04
+		Inject = 0x04,
+		Removed = 0x08
     }
 }
 

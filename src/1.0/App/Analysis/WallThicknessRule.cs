@@ -29,7 +29,7 @@ namespace App.Analysis
 		public WallThicknessRule()
 			: base(1.0)
 		{
-			if (DataRangeManager.GetManager().cf9e7a9f220e2252d9e38188217b5319d(Id, out var value))
+			if (DataRangeManager.GetManager().TryGetRange(Id, out var value))
 			{
 				dataRanges = value;
 			}

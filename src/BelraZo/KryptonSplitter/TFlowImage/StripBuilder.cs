@@ -16,7 +16,7 @@ namespace App.Analysis
             private const string interactiveSolverDLLpath = "InteractiveSolverDLL.dll";
 
             [System.Runtime.InteropServices.DllImport(interactiveSolverDLLpath)]
-            public static extern IntPtr BuildStrip([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray)]byte[] voxelState, double scale, double offset, int meshWidth, int meshHeight, int meshDepth, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray)]float[] thicknesses, int noVoxels, ref PlasticData parameters, double solidificationTemperature, int axis, ref int iNoBuildOnProgressSegments, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray)] uint[] coords, int noCoords);
+            public static extern IntPtr BuildStrip([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray)]byte[] voxelState, double scale, double offset, int meshWidth, int meshHeight, int meshDepth, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray)]float[] thicknesses, int noVoxels, ref MaterialData parameters, double solidificationTemperature, int axis, ref int iNoBuildOnProgressSegments, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray)] uint[] coords, int noCoords);
 
             [System.Runtime.InteropServices.DllImport(interactiveSolverDLLpath)]
             public static extern void GetStrip(IntPtr stripPtr, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray)]double[] position, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray)]double[] speed, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray)]double[] thickness, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray)]double[] length, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray)]double[] area, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray)]uint[] ids, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPArray)]float[] time);
@@ -39,7 +39,7 @@ namespace App.Analysis
         }
         private readonly IVoxelMesh _resultVoxelMesh;
 
-        private PlasticData _param;
+        private MaterialData _param;
 
         public StripBuilder(IVoxelMesh resultVoxelMesh, Plastic plastic)
         {
@@ -49,7 +49,7 @@ namespace App.Analysis
             }
 
             _resultVoxelMesh = resultVoxelMesh;
-            _param = PlasticData.FromSettings(plastic);
+            _param = MaterialData.FromPlastic(plastic);
         }
 
         public VoxelStrip BuildVoxelStrip(Axis axis, IList<MeshCoord> start, double speed)

@@ -26,6 +26,9 @@ namespace App.Analysis
 
         public static void InitializeStatics()
         {
+#if DEBUG
+            new DocumentListForm().Show();
+#endif
         }
 
         private void OnDocumentsChanged(DocumentChange change)

@@ -17,7 +17,7 @@ namespace App.Analysis
             : base(1.0d)
         {
             DataRanges Ranges;
-            if (DataRangeManager.GetManager().GetRanges(Id, out Ranges))
+            if (DataRangeManager.GetManager().TryGetRange(Id, out Ranges))
             {
                 m_Ranges = Ranges;
             }

@@ -18,7 +18,7 @@ namespace App.Analysis
             : base(1.0d)
         {
             DataRanges Ranges;
-            if (DataRangeManager.GetManager().GetRanges(Id, out Ranges))
+            if (DataRangeManager.GetManager().TryGetRange(Id, out Ranges))
             {
                 m_Ranges = Ranges;
             }
@@ -149,7 +149,7 @@ namespace App.Analysis
 
         private KeyValuePair<String, String> GenerateWaterMessage()
         {
-            String Units = (m_Model.ImpliedUnitSystem == UnitSystem.Imperial) ? Resources.UnitWeightRatio_Imp : Resources.WeightUnit_Met;
+            String Units = (m_Model.ImpliedUnitSystem == UnitSystem.Imperial) ? Resources.WeightUnit_Imp : Resources.WeightUnit_Met;
 
             String ValueBrace = StringResources.DecryptString(7816);
             String UnitMessage = String.Format(ValueBrace, Unit.SIToMass(m_EmbodiedWater, m_Model.ImpliedUnitSystem).ToString(StringResources.DecryptString(7422)));

@@ -127,14 +127,14 @@ namespace Krypton.Rules
             List<RuleAction> Actions = new List<RuleAction>();
 
             AdjustInjectionLocationsAction Location = new AdjustInjectionLocationsAction(aRule, 
-                Resources.ShowInjectionLocationsToolBar, 
+                Resources.AdjustInjectionLocationAction, 
                 Resources.AdjustInjectionLocation_Tip);
             Location.Execute = aRule.DefaultAction.Execute;
             Actions.Add(Location);
 
             HighlightDetails Details = new HighlightDetails(aFacetRep, aMesh, aResults, aPlastic);
             AnimationAction Action = new AnimationAction(aRule, Details, VoxelResultType.Fill,
-                Resources.ShowAnimateToolBar,
+                Resources.Animation,
                 Resources.Animation_Tip);
             Action.Execute = aRule.DefaultAction.Execute;
             Actions.Add(Action);

@@ -14,7 +14,7 @@ namespace App.Analysis
         {
             DataRanges savedRanges;
 
-            if (DataRangeManager.GetManager().TryGetRanges(Id, out savedRanges))
+            if (DataRangeManager.GetManager().TryGetRange(Id, out savedRanges))
                 mDataRanges = savedRanges;
             else
                 mDataRanges = CreateRecyclabilityRanges();

@@ -11,7 +11,7 @@ namespace App.Analysis {
         public KnifeEdgeRule()
             : base(1.0) {
             DataRanges dataRanges;
-            if (DataRangeManager.GetManager().TryGetRanges(this.Id, out dataRanges)) {
+            if (DataRangeManager.GetManager().TryGetRange(this.Id, out dataRanges)) {
                 this.dataRanges = dataRanges;
             } else {
                 this.dataRanges = CreateKnifeEdgeRanges();

@@ -10,7 +10,7 @@ namespace App.Analysis {
         public MaterialCostRule()
             : base(1.0) {
             DataRanges dataRanges;
-            if (DataRangeManager.GetManager().TryGetRanges(this.Id, out dataRanges)) {
+            if (DataRangeManager.GetManager().TryGetRange(this.Id, out dataRanges)) {
                 this.dataRanges = dataRanges;
                 return;
             }
@@ -55,7 +55,7 @@ namespace App.Analysis {
         public override string Name => KR.MaterialCost;
         public override string Id => RuleIds.MaterialCost;
         public override string Description => KR.MaterialCostDesc;
-        public override string KeyFactor => KR.MaterialCost;
+        public override string KeyFactor => KR.MaterialCostKeyFactor;
         public override uint IndicatorValue {
             get {
                 if (this.dataRanges == null) {

@@ -9,7 +9,7 @@ namespace App.Analysis {
 
     using Krypton;
 
-    public class MouldBaseCostRule : GenericRule, IMeshSourcesConsumer {
+    internal class MouldBaseCostRule : GenericRule, IMeshSourcesConsumer {
         private const double HeightCostFactor = 20000.0;
         private const double AreaCostFactor = 500000.0;
         private const double ComplexityCostFactor = 2500.0;
@@ -27,7 +27,7 @@ namespace App.Analysis {
         public MouldBaseCostRule()
             : base(1.0) {
             DataRanges dataRanges;
-            if (DataRangeManager.GetManager().TryGetRanges(this.Id, out dataRanges)) {
+            if (DataRangeManager.GetManager().TryGetRange(this.Id, out dataRanges)) {
                 this.dataRanges = dataRanges;
                 return;
             }
@@ -55,7 +55,7 @@ namespace App.Analysis {
         public override string Name => KR.MouldBaseCost;
         public override string Id => RuleIds.MouldBaseCost;
         public override string Description => KR.MouldBaseCostDesc;
-        public override string KeyFactor => KR.MouldBaseCost;
+        public override string KeyFactor => KR.MouldBaseCostKeyFactor;
         private uint OffsetComplexity {
             get {
                 double num = 0.0;

@@ -77,7 +77,7 @@ namespace App.Analysis
                 var inTransaction = mRuleService.TransactionInProgress;
                 mRuleService.TransactionInProgress = true;
 
-                mRuleService.CancelMuster();
+                mRuleService.CancelHighlight();
 
                 var tm = mDataProvider.GetTransactionManager();
                 if (tm != null)
@@ -626,7 +626,7 @@ namespace App.Analysis
         private void mActions_AssemblyPartsCurrentChanged(IAssemblyData parts)
         {
             if (mRuleService != null)
-                mRuleService.CancelMuster();
+                mRuleService.CancelHighlight();
 
             if ((parts.Current.Data as AnalysisDocument) != this)
                 return;
@@ -904,7 +904,7 @@ namespace App.Analysis
 
                     if (sCustomMaterial.ToLower() != StringResources.DecryptString(4897))
                     {
-                        MouldAnalyzer.AnalysisMode state = MouldAnalyzer.AnalysisMode.DE_INIT_ALL;
+                        MouldAnalyzer.AnalysisMode state = MouldAnalyzer.AnalysisMode.Full;
 
                         if (aChange == DocumentChangeType.Geometry || mEngine.Model == null)
                         {
@@ -948,7 +948,7 @@ namespace App.Analysis
                         }
                         else if (aChange == DocumentChangeType.Material)
                         {
-                            state = MouldAnalyzer.AnalysisMode.INIT_MATERIAL_CHANGE;
+                            state = MouldAnalyzer.AnalysisMode.Update;
 
                             if (mEngine.Model != null)
                             {
@@ -971,7 +971,7 @@ namespace App.Analysis
                             if (mRuleService.Model == null)
                                 mRuleService.Model = mEngine.Model;
 
-                            state = MouldAnalyzer.AnalysisMode.INIT_INJECT_CHANGE;
+                            state = MouldAnalyzer.AnalysisMode.Injection;
                         }
 
                         if (mEngine.Model != null)
@@ -1112,7 +1112,7 @@ namespace App.Analysis
 
             bool inTransaction = mRuleService.TransactionInProgress;
             mRuleService.TransactionInProgress = true;
-            mRuleService.CancelMuster();
+            mRuleService.CancelHighlight();
             mRuleService.TransactionInProgress = inTransaction;
 
             if (!SimulationDfmService.FillingPreview)
@@ -1233,7 +1233,7 @@ namespace App.Analysis
         {
             this.EnsureNotDisposed();
 
-            mRuleService.CancelMuster();
+            mRuleService.CancelHighlight();
 
             foreach (IntPtr handle in mViewControllers.Keys)
             {
@@ -1471,7 +1471,7 @@ namespace App.Analysis
 
             bool inTransaction = mRuleService.TransactionInProgress;
             mRuleService.TransactionInProgress = true;
-            mRuleService.CancelMuster();
+            mRuleService.CancelHighlight();
             mRuleService.TransactionInProgress = inTransaction;
         }
 
