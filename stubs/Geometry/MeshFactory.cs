@@ -14,20 +14,25 @@ namespace Geometry
     /// <para>Voxel id rule (shared by the mesh, the native solver and the results): per-voxel arrays have
     /// noVoxels = InternalVoxels + SurfaceVoxels entries, and entry k belongs to the k-th non-empty cell of RawData in
     /// that same x-fastest order (x, then y, then z). ThicknessAttributes.Thicknesses.Block is indexed by voxel id.</para>
-    /// <para>Voxel size: the edge that gives about 1.5 million cells in the part's box, made finer when the estimated wall
+    /// <para>Voxel size: the edge that gives about 1 million cells in the part's box, made finer when the estimated wall
     /// (2·volume/area) would get fewer than 3 layers, then coarser until W·H·D &lt;= 1&lt;&lt;24 and 3·noVoxels &lt;= 1&lt;&lt;24
     /// (the shared scratch blocks). If that leaves the estimated wall less than one voxel thick, the part cannot be
     /// meshed: SolverOutOfMemoryException.</para>
-    /// <para>Fill: parity of the facet crossings of a ray along Z through every (x,y) cell centre.</para>
-    /// <para>Thickness (metres): the local thickness, the diameter of the largest ball inside the part that contains
-    /// the voxel (the ball of a voxel reaches its nearest empty cell centre; a ball is taken to contain the voxels
-    /// within half a cell beyond it, so sharp outer corners keep the wall's value), found from an exact Euclidean
-    /// distance transform and a propagation of ball centres over the grid. Nominal = median, Maximum = largest.</para>
+    /// <para>Fill: the cells whose centres lie between a facet crossing and the next one along the ray through them
+    /// parallel to Z (crossings paired in order; a centre on a shared facet edge counts once).</para>
+    /// <para>Thickness (metres) from three measures per voxel: the chord (the shortest of the part's chords through the
+    /// voxel centre along X, Y and Z, exact from the facet crossings), the ball (diameter 2r of the largest ball inside the
+    /// part containing the voxel: r is the Euclidean distance from the ball's centre cell to the nearest empty cell
+    /// centre, and the ball holds the cells within r + 1/2) and the cube (2r - 1/2 of the largest axis-aligned cube, by
+    /// chessboard distance). Thickness = min(chord, ball), except where the chord is more than twice the ball, which takes
+    /// the cube: at sharp outer edges balls cannot reach into the corner, and where two walls overlap at a right angle
+    /// every chord runs along a wall. Flat walls get their exact thickness, slanted and curved walls the ball's.
+    /// Nominal = median over the voxels, Maximum = largest.</para>
     /// </summary>
     public class MeshFactory
     {
         private const long BlockLength = 1L << 24;
-        private const double TargetCells = 1.5e6;
+        private const double TargetCells = 1.0e6;
         private const double WallLayers = 3.0;
         private const float Far = 1e20f;
 
@@ -55,8 +60,12 @@ namespace Geometry
                     continue;
                 }
                 int W = (int)w, H = (int)h, D = (int)d;
+                int[] dims = { W, H, D };
+                var casts = new Crossings[3];
+                for (int axis = 0; axis < 3; axis++)
+                    casts[axis] = Cast(aRep, box.Min, size, dims, axis);
                 byte[] state = new byte[W * H * D];
-                long voxels = Fill(aRep, box.Min, size, W, H, D, state);
+                long voxels = Fill(casts[2], W, H, D, state);
                 if (voxels == 0)
                     return null;
                 if (3 * voxels > BlockLength)
@@ -64,7 +73,7 @@ namespace Geometry
                     size *= Math.Max(1.01, Math.Pow(3.0 * voxels / BlockLength, 1.0 / 3.0));
                     continue;
                 }
-                return Build(box, size, W, H, D, state, (int)voxels);
+                return Build(box, size, W, H, D, state, (int)voxels, casts);
             }
         }
 
@@ -73,84 +82,123 @@ namespace Geometry
             return Math.Max(1.0, Math.Ceiling(extent / size - 1e-9));
         }
 
-        /// <summary>Parity fill and surface classification; returns the number of non-empty cells.</summary>
-        private static long Fill(FacetedRep aRep, Vertex o, double s, int w, int h, int d, byte[] state)
+        /// <summary>
+        /// The facet crossings of the lines of cell centres parallel to one axis, sorted per line, in cells along the
+        /// axis from the grid origin. Line (iu, iv) = iu + nu·iv, where u and v are the next two axes after it.
+        /// </summary>
+        private sealed class Crossings
         {
-            double[] v = aRep.Vertices;
+            public int Axis;
+            public int[] Start;
+            public double[] Position;
+        }
+
+        private static Crossings Cast(FacetedRep aRep, Vertex o, double s, int[] dims, int axis)
+        {
+            int u = (axis + 1) % 3, v = (axis + 2) % 3, nu = dims[u], nv = dims[v];
+            double[] origin = { o.X, o.Y, o.Z };
+            double[] vertices = aRep.Vertices;
             int[] ids = aRep.VerticesIndices;
+            var cast = new Crossings { Axis = axis, Start = new int[nu * nv + 1] };
+            int[] next = null;
+            var p = new double[3, 3];
+            for (int pass = 0; pass < 2; pass++)
+            {
+                for (int f = 0; f < aRep.FacetsCount; f++)
+                {
+                    for (int corner = 0; corner < 3; corner++)
+                    {
+                        int index = 3 * ids[3 * f + corner];
+                        p[corner, 0] = (vertices[index + u] - origin[u]) / s;
+                        p[corner, 1] = (vertices[index + v] - origin[v]) / s;
+                        p[corner, 2] = (vertices[index + axis] - origin[axis]) / s;
+                    }
+                    int b = 1, c = 2;
+                    double area2 = (p[1, 0] - p[0, 0]) * (p[2, 1] - p[0, 1]) - (p[1, 1] - p[0, 1]) * (p[2, 0] - p[0, 0]);
+                    if (area2 == 0.0)
+                        continue;
+                    if (area2 < 0.0)
+                    {
+                        b = 2;
+                        c = 1;
+                        area2 = -area2;
+                    }
+                    double ax = p[0, 0], ay = p[0, 1], az = p[0, 2];
+                    double bx = p[b, 0], by = p[b, 1], bz = p[b, 2];
+                    double cx = p[c, 0], cy = p[c, 1], cz = p[c, 2];
+                    int i0 = Math.Max(0, (int)Math.Ceiling(Math.Min(ax, Math.Min(bx, cx)) - 0.5));
+                    int i1 = Math.Min(nu - 1, (int)Math.Floor(Math.Max(ax, Math.Max(bx, cx)) - 0.5));
+                    int j0 = Math.Max(0, (int)Math.Ceiling(Math.Min(ay, Math.Min(by, cy)) - 0.5));
+                    int j1 = Math.Min(nv - 1, (int)Math.Floor(Math.Max(ay, Math.Max(by, cy)) - 0.5));
+                    for (int j = j0; j <= j1; j++)
+                    {
+                        double py = j + 0.5;
+                        for (int i = i0; i <= i1; i++)
+                        {
+                            double px = i + 0.5;
+                            double ea = (cx - bx) * (py - by) - (cy - by) * (px - bx);
+                            double eb = (ax - cx) * (py - cy) - (ay - cy) * (px - cx);
+                            double ec = (bx - ax) * (py - ay) - (by - ay) * (px - ax);
+                            if (!Covers(ea, cx - bx, cy - by) || !Covers(eb, ax - cx, ay - cy) || !Covers(ec, bx - ax, by - ay))
+                                continue;
+                            int line = i + nu * j;
+                            if (pass == 0)
+                                cast.Start[line + 1]++;
+                            else
+                                cast.Position[next[line]++] = (ea * az + eb * bz + ec * cz) / area2;
+                        }
+                    }
+                }
+                if (pass == 0)
+                {
+                    for (int line = 0; line < nu * nv; line++)
+                        cast.Start[line + 1] += cast.Start[line];
+                    cast.Position = new double[cast.Start[nu * nv]];
+                    next = (int[])cast.Start.Clone();
+                }
+            }
+            for (int line = 0; line < nu * nv; line++)
+                Array.Sort(cast.Position, cast.Start[line], cast.Start[line + 1] - cast.Start[line]);
+            return cast;
+        }
+
+        /// <summary>
+        /// Calls <paramref name="inside"/>(first cell index, stride, count, chord) for every stretch of cells whose centres lie
+        /// between a crossing and the next one (crossings paired in order along each line; an unpaired last one is dropped).
+        /// </summary>
+        private static void ForEachInterval(Crossings cast, int w, int h, int d, Action<int, int, int, double> inside)
+        {
+            int[] dims = { w, h, d };
+            int[] strides = { 1, w, w * h };
+            int axis = cast.Axis, u = (axis + 1) % 3, v = (axis + 2) % 3, nu = dims[u], nv = dims[v];
+            for (int iv = 0; iv < nv; iv++)
+            {
+                for (int iu = 0; iu < nu; iu++)
+                {
+                    int line = iu + nu * iv, first = iu * strides[u] + iv * strides[v];
+                    for (int k = cast.Start[line]; k + 1 < cast.Start[line + 1]; k += 2)
+                    {
+                        double enter = cast.Position[k], leave = cast.Position[k + 1];
+                        int from = Math.Max(0, (int)Math.Ceiling(enter - 0.5));
+                        int to = Math.Min(dims[axis], (int)Math.Ceiling(leave - 0.5));
+                        if (from < to)
+                            inside(first + from * strides[axis], strides[axis], to - from, leave - enter);
+                    }
+                }
+            }
+        }
+
+        /// <summary>Fills the cells inside the Z crossings and marks the surface; returns the number of non-empty cells.</summary>
+        private static long Fill(Crossings alongZ, int w, int h, int d, byte[] state)
+        {
+            ForEachInterval(alongZ, w, h, d, (first, stride, count, chord) =>
+            {
+                for (int k = 0, i = first; k < count; k++, i += stride)
+                    state[i] = 1;
+            });
+
             int wh = w * h;
-            byte[] above = new byte[wh];
-
-            // 1. toggle, in every column, the first cell whose centre lies above a facet crossing
-            for (int f = 0; f < aRep.FacetsCount; f++)
-            {
-                int a = 3 * ids[3 * f], b = 3 * ids[3 * f + 1], c = 3 * ids[3 * f + 2];
-                double ax = (v[a] - o.X) / s, ay = (v[a + 1] - o.Y) / s, az = (v[a + 2] - o.Z) / s;
-                double bx = (v[b] - o.X) / s, by = (v[b + 1] - o.Y) / s, bz = (v[b + 2] - o.Z) / s;
-                double cx = (v[c] - o.X) / s, cy = (v[c + 1] - o.Y) / s, cz = (v[c + 2] - o.Z) / s;
-                double area2 = (bx - ax) * (cy - ay) - (by - ay) * (cx - ax);
-                if (area2 == 0.0)
-                    continue;
-                if (area2 < 0.0)
-                {
-                    double t;
-                    t = bx; bx = cx; cx = t;
-                    t = by; by = cy; cy = t;
-                    t = bz; bz = cz; cz = t;
-                    area2 = -area2;
-                }
-                int i0 = Math.Max(0, (int)Math.Ceiling(Math.Min(ax, Math.Min(bx, cx)) - 0.5));
-                int i1 = Math.Min(w - 1, (int)Math.Floor(Math.Max(ax, Math.Max(bx, cx)) - 0.5));
-                int j0 = Math.Max(0, (int)Math.Ceiling(Math.Min(ay, Math.Min(by, cy)) - 0.5));
-                int j1 = Math.Min(h - 1, (int)Math.Floor(Math.Max(ay, Math.Max(by, cy)) - 0.5));
-                for (int j = j0; j <= j1; j++)
-                {
-                    double py = j + 0.5;
-                    for (int i = i0; i <= i1; i++)
-                    {
-                        double px = i + 0.5;
-                        double ea = (cx - bx) * (py - by) - (cy - by) * (px - bx);
-                        double eb = (ax - cx) * (py - cy) - (ay - cy) * (px - cx);
-                        double ec = (bx - ax) * (py - ay) - (by - ay) * (px - ax);
-                        if (!Covers(ea, cx - bx, cy - by) || !Covers(eb, ax - cx, ay - cy) || !Covers(ec, bx - ax, by - ay))
-                            continue;
-                        double z = (ea * az + eb * bz + ec * cz) / area2;
-                        int k = Math.Max(0, (int)Math.Floor(z + 0.5));
-                        if (k < d)
-                            state[i + w * j + wh * k] ^= 1;
-                        else
-                            above[i + w * j] ^= 1;
-                    }
-                }
-            }
-
-            // 2. running parity up every column; crossings above the top cell centre only close a column, and a
-            // crossing left unpaired (open mesh) fills nothing
-            byte[] inside = new byte[wh];
-            int[] last = new int[wh];
-            for (int k = 0, i = 0; k < d; k++)
-            {
-                for (int col = 0; col < wh; col++, i++)
-                {
-                    if (state[i] != 0)
-                    {
-                        inside[col] ^= 1;
-                        last[col] = k;
-                    }
-                    state[i] = inside[col];
-                }
-            }
-            for (int col = 0; col < wh; col++)
-            {
-                if (inside[col] != above[col])
-                {
-                    for (int k = last[col]; k < d; k++)
-                        state[col + wh * k] = 0;
-                }
-            }
-
-            // 3. surface or internal
-            long count = 0;
+            long voxels = 0;
             for (int z = 0, i = 0; z < d; z++)
             {
                 for (int y = 0; y < h; y++)
@@ -159,7 +207,7 @@ namespace Geometry
                     {
                         if (state[i] == 0)
                             continue;
-                        count++;
+                        voxels++;
                         bool surface = x == 0 || y == 0 || z == 0 || x == w - 1 || y == h - 1 || z == d - 1
                                        || state[i - 1] == 0 || state[i + 1] == 0 || state[i - w] == 0 || state[i + w] == 0
                                        || state[i - wh] == 0 || state[i + wh] == 0;
@@ -167,7 +215,7 @@ namespace Geometry
                     }
                 }
             }
-            return count;
+            return voxels;
         }
 
         /// <summary>Edge test with a top-left tie rule, so a centre on an edge shared by two facets counts once.</summary>
@@ -176,7 +224,7 @@ namespace Geometry
             return e > 0.0 || (e == 0.0 && (dy < 0.0 || (dy == 0.0 && dx < 0.0)));
         }
 
-        private static IVoxelMesh Build(Box box, double size, int w, int h, int d, byte[] state, int voxels)
+        private static IVoxelMesh Build(Box box, double size, int w, int h, int d, byte[] state, int voxels, Crossings[] casts)
         {
             float[] thick = new float[voxels];
             IArrayBlock<float> scratch = VoxelMesherMemoryBlocks.FloatBlock;
@@ -184,12 +232,12 @@ namespace Geometry
             {
                 lock (scratch.Lock)
                 {
-                    WallThickness(state, w, h, d, size, scratch.Block, thick);
+                    WallThickness(state, w, h, d, size, casts, scratch.Block, thick);
                 }
             }
             else
             {
-                WallThickness(state, w, h, d, size, new float[state.Length], thick);
+                WallThickness(state, w, h, d, size, casts, new float[state.Length], thick);
             }
 
             ulong surface = 0;
@@ -206,7 +254,7 @@ namespace Geometry
         }
 
         /// <summary>Writes the wall thickness (metres) of every voxel into <paramref name="thick"/> (by voxel id).</summary>
-        private static void WallThickness(byte[] state, int w, int h, int d, double size, float[] cell, float[] thick)
+        private static void WallThickness(byte[] state, int w, int h, int d, double size, Crossings[] casts, float[] cell, float[] thick)
         {
             int n = state.Length;
             int[] best = new int[n];
@@ -230,8 +278,8 @@ namespace Geometry
                     thick[id++] = 2f * cell[best[i]];
             }
 
-            // shortest axis run, then the choice between the measures
-            AxisRuns(state, w, h, d, cell);
+            // shortest axis chord, then the choice between the measures
+            AxisChords(state, w, h, d, casts, cell);
             for (int i = 0, id = 0; i < n; i++)
             {
                 if (state[i] == 0)
@@ -357,41 +405,21 @@ namespace Geometry
             }
         }
 
-        /// <summary>Per cell, the shortest run (cells) of consecutive non-empty cells through it along X, Y or Z.</summary>
-        private static void AxisRuns(byte[] state, int w, int h, int d, float[] run)
+        /// <summary>Per non-empty cell, the shortest chord (cells) of the part through its centre along X, Y or Z.</summary>
+        private static void AxisChords(byte[] state, int w, int h, int d, Crossings[] casts, float[] run)
         {
-            int wh = w * h;
             for (int i = 0; i < state.Length; i++)
                 run[i] = float.MaxValue;
-            for (int z = 0; z < d; z++)
-                for (int y = 0; y < h; y++)
-                    LineRuns(state, run, w * y + wh * z, 1, w);
-            for (int z = 0; z < d; z++)
-                for (int x = 0; x < w; x++)
-                    LineRuns(state, run, x + wh * z, w, h);
-            for (int y = 0; y < h; y++)
-                for (int x = 0; x < w; x++)
-                    LineRuns(state, run, x + w * y, wh, d);
-        }
-
-        private static void LineRuns(byte[] state, float[] run, int start, int stride, int count)
-        {
-            int q = 0;
-            while (q < count)
+            foreach (Crossings cast in casts)
             {
-                if (state[start + q * stride] == 0)
+                ForEachInterval(cast, w, h, d, (first, stride, count, chord) =>
                 {
-                    q++;
-                    continue;
-                }
-                int first = q;
-                while (q < count && state[start + q * stride] != 0)
-                    q++;
-                for (int k = first; k < q; k++)
-                {
-                    int i = start + k * stride;
-                    run[i] = Math.Min(run[i], q - first);
-                }
+                    for (int k = 0, i = first; k < count; k++, i += stride)
+                    {
+                        if (state[i] != 0 && chord < run[i])
+                            run[i] = (float)chord;
+                    }
+                });
             }
         }
 

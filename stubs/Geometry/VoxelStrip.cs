@@ -121,7 +121,7 @@ namespace Geometry
 
         public double InjectionTime { get; private set; }
 
-        public IList<MeshCoord> InjectionVoxels { get; set; }
+        public IList<MeshCoord> InjectionVoxels { get; set; } = new List<MeshCoord>();
 
         public IList<Vertex> InjectionLocations
         {
