@@ -7,6 +7,8 @@ using Geometry;
 using Krypton.Rules;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Krypton.Tests
 {
     public class AnalysisTests

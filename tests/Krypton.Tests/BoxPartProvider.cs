@@ -10,7 +10,7 @@ namespace Krypton.Tests
     /// <summary>
     /// What a CAD host hands the plug-in for one part: a closed box in millimetres, its material and gates.
     /// </summary>
-    internal sealed class BoxPartProvider : IDataProvider
+    internal class BoxPartProvider : IDataProvider
     {
         private readonly double mWidth, mHeight, mDepth;
 
@@ -27,10 +27,15 @@ namespace Krypton.Tests
 
         public Vertex[] Gates { get; set; }
 
+        public UnitLengthType Units { get; set; } = UnitLengthType.Millimetres;
+
+        public IHighlighter Highlighter { get; set; }
+
+        public IAssembly ParentAssembly { get; set; }
+
         public string DocumentName => "Box";
         public string CTMFileName => "Box.ctm";
         public UnsupportedDataReason HasSupportedData => UnsupportedDataReason.NO_REASON;
-        public UnitLengthType Units => UnitLengthType.Millimetres;
         public UnitLengthType DisplayLengthUnits => UnitLengthType.Millimetres;
         public UnitMassType DisplayMassUnits => default(UnitMassType);
 
@@ -60,7 +65,7 @@ namespace Krypton.Tests
         public void ResetMaterialMapping() { }
         public void LoadMaterialMapping(string aFileName) { }
 
-        public IHighlighter GetHighlighter(bool aQuery, bool aCreate) => null;
+        public IHighlighter GetHighlighter(bool aQuery, bool aCreate) => Highlighter;
 
         public Tuple<Vertex[], Vertex[], Vertex[], Vertex[]> GetInjectionLocations()
         {
@@ -73,7 +78,6 @@ namespace Krypton.Tests
         public IMaterial GetCustomMaterial() => null;
         public Color PartColour => Color.Gray;
         public ITransactionManager GetTransactionManager() => null;
-        public IAssembly ParentAssembly => null;
         public object Document => this;
         public IList<Triangle> OriginalModelTriangles => null;
         public Vertex PullDirectionLocation => null;
