@@ -67,7 +67,7 @@ namespace KryptonUI
             {
                 mThresholds[index] = new TextBox();
                 mThresholds[index].Width = 120;
-                thresholds.Controls.Add(NewLabel(sThresholds[index].Item1), 0, index);
+                thresholds.Controls.Add(ViewPanel.NewLabel(sThresholds[index].Item1), 0, index);
                 thresholds.Controls.Add(mThresholds[index], 1, index);
             }
 
@@ -81,7 +81,7 @@ namespace KryptonUI
             mRanges.Multiline = true;
             mRanges.ScrollBars = ScrollBars.Vertical;
             mRanges.Size = new Size(400, 160);
-            mStatus = NewLabel(string.Empty);
+            mStatus = ViewPanel.NewLabel(string.Empty);
 
             FlowLayoutPanel layout = new FlowLayoutPanel();
             layout.Dock = DockStyle.Fill;
@@ -91,10 +91,10 @@ namespace KryptonUI
             layout.Controls.AddRange(new Control[]
             {
                 Title("Inspection thresholds"), thresholds,
-                Title("Rule ranges"), Row(NewLabel("Rule:"), mRule, NewLabel("Default indicator:"), mDefault),
-                NewLabel("One range per line: min max indicator"), mRanges,
-                Row(NewButton("Save", delegate { Save(); }), NewButton("Restore defaults", delegate { RestoreDefaults(); }),
-                    NewButton("Close", delegate { Close(); })),
+                Title("Rule ranges"), Row(ViewPanel.NewLabel("Rule:"), mRule, ViewPanel.NewLabel("Default indicator:"), mDefault),
+                ViewPanel.NewLabel("One range per line: min max indicator"), mRanges,
+                Row(ViewPanel.NewButton("Save", delegate { Save(); }), ViewPanel.NewButton("Restore defaults", delegate { RestoreDefaults(); }),
+                    ViewPanel.NewButton("Close", delegate { Close(); })),
                 mStatus
             });
             Controls.Add(layout);
@@ -221,29 +221,11 @@ namespace KryptonUI
             mStatus.Text = "Defaults restored.";
         }
 
-        private static Label NewLabel(string aText)
-        {
-            Label label = new Label();
-            label.AutoSize = true;
-            label.Text = aText;
-            label.Margin = new Padding(3, 6, 3, 3);
-            return label;
-        }
-
         private static Label Title(string aText)
         {
-            Label label = NewLabel(aText);
+            Label label = ViewPanel.NewLabel(aText);
             label.Font = new Font(label.Font, FontStyle.Bold);
             return label;
-        }
-
-        private static Button NewButton(string aText, EventHandler aClick)
-        {
-            Button button = new Button();
-            button.Text = aText;
-            button.AutoSize = true;
-            button.Click += aClick;
-            return button;
         }
 
         private static FlowLayoutPanel Row(params Control[] aControls)

@@ -338,7 +338,7 @@ namespace KryptonUI
             return -1;
         }
 
-        private static Label NewLabel(string aText = "")
+        internal static Label NewLabel(string aText = "")
         {
             Label label = new Label();
             label.AutoSize = true;
@@ -347,7 +347,7 @@ namespace KryptonUI
             return label;
         }
 
-        private static Button NewButton(string aText, EventHandler aClick)
+        internal static Button NewButton(string aText, EventHandler aClick)
         {
             Button button = new Button();
             button.Text = aText;
