@@ -280,7 +280,7 @@ namespace KryptonUI
             foreach (IExternalMenuItem item in aItems)
             {
                 IExternalMenuItem menuItem = item;
-                Button button = NewButton(menuItem.Text, delegate { menuItem.Click?.Invoke(menuItem, EventArgs.Empty); });
+                Button button = NewButton(menuItem.Text, delegate { menuItem.Click?.Invoke(menuItem, new EventArgs<PostEventName>(PostEventName.Save)); });
                 button.Enabled = menuItem.Enabled;
                 mExports.Controls.Add(button);
             }

@@ -9,7 +9,7 @@ namespace Material
         private IMaterial mMaterial;
         private int mSuppressCount;
 
-        /// <summary>Raised (sender = this selector) on every set of Material, unless suppressed.</summary>
+        /// <summary>Raised (sender = this selector) when Material is set to another value, unless suppressed.</summary>
         public event EventHandler<MaterialChangedEventArgs> MaterialChanged;
 
         public IMaterial Material
@@ -17,8 +17,9 @@ namespace Material
             get { return mMaterial; }
             set
             {
+                bool changed = !ReferenceEquals(mMaterial, value);
                 mMaterial = value;
-                if (Volatile.Read(ref mSuppressCount) == 0)
+                if (changed && Volatile.Read(ref mSuppressCount) == 0)
                     MaterialChanged?.Invoke(this, new MaterialChangedEventArgs(value));
             }
         }

@@ -9,6 +9,8 @@ namespace Krypton.Tests
 {
     /// <summary>
     /// What a CAD host hands the plug-in for one part: a closed box in millimetres, its material and gates.
+    /// Optionally its side walls lean inwards by <see cref="Draft"/> degrees (the top face is smaller) and it holds a
+    /// sealed void that leaves walls <see cref="CavityWall"/> thick.
     /// </summary>
     internal class BoxPartProvider : IDataProvider
     {
@@ -33,30 +35,57 @@ namespace Krypton.Tests
 
         public IAssembly ParentAssembly { get; set; }
 
+        public double Draft { get; set; }
+
+        public double CavityWall { get; set; }
+
+        /// <summary>False: the host cannot give the part's facets.</summary>
+        public bool HasFacets { get; set; } = true;
+
         public string DocumentName => "Box";
         public string CTMFileName => "Box.ctm";
-        public UnsupportedDataReason HasSupportedData => UnsupportedDataReason.NO_REASON;
+        public UnsupportedDataReason HasSupportedData { get; set; } = UnsupportedDataReason.NO_REASON;
         public UnitLengthType DisplayLengthUnits => UnitLengthType.Millimetres;
         public UnitMassType DisplayMassUnits => default(UnitMassType);
 
         public bool GetGeometricAttribs(GeometricAttribs aModel) => false;
 
+        private static readonly int[] sBoxIndices =
+        {
+            0, 2, 1, 1, 2, 3,  4, 5, 6, 5, 7, 6,  0, 1, 4, 1, 5, 4,
+            2, 6, 3, 3, 6, 7,  0, 4, 2, 2, 4, 6,  1, 3, 5, 3, 7, 5
+        };
+
         public bool GetFacets(FacetedRep aFacetRep)
         {
-            double[] vertices = new double[24];
+            if (!HasFacets)
+                return false;
+            var vertices = new List<double>();
+            var indices = new List<int>();
+            AddBox(vertices, indices, 0, mWidth, mHeight, mDepth, mDepth * Math.Tan(Draft * Math.PI / 180), false);
+            if (CavityWall > 0)
+                AddBox(vertices, indices, CavityWall, mWidth - CavityWall, mHeight - CavityWall, mDepth - CavityWall, 0, true);
+            aFacetRep.SetFacets(vertices.ToArray(), indices.ToArray());
+            return true;
+        }
+
+        /// <summary>The box [aMin, aMaxX]x[aMin, aMaxY]x[aMin, aMaxZ], top face inset by aInset, facing inwards when aInverted.</summary>
+        private static void AddBox(List<double> aVertices, List<int> aIndices, double aMin, double aMaxX, double aMaxY, double aMaxZ, double aInset, bool aInverted)
+        {
+            int first = aVertices.Count / 3;
             for (int i = 0; i < 8; i++)
             {
-                vertices[3 * i] = (i & 1) == 0 ? 0 : mWidth;
-                vertices[3 * i + 1] = (i & 2) == 0 ? 0 : mHeight;
-                vertices[3 * i + 2] = (i & 4) == 0 ? 0 : mDepth;
+                double inset = (i & 4) == 0 ? 0 : aInset;
+                aVertices.Add((i & 1) == 0 ? aMin + inset : aMaxX - inset);
+                aVertices.Add((i & 2) == 0 ? aMin + inset : aMaxY - inset);
+                aVertices.Add((i & 4) == 0 ? aMin : aMaxZ);
             }
-            int[] indices =
+            for (int k = 0; k < sBoxIndices.Length; k += 3)
             {
-                0, 2, 1, 1, 2, 3,  4, 5, 6, 5, 7, 6,  0, 1, 4, 1, 5, 4,
-                2, 6, 3, 3, 6, 7,  0, 4, 2, 2, 4, 6,  1, 3, 5, 3, 7, 5
-            };
-            aFacetRep.SetFacets(vertices, indices);
-            return true;
+                aIndices.Add(first + sBoxIndices[k]);
+                aIndices.Add(first + sBoxIndices[aInverted ? k + 2 : k + 1]);
+                aIndices.Add(first + sBoxIndices[aInverted ? k + 1 : k + 2]);
+            }
         }
 
         public string GetMaterial() => Material;

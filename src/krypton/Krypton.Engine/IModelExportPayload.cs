@@ -29,7 +29,15 @@ namespace App.Analysis
                     return Geometry.STLExtensions.GetTrianglesASCIIRep(mModel.OriginalModelTriangles);
                 }
 
-                return Geometry.STLExtensions.GetASCIIRep(mModel.FacetRep);
+                if (mModel.Units != Geometry.UnitLengthType.Metres)
+                {
+                    return Geometry.STLExtensions.GetASCIIRep(mModel.FacetRep);
+                }
+
+                // The engine scaled the facets to metres; the file gives them in millimetres (ModelType)
+                Geometry.FacetedRep facets = new Geometry.FacetedRep();
+                facets.SetFacets(System.Array.ConvertAll(mModel.FacetRep.Vertices, v => v * 1000.0), mModel.FacetRep.VerticesIndices);
+                return Geometry.STLExtensions.GetASCIIRep(facets);
             }
         }
 

@@ -287,6 +287,7 @@ namespace App.Analysis
 			licenseChecker?.Dispose();
 			licenseChecker = null;
 			singletonInstance = null;
+			fillingPreview = false;
 
 			Krypton.Rules.DataRangeManager.GetManager().Release();
 			KryptonUI.IUIFactory.Destroy();

@@ -906,7 +906,7 @@ namespace App.Analysis
                     {
                         MouldAnalyzer.AnalysisMode state = MouldAnalyzer.AnalysisMode.Full;
 
-                        if (aChange == DocumentChangeType.Geometry || mEngine.Model == null)
+                        if ((aChange != DocumentChangeType.Material && aChange != DocumentChangeType.Inject) || mEngine.Model == null)
                         {
                             IModel model = new AnalysisModel();
 
