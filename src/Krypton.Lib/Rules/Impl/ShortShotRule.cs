@@ -54,7 +54,7 @@ namespace App.Analysis
         {
             get
             {
-                return Resources.ShortShot;
+                return Resources.ShortShot_rule;
             }
         }
                 
