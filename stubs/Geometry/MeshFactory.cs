@@ -25,7 +25,7 @@ namespace Geometry
     /// part containing the voxel: r is the Euclidean distance from the ball's centre cell to the nearest empty cell
     /// centre, and the ball holds the cells within r + 1/2) and the cube (2r - 1/2 of the largest axis-aligned cube, by
     /// chessboard distance). Thickness = min(chord, ball), except where the chord is more than twice the ball, which takes
-    /// the cube: at sharp outer edges balls cannot reach into the corner, and where two walls overlap at a right angle
+    /// the cube (no more than the chord): at sharp outer edges balls cannot reach into the corner, and where two walls overlap at a right angle
     /// every chord runs along a wall. Flat walls get their exact thickness, slanted and curved walls the ball's.
     /// Nominal = median over the voxels, Maximum = largest.</para>
     /// </summary>
@@ -285,7 +285,7 @@ namespace Geometry
                 if (state[i] == 0)
                     continue;
                 float run = cell[i], ball = thick[id];
-                thick[id] = (float)((run > 2f * ball ? cube[id] : Math.Min(run, ball)) * size);
+                thick[id] = (float)((run > 2f * ball ? Math.Min(cube[id], run) : Math.Min(run, ball)) * size);
                 id++;
             }
         }
