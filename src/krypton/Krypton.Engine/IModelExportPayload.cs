@@ -36,7 +36,7 @@ namespace App.Analysis
 
                 // The engine scaled the facets to metres; the file gives them in millimetres (ModelType)
                 Geometry.FacetedRep facets = new Geometry.FacetedRep();
-                facets.SetFacets(System.Array.ConvertAll(mModel.FacetRep.Vertices, v => v * 1000.0), mModel.FacetRep.VerticesIndices);
+                facets.SetFacets(System.Array.ConvertAll(mModel.FacetRep.Vertices, v => v / Geometry.Unit.CADToSILength(1.0, Geometry.UnitLengthType.Millimetres)), mModel.FacetRep.VerticesIndices);
                 return Geometry.STLExtensions.GetASCIIRep(facets);
             }
         }
