@@ -12,7 +12,7 @@ using Material;
 
 namespace KryptonUI
 {
-    internal sealed class KryptonView : IKryptonUI
+    internal sealed class KryptonView : IKryptonUI, IPostEventExecuter
     {
         private const string kInstructions =
             "Krypton judges the part for injection moulding. Pick a material, then press Analyse. " +
@@ -425,6 +425,12 @@ namespace KryptonUI
         }
 
         #endregion
+
+        /// <summary>Called by an export's handler, the view being the sender of its click, once aFileName is written.</summary>
+        public void ExecutePostEvent(PostEventName aEvent, string aFileName)
+        {
+            SetMessage("Saved " + aFileName);
+        }
 
         #region Commands raised by the panel
 

@@ -220,6 +220,8 @@ namespace KryptonUI
                     mExportVersion = mView.ExportVersion;
                     ShowExports(mView.Exports);
                 }
+                foreach (Control button in mExports.Controls)
+                    button.Enabled = ((IExternalMenuItem)button.Tag).Enabled;
             }
             finally
             {
@@ -279,11 +281,22 @@ namespace KryptonUI
 
             foreach (IExternalMenuItem item in aItems)
             {
-                IExternalMenuItem menuItem = item;
-                Button button = NewButton(menuItem.Text, delegate { menuItem.Click?.Invoke(menuItem, new EventArgs<PostEventName>(PostEventName.Save)); });
-                button.Enabled = menuItem.Enabled;
-                mExports.Controls.Add(button);
+                if (item.SaveMenuItem)
+                {
+                    AddExport(item, "Save", PostEventName.Save);
+                    AddExport(item, "Save as...", PostEventName.SaveAs);
+                }
+                else
+                    AddExport(item, item.Text, PostEventName.Save);
             }
+        }
+
+        /// <summary>A button that sends aEvent to the item's handler, with the view (an IPostEventExecuter) as the sender.</summary>
+        private void AddExport(IExternalMenuItem aItem, string aText, PostEventName aEvent)
+        {
+            Button button = NewButton(aText, delegate { aItem.Click?.Invoke(mView, new EventArgs<PostEventName>(aEvent)); });
+            button.Tag = aItem;
+            mExports.Controls.Add(button);
         }
 
         private void LoadMapping()

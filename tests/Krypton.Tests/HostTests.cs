@@ -106,22 +106,54 @@ namespace Krypton.Tests
         }
 
         [Fact]
+        public void ViewsAreAddedToTheHostWindowShownHiddenAndRemoved()
+        {
+            IChangeableDocument doc = AnalysisTests.Open(Box());
+            var host = new Form();
+            try
+            {
+                host.Show();
+                doc.AddView(host.Handle);
+                Assert.Single(host.Controls.OfType<ViewPanel>());
+                doc.ShowUI(host.Handle);
+                Assert.True(doc.IsKryptonUIVisible(host.Handle));
+                doc.HideUI(host.Handle);
+                Assert.False(doc.IsKryptonUIVisible(host.Handle));
+
+                doc.RemoveView(host.Handle);
+                doc.GetViews(out var views);
+                Assert.Empty(views);
+                Assert.Empty(host.Controls.OfType<ViewPanel>());
+            }
+            finally
+            {
+                doc.Dispose();
+                host.Dispose();
+            }
+        }
+
+        [Fact]
         public void ExportButtonWritesTheModelFile()
         {
             string cwd = Environment.CurrentDirectory;
             string dir = Path.Combine(Path.GetTempPath(), "krypton-export-" + Guid.NewGuid().ToString("N"));
-            var (doc, rules) = AnalysisTests.Analyse(Box());
+            IChangeableDocument doc = AnalysisTests.Open(Box());
             var host = new Form();
             try
             {
                 Directory.CreateDirectory(dir);
                 Environment.CurrentDirectory = dir; // the provider's CTMFileName "Box.ctm" is relative
                 host.Show();
-                doc.AddView(host.Handle);
+                doc.AddView(host.Handle); // the host's order: its view first, then the change
                 doc.ShowUI(host.Handle);
+                AnalysisTests.Change(doc);
                 ViewPanel panel = host.Controls.OfType<ViewPanel>().Single();
-                var exports = (Control)typeof(ViewPanel).GetField("mExports", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(panel);
-                exports.Controls.OfType<Button>().Single(b => b.Enabled).PerformClick(); // the report launcher has no analyser here
+                Control Field(string aName) => (Control)typeof(ViewPanel).GetField(aName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(panel);
+                Button[] exports = Field("mExports").Controls.OfType<Button>().ToArray();
+                // The report launcher has no analyser here; the document's save command is live once analysed.
+                Assert.Equal(new[] { ("Krypton.Simulator", false), ("Save", true), ("Save as...", true) }, exports.Select(b => (b.Text, b.Enabled)));
+                exports[1].PerformClick();
+                Assert.EndsWith("Box.ctm", Field("mMessage").Text);
 
                 string[] lines = File.ReadAllLines(Path.Combine(dir, "Box.ctm"))
                     .Select(l => string.Join(" ", l.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))).ToArray();
