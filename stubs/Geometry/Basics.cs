@@ -291,12 +291,9 @@ namespace Geometry
         public ColoredMeshCoord(IList<MeshCoord> voxels, DefectColorScheme scheme)
         {
             Voxels = voxels;
-            Scheme = scheme;
         }
 
         public IList<MeshCoord> Voxels { get; }
-
-        public DefectColorScheme Scheme { get; }
     }
 
     /// <summary>Part totals: area (m²), volume (m³), a characteristic length (m) and the bounding box.</summary>
@@ -379,11 +376,6 @@ namespace Geometry.Exceptions
 
         public SolverOutOfMemoryException(string message)
             : base(message)
-        {
-        }
-
-        public SolverOutOfMemoryException(string message, Exception innerException)
-            : base(message, innerException)
         {
         }
     }

@@ -9,7 +9,6 @@ namespace Geometry
     {
         NotSet,
         Millimetres,
-        Centimetres,
         Metres,
         Inches,
         Feet
@@ -20,7 +19,6 @@ namespace Geometry
     {
         NotSet,
         Grams,
-        Kilograms,
         Pounds,
         Ounces
     }
@@ -47,8 +45,6 @@ namespace Geometry
             {
                 case UnitLengthType.Millimetres:
                     return value * 0.001;
-                case UnitLengthType.Centimetres:
-                    return value * 0.01;
                 case UnitLengthType.Metres:
                     return value;
                 case UnitLengthType.Inches:

@@ -45,9 +45,6 @@ namespace Geometry
 
         /// <summary>Wall thickness (metres) at a cell; 0 for an empty cell.</summary>
         float GetVoxelThickness(ulong x, ulong y, ulong z);
-
-        /// <summary>The state byte of a cell.</summary>
-        byte this[ulong x, ulong y, ulong z] { get; }
     }
 
     /// <summary>Wall thickness of the part, in metres.</summary>
@@ -150,11 +147,6 @@ namespace Geometry
         public ulong InternalVoxels { get; }
 
         public ulong SurfaceVoxels { get; }
-
-        public byte this[ulong x, ulong y, ulong z]
-        {
-            get { return mState[Index(x, y, z)]; }
-        }
 
         /// <summary>A point up to half a voxel outside the grid is taken into the nearest border cell.</summary>
         public bool GetMeshCoord(Vertex aPoint, ref MeshCoord aCoord)

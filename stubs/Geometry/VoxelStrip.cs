@@ -42,9 +42,7 @@ namespace Geometry
             NoSegments = noSegments;
             SegPositions = new double[noSegments];
             SegSpeeds = new double[noSegments];
-            SegThicknesses = new double[noSegments];
             SegLengths = new double[noSegments];
-            SegAreas = new double[noSegments];
             Results = new VoxelMeshResults(this, mesh);
         }
 
@@ -58,22 +56,14 @@ namespace Geometry
         /// <summary>Melt-front speed (m/s).</summary>
         public double[] SegSpeeds { get; }
 
-        /// <summary>Mean wall thickness (m).</summary>
-        public double[] SegThicknesses { get; }
-
         /// <summary>Segment length (m).</summary>
         public double[] SegLengths { get; }
-
-        /// <summary>Flow-front area (m²).</summary>
-        public double[] SegAreas { get; }
 
         public void CopyFrom(double[] position, double[] speed, double[] thickness, double[] length, double[] area)
         {
             Array.Copy(position, SegPositions, NoSegments);
             Array.Copy(speed, SegSpeeds, NoSegments);
-            Array.Copy(thickness, SegThicknesses, NoSegments);
             Array.Copy(length, SegLengths, NoSegments);
-            Array.Copy(area, SegAreas, NoSegments);
         }
     }
 

@@ -232,12 +232,6 @@ double GetLowDraftAnglePrecentage(void *handle, int32_t axis)
     return s && axis >= 0 && axis < 3 ? s->lowDraftPercent[axis] : -1;
 }
 
-void GetLowDraftAnglePrecentages(void *handle, double percentages[3])
-{
-    for (int a = 0; percentages && a < 3; a++)
-        percentages[a] = GetLowDraftAnglePrecentage(handle, a);
-}
-
 int32_t GetLowDraftAngleCount(void *handle, int32_t axis)
 {
     Inspectors *s = handle;

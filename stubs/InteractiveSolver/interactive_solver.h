@@ -13,7 +13,7 @@
 #define NO_VOXEL 0xFFFFFFFFu /* unfilled voxel / no weld line */
 
 /* Material passed by ref to BuildStrip. Sequential layout, same field order as the C# struct MaterialData
- * (src/SolutionSource/NativeInspectors/MaterialData.cs, which StripBuilder calls PlasticData); both sides must match:
+ * (src/SolutionSource/NativeInspectors/MaterialData.cs); both sides must match:
  *   char* TradeName; double MouldTemp, MouldTempRange[2] {min,max}, MeltTemp, MeltTempRange[2] {min,max},
  *   MeltTempAbsoluteMax, NoFlowTemp, EjectionTemp (deg C), MaxShear (1/s), MaxStress (Pa), MeltDensity (kg/m3),
  *   ThermalConductivity[2] {temp, W/(m K)}, SpecificHeat[2] {temp, J/(kg K)}, ViscosityCrossWLF[7];
@@ -52,7 +52,6 @@ int32_t GetUndercutsCount(void *handle, int32_t axis);
 void GetUndercuts(void *handle, int32_t axis, uint32_t *coords);
 void InspectDraftAngle(void *handle, double minDraftAngleDegree);
 double GetLowDraftAnglePrecentage(void *handle, int32_t axis);
-void GetLowDraftAnglePrecentages(void *handle, double percentages[3]);
 int32_t GetLowDraftAngleCount(void *handle, int32_t axis);
 void GetLowDraftAngleTriIds(void *handle, int32_t axis, uint32_t *triIds);
 void InspectKnifeEdges(void *handle, double tolerance);

@@ -9,12 +9,11 @@ using Material;
 namespace KryptonUI
 {
     /// <summary>
-    /// Tells the UI whether a command came from the host's API or from the user in the pane.
+    /// Tells the UI where a command came from: the host's API.
     /// </summary>
     public enum CommandSource
     {
         API,
-        User
     }
 
     /// <summary>

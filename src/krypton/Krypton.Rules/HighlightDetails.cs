@@ -18,7 +18,6 @@ namespace Krypton.Rules
 		private readonly IList<MeshCoord> mCoords;
 		private readonly IList<ColoredMeshCoord> mColoredCoords;
 		private readonly IList<Triangle> mTriangles;
-		private readonly bool mCenter;
 		private object mDefaultCanvas;
 		private IntPtr mViewHandle;
 
@@ -35,7 +34,6 @@ namespace Krypton.Rules
 			: this(aFacetRep, aMesh, aResults, aPlastic)
 		{
 			mCoords = aCoords;
-			mCenter = center;
 		}
 
 		public HighlightDetails(IList<ColoredMeshCoord> aColoredCoords, FacetedRep aFacetRep, IVoxelMesh aMesh, IVoxelMeshResults aResults, Plastic aPlastic)
@@ -92,11 +90,6 @@ namespace Krypton.Rules
 		public IList<Triangle> Triangles
 		{
 			get { return mTriangles; }
-		}
-
-		public bool Center
-		{
-			get { return mCenter; }
 		}
 
 		/// <summary>

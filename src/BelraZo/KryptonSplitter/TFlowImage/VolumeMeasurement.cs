@@ -11,12 +11,10 @@ namespace App.Analysis
     /// </summary>
     internal class VolumeMeasurement : IDisposable
     {
-        private Krypton.IModel mModel;
         private double mTotalLength;
 
         public VolumeMeasurement(Krypton.IModel aModel)
         {
-            mModel = aModel;
         }
 
         /// <summary>
@@ -40,7 +38,6 @@ namespace App.Analysis
 
         public void Dispose()
         {
-            mModel = null;
         }
     }
 }
