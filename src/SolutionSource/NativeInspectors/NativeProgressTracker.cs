@@ -55,7 +55,7 @@ internal sealed partial class LicenseChecker : IDisposable {
         }
         FreeLibrary();
 
-        throw new LicenseException(typeof(LicensedComponent), this, KryptonRes.Properties.Resources.NoLicense);
+        throw new LicenseException(typeof(LicensedComponent), this, Krypton.Properties.Resources.NoLicense);
 
     }
 }
