@@ -80,7 +80,7 @@ namespace Geometry
         public object Lock { get; } = new object();
     }
 
-    internal sealed class VoxelMesh : IVoxelMesh
+    public sealed class VoxelMesh : IVoxelMesh
     {
         private readonly int mW, mH, mD;
         private readonly byte[] mState;

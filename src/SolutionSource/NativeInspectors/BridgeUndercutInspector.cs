@@ -5,6 +5,8 @@ using Geometry;
 
 internal sealed partial class VoxelMeshHolder {
 
+    private VoxelMesh mMesh;
+
     public VoxelMeshHolder(VoxelMesh aMesh) {
 
         if(aMesh == null) {

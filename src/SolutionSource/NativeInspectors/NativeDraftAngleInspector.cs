@@ -5,6 +5,8 @@ using Geometry;
 
 internal sealed partial class FacetedRepHolder {
 
+    private FacetedRep mRep;
+
     /// <summary>
     /// Constructs a holder for the given FacetedRep.
     /// </summary>
