@@ -72,7 +72,7 @@ namespace Krypton.Examples.Host
                 foreach (string file in files)
                     parts.Add(new StlPart(file, material));
             }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is FormatException)
+            catch (Exception e) when (e is IOException || e is InvalidDataException || e is UnauthorizedAccessException || e is FormatException)
             {
                 Console.Error.WriteLine(e.Message);
                 return 2;
