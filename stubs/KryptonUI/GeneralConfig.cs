@@ -7,13 +7,10 @@ namespace KryptonUI
         public static string HostName { get; set; }
 
         /// <summary>
-        /// The stand-in has no analysis thread: documents are analysed on the thread that reports the change
-        /// (the host's UI thread), so an analysis has finished when DocumentChanged returns.
+        /// True (the default): documents are analysed on a worker thread and the results handed back to the host's UI
+        /// thread; false: on the thread that reports the change. Read when the first document is created.
         /// </summary>
-        public static bool UseAnalysisThread
-        {
-            get { return false; }
-        }
+        public static bool UseAnalysisThread { get; set; } = true;
 
         /// <summary>False when the host does not support automatic analysis; then only the user's requests analyse.</summary>
         public static bool SupportsAutomaticAnalysis { get; set; } = true;

@@ -85,6 +85,24 @@ namespace Krypton.Tests
         }
 
         [Fact]
+        public void AnalysisRunsOnAWorkerThreadAndCompletesOnTheHostsUIThread()
+        {
+            IChangeableDocument doc = Open(new BoxPartProvider(60, 40, 3, "ABS", new Vertex(30, 20, 3)));
+            try
+            {
+                int completedOn = 0;
+                doc.AnalysisCompleted += (s, e) => completedOn = System.Threading.Thread.CurrentThread.ManagedThreadId;
+                RuleCollection rules = Change(doc, () => { doc.DocumentChanged(); Assert.Equal(0, completedOn); });
+                Assert.Equal(System.Threading.Thread.CurrentThread.ManagedThreadId, completedOn);
+                Assert.Equal(14, rules.Count());
+            }
+            finally
+            {
+                doc.Dispose();
+            }
+        }
+
+        [Fact]
         public void MaterialChangeRescoresThePartThroughTheUpdatePath()
         {
             // Large enough (250 cm³) for the resin to move the cost and footprint bands.
