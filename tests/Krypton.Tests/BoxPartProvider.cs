@@ -33,6 +33,8 @@ namespace Krypton.Tests
 
         public IHighlighter Highlighter { get; set; }
 
+        public IInjectionLocationInteractor Interactor { get; set; }
+
         public IAssembly ParentAssembly { get; set; }
 
         public double Draft { get; set; }
@@ -103,7 +105,7 @@ namespace Krypton.Tests
         }
 
         public void CloseKrypton(IntPtr aHandle) { }
-        public IInjectionLocationInteractor GetInjectionLocationInteractor() => null;
+        public IInjectionLocationInteractor GetInjectionLocationInteractor() => Interactor;
         public IMaterial GetCustomMaterial() => null;
         public Color PartColour => Color.Gray;
         public ITransactionManager GetTransactionManager() => null;

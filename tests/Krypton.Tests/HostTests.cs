@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
@@ -102,6 +103,81 @@ namespace Krypton.Tests
             finally
             {
                 doc.Dispose();
+            }
+        }
+
+        /// <summary>The host's interactor, built on the plug-in's helper: Add lets the user put one gate in the middle of the top face and reports it.</summary>
+        private sealed class GateInteractor : IInjectionLocationsInteractorHelper
+        {
+            private readonly BoxPartProvider mProvider;
+            public readonly List<string> Calls = new List<string>();
+
+            public GateInteractor(BoxPartProvider aProvider) { mProvider = aProvider; }
+
+            public override void ShowInjectionLocations(bool aShow) => Calls.Add("Show " + aShow);
+            public override void AddInjectionLocations() { Calls.Add("Add"); mProvider.Gates = new[] { new Vertex(30, 20, 3) }; OnLocationsChanged(); }
+            public override void RemoveInjectionLocations() { }
+            public override void MoveInjectionLocations() { }
+            public override void Finish() { }
+            public override bool TakesUIResponsibility => false;
+            public override void UpdateInjectLocations(object aSender, EventArgs aArgs) { }
+            public override int InjectionLocationsCount => mProvider.Gates.Length;
+        }
+
+        /// <summary>Shows the plug-in's panel in the host window; returns the panel's view.</summary>
+        private static KryptonView ShowPanel(IChangeableDocument aDoc, Form aHost)
+        {
+            aHost.Show();
+            aDoc.AddView(aHost.Handle);
+            aDoc.ShowUI(aHost.Handle);
+            return (KryptonView)aDoc.GetUI(aHost.Handle);
+        }
+
+        /// <summary>The button (or toggle) aText in the panel's section aSection.</summary>
+        private static T Button<T>(Form aHost, string aSection, string aText) where T : ButtonBase
+        {
+            var section = (Control)typeof(ViewPanel).GetField(aSection, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(aHost.Controls.OfType<ViewPanel>().Single());
+            return section.Controls.Cast<Control>().SelectMany(c => c.Controls.OfType<T>()).Single(b => b.Text == aText);
+        }
+
+        /// <summary>The weld-line alert's action of type T, as the panel lists it.</summary>
+        private static RuleAction WeldLineAction<T>(RuleCollection aRules) where T : RuleAction
+        {
+            Alert alert = aRules.GetRule(RuleIds.Weldlines).Alerts[0];
+            return Enumerable.Range(0, (int)alert.ActionCount).Select(i => alert.GetAction((uint)i)).OfType<T>().Single();
+        }
+
+        [Fact]
+        public void InjectionLocationsGoThroughTheHostsInteractorInTheHostsUnits()
+        {
+            var provider = new BoxPartProvider(60, 40, 3, "ABS", new Vertex(0, 20, 1.5), new Vertex(60, 20, 1.5));
+            var interactor = new GateInteractor(provider);
+            provider.Interactor = interactor;
+            var (doc, rules) = AnalysisTests.Analyse(provider);
+            var host = new Form();
+            try
+            {
+                ShowPanel(doc, host);
+                RuleAction improve = WeldLineAction<AdjustInjectionLocationsAction>(rules); // gated at both ends
+                improve.Execute(new RuleActionEventArgs(improve));
+                Assert.True(Button<Button>(host, "mInjectionSection", "Add").Visible);
+
+                AnalysisTests.Change(doc, () => Button<Button>(host, "mInjectionSection", "Add").PerformClick());
+                Assert.False(AnalysisTests.Alerts(rules, RuleIds.Weldlines));
+
+                Button<CheckBox>(host, "mInjectionSection", "Show").Checked = true;
+                provider.Material = "PP";
+                AnalysisTests.Change(doc, () => doc.DocumentChanged(DocumentChangeType.Material));
+                Assert.Equal(new[] { "Add", "Show True" }, interactor.Calls);
+                Assert.Equal(1, doc.Model.Results.InjectionVoxels.Count); // the gate is still on the part
+                Assert.Equal(100u, AnalysisTests.Value(rules, RuleIds.ShortShot));
+                Vertex gate = Assert.Single(doc.GetInjectionLocations());
+                Assert.Equal(new[] { 30.0, 20, 3 }, new[] { gate.X, gate.Y, gate.Z }.Select(c => Math.Round(c, 9)));
+            }
+            finally
+            {
+                doc.Dispose();
+                host.Dispose();
             }
         }
 

@@ -770,10 +770,13 @@ namespace App.Analysis
                 this.mEngine.Model != null)
             {
 
+                this.mEngine.Model.Units = this.mDataProvider.Units;
                 this.mEngine.Model.InjectionLocations = locations.Item1;
                 this.mEngine.Model.InjectionLocationNormals = locations.Item2;
                 this.mEngine.Model.OriginalInjectionLocations = locations.Item3;
                 this.mEngine.Model.OriginalInjectionNormals = locations.Item4;
+                this.mEngine.Model.ConvertInjectionUnits(); // to the metres the analysed model is in
+                this.mEngine.Model.Units = UnitLengthType.Metres;
             }
 
             UpdateInjectionLocationsCount((uint)(locations == null ? 0 : locations.Item1.Length));
@@ -1345,7 +1348,9 @@ namespace App.Analysis
             if (this.mEngine.Model.Results.InjectionLocations.Count <= 0)
                 return null;
 
-            return this.mEngine.Model.Results.InjectionLocations;
+            // The engine works in metres; the host reads them in its own units
+            double scale = Unit.CADToSILength(1.0, this.mDataProvider.Units);
+            return new List<Vertex>(this.mEngine.Model.Results.InjectionLocations).ConvertAll(v => new Vertex(v.X / scale, v.Y / scale, v.Z / scale));
         }
 
         private string UpdateMaterialAndUI(string sCustomMaterial)
