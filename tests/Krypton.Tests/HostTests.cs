@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using App.Analysis;
 using Geometry;
+using Geometry.Inspectors;
 using Krypton.Rules;
 using KryptonUI;
 using Xunit;
@@ -124,6 +125,12 @@ namespace Krypton.Tests
             public override int InjectionLocationsCount => mProvider.Gates.Length;
         }
 
+        private sealed class HostAnimation : IAnimationActionHelper
+        {
+            public void Finish() => OnFinished();
+            public void Terminate() => OnTerminated();
+        }
+
         /// <summary>Shows the plug-in's panel in the host window; returns the panel's view.</summary>
         private static KryptonView ShowPanel(IChangeableDocument aDoc, Form aHost)
         {
@@ -176,6 +183,41 @@ namespace Krypton.Tests
             }
             finally
             {
+                doc.Dispose();
+                host.Dispose();
+            }
+        }
+
+        [Fact]
+        public void HostsAnimationActionAndPullDirectionProductAreUsed()
+        {
+            var highlighter = new RecordingHighlighter { AnimationAction = new HostAnimation() };
+            // Thin along X: pulled along X by default. Gated at both ends: the weld line offers its animation.
+            var provider = new BoxPartProvider(3, 40, 60, "ABS", new Vertex(1.5, 20, 0), new Vertex(1.5, 20, 60)) { Highlighter = highlighter };
+            var (doc, rules) = AnalysisTests.Analyse(provider);
+            var host = new Form();
+            try
+            {
+                KryptonView view = ShowPanel(doc, host);
+                RuleAction animation = WeldLineAction<AnimationAction>(rules);
+                animation.Execute(new RuleActionEventArgs(animation));
+                Button<Button>(host, "mAnimationSection", "Play").PerformClick();
+                Assert.True(view.Animate.Playing);
+                ((HostAnimation)highlighter.AnimationAction).Finish();
+                Assert.False(view.Animate.Playing);
+                Button<Button>(host, "mAnimationSection", "Play").PerformClick();
+                ((HostAnimation)highlighter.AnimationAction).Terminate();
+                Assert.False(view.Animate.Playing);
+                Assert.Contains("Stop", highlighter.Animations); // the host's termination stops the animation
+
+                uint draftAlongX = AnalysisTests.Value(rules, RuleIds.DraftAngle);
+                PullDirectionInspectorFactory.SetFactoryProduct(typeof(PullDirectionInspectorZAxis));
+                AnalysisTests.Change(doc);
+                Assert.True(AnalysisTests.Value(rules, RuleIds.DraftAngle) < draftAlongX, "the large sides lack draft along Z");
+            }
+            finally
+            {
+                PullDirectionInspectorFactory.SetFactoryProduct(typeof(PullDirectionInspector));
                 doc.Dispose();
                 host.Dispose();
             }
