@@ -230,10 +230,8 @@ namespace Krypton.Tests
             var host = new Form();
             try
             {
-                host.Show();
-                doc.AddView(host.Handle);
+                ShowPanel(doc, host);
                 Assert.Single(host.Controls.OfType<ViewPanel>());
-                doc.ShowUI(host.Handle);
                 Assert.True(doc.IsKryptonUIVisible(host.Handle));
                 doc.HideUI(host.Handle);
                 Assert.False(doc.IsKryptonUIVisible(host.Handle));
@@ -261,9 +259,7 @@ namespace Krypton.Tests
             {
                 Directory.CreateDirectory(dir);
                 Environment.CurrentDirectory = dir; // the provider's CTMFileName "Box.ctm" is relative
-                host.Show();
-                doc.AddView(host.Handle); // the host's order: its view first, then the change
-                doc.ShowUI(host.Handle);
+                ShowPanel(doc, host); // the host's order: its view first, then the change
                 AnalysisTests.Change(doc);
                 ViewPanel panel = host.Controls.OfType<ViewPanel>().Single();
                 Control Field(string aName) => (Control)typeof(ViewPanel).GetField(aName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(panel);

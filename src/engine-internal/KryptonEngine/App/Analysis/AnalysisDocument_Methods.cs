@@ -1349,8 +1349,8 @@ namespace App.Analysis
                 return null;
 
             // The engine works in metres; the host reads them in its own units
-            double scale = Unit.CADToSILength(1.0, this.mDataProvider.Units);
-            return new List<Vertex>(this.mEngine.Model.Results.InjectionLocations).ConvertAll(v => new Vertex(v.X / scale, v.Y / scale, v.Z / scale));
+            double scale = 1.0 / Unit.CADToSILength(1.0, this.mDataProvider.Units);
+            return new List<Vertex>(this.mEngine.Model.Results.InjectionLocations).ConvertAll(v => AnalysisModel.Scale(v, scale));
         }
 
         private string UpdateMaterialAndUI(string sCustomMaterial)

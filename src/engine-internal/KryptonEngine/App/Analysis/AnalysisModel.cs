@@ -186,7 +186,7 @@ namespace App.Analysis
             mInjectionLocations = locations;
         }
 
-        private static Vertex Scale(Vertex aVertex, double aScale)
+        internal static Vertex Scale(Vertex aVertex, double aScale)
         {
             return new Vertex(aVertex.X * aScale, aVertex.Y * aScale, aVertex.Z * aScale);
         }
