@@ -135,6 +135,7 @@ namespace KryptonUI
                 NewButton("Refresh", delegate { finishedPart.RequestRefresh(); })), mScene);
 
             mExports = Row();
+            mExports.WrapContents = false;
             Control exportSection = Section("Export", null, mExports);
 
             FlowLayoutPanel layout = new FlowLayoutPanel();

@@ -266,6 +266,14 @@ namespace Krypton.Tests
                 Button[] exports = Field("mExports").Controls.OfType<Button>().ToArray();
                 // The report launcher has no analyser here; the document's save command is live once analysed.
                 Assert.Equal(new[] { ("Krypton.Simulator", false), ("Save", true), ("Save as...", true) }, exports.Select(b => (b.Text, b.Enabled)));
+                foreach (Button button in exports) // each shown whole inside the Export section, none over another
+                {
+                    Control section = button.Parent.Parent;
+                    var shown = section.RectangleToClient(button.Parent.RectangleToScreen(button.Bounds));
+                    Assert.True(section.ClientRectangle.Contains(shown), button.Text + " at " + shown + " outside " + section.ClientRectangle);
+                    Assert.True(button.Width >= button.PreferredSize.Width, button.Text + " " + button.Width + " < " + button.PreferredSize.Width);
+                    Assert.DoesNotContain(exports, other => other != button && other.Bounds.IntersectsWith(button.Bounds));
+                }
                 exports[1].PerformClick();
                 Assert.EndsWith("Box.ctm", Field("mMessage").Text);
 
