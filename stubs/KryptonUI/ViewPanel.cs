@@ -135,7 +135,7 @@ namespace KryptonUI
                 NewButton("Refresh", delegate { finishedPart.RequestRefresh(); })), mScene);
 
             mExports = Row();
-            mExports.WrapContents = false;
+            mExports.WrapContents = false; // filled later: a wrapping row would keep the width it had for fewer buttons
             Control exportSection = Section("Export", null, mExports);
 
             FlowLayoutPanel layout = new FlowLayoutPanel();
