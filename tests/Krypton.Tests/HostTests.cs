@@ -140,11 +140,16 @@ namespace Krypton.Tests
             return (KryptonView)aDoc.GetUI(aHost.Handle);
         }
 
+        /// <summary>The control the host's panel holds in its field aName.</summary>
+        private static Control PanelField(Form aHost, string aName)
+        {
+            return (Control)typeof(ViewPanel).GetField(aName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(aHost.Controls.OfType<ViewPanel>().Single());
+        }
+
         /// <summary>The button (or toggle) aText in the panel's section aSection.</summary>
         private static T Button<T>(Form aHost, string aSection, string aText) where T : ButtonBase
         {
-            var section = (Control)typeof(ViewPanel).GetField(aSection, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(aHost.Controls.OfType<ViewPanel>().Single());
-            return section.Controls.Cast<Control>().SelectMany(c => c.Controls.OfType<T>()).Single(b => b.Text == aText);
+            return PanelField(aHost, aSection).Controls.Cast<Control>().SelectMany(c => c.Controls.OfType<T>()).Single(b => b.Text == aText);
         }
 
         /// <summary>The weld-line alert's action of type T, as the panel lists it.</summary>
@@ -261,9 +266,7 @@ namespace Krypton.Tests
                 Environment.CurrentDirectory = dir; // the provider's CTMFileName "Box.ctm" is relative
                 ShowPanel(doc, host); // the host's order: its view first, then the change
                 AnalysisTests.Change(doc);
-                ViewPanel panel = host.Controls.OfType<ViewPanel>().Single();
-                Control Field(string aName) => (Control)typeof(ViewPanel).GetField(aName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(panel);
-                Button[] exports = Field("mExports").Controls.OfType<Button>().ToArray();
+                Button[] exports = PanelField(host, "mExports").Controls.OfType<Button>().ToArray();
                 // The report launcher has no analyser here; the document's save command is live once analysed.
                 Assert.Equal(new[] { ("Krypton.Simulator", false), ("Save", true), ("Save as...", true) }, exports.Select(b => (b.Text, b.Enabled)));
                 foreach (Button button in exports) // each shown whole inside the Export section, none over another
@@ -275,7 +278,7 @@ namespace Krypton.Tests
                     Assert.DoesNotContain(exports, other => other != button && other.Bounds.IntersectsWith(button.Bounds));
                 }
                 exports[1].PerformClick();
-                Assert.EndsWith("Box.ctm", Field("mMessage").Text);
+                Assert.EndsWith("Box.ctm", PanelField(host, "mMessage").Text);
 
                 string[] lines = File.ReadAllLines(Path.Combine(dir, "Box.ctm"))
                     .Select(l => string.Join(" ", l.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))).ToArray();
