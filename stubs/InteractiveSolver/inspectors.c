@@ -245,13 +245,12 @@ void GetLowDraftAngleTriIds(void *handle, int32_t axis, uint32_t *triIds)
         copy_list(&s->lowDraft[axis], triIds);
 }
 
-/* Thickness classes. The parameters are named by the values MouldingInspector.InspectThickness passes, in its
- * order (metres): 0.5*nominal (far too thin), 0.8*nominal (too thin), 1.5*nominal (far too thick),
- * 1.2*nominal (too thick), 0.49 mm (extreme thin), 8.01 mm (extreme thick); the C# declaration's names
- * (minThickMm, maxThickMm, ...) do not match them. Each class is its own threshold test, so a far-too-thin voxel
- * is also too thin. thicknesses[k] belongs to voxel id k; it is copied for InspectKnifeEdges. */
-void InspectThickness(void *handle, const float *thicknesses, float farTooThin, float tooThin, float farTooThick,
-                      float tooThick, float extremeThin, float extremeThick)
+/* Thickness classes, in the order of the C# declaration (metres): too thin below minThick, too thick above maxThick,
+ * far too thin below minFarThick, far too thick above maxFarThick, extreme below minExtremeThick and above
+ * maxExtremeThick. Each class is its own threshold test, so a far-too-thin voxel is also too thin.
+ * thicknesses[k] belongs to voxel id k; it is copied for InspectKnifeEdges. */
+void InspectThickness(void *handle, const float *thicknesses, float tooThin, float tooThick, float farTooThin,
+                      float farTooThick, float extremeThin, float extremeThick)
 {
     Inspectors *s = handle;
     if (!s || !thicknesses)

@@ -57,8 +57,8 @@ void GetLowDraftAngleTriIds(void *handle, int32_t axis, uint32_t *triIds);
 void InspectKnifeEdges(void *handle, double tolerance);
 int32_t GetKnifeEdgesCount(void *handle);
 void GetKnifeEdges(void *handle, uint32_t *coords);
-void InspectThickness(void *handle, const float *thicknesses, float farTooThin, float tooThin, float farTooThick,
-                      float tooThick, float extremeThin, float extremeThick);
+void InspectThickness(void *handle, const float *thicknesses, float tooThin, float tooThick, float farTooThin,
+                      float farTooThick, float extremeThin, float extremeThick);
 int32_t GetTooThinVoxelsCount(void *handle);
 int32_t GetTooThickVoxelsCount(void *handle);
 int32_t GetFarTooThinVoxelsCount(void *handle);

@@ -422,7 +422,7 @@ namespace App.Analysis {
                 if (percent > 0) {
                     inspected = true;
                 }
-                if (percent <= 5) {
+                if (percent >= 0 && percent <= 5) {
                     return true;
                 }
             }
@@ -434,7 +434,7 @@ namespace App.Analysis {
         }
 
         public bool IsPartable(Axis aAxis) {
-            return UndercutPercent(aAxis) < 5;
+            return UndercutPercent(aAxis) <= 5;
         }
 
         public double UndercutPercent(Axis aAxis) {
@@ -466,7 +466,7 @@ namespace App.Analysis {
         }
 
         public void InspectDraftAngle() {
-            NativeInspectDraftAngle(inspectorsHandle, draftAngle);
+            NativeInspectDraftAngle(inspectorsHandle, DraftAngle);
         }
 
         public double GetLowDraftAnglePrecentage(Axis aAxis) {
@@ -530,8 +530,8 @@ namespace App.Analysis {
             max_extreme_thick_mm = (float)CADToSILength(max_extreme_thick_mm, UnitLengthType.Millimetres);
 
             float[] anVoxelThicknesses = voxelMesh.ThicknessAttributes.Thicknesses.Block;
-            NativeInspectThickness(inspectorsHandle, anVoxelThicknesses, mouldMinThickness, tooThinThickness, mouldMinThicknessFar,
-                                tooThickThickness, min_extreme_thick_mm, max_extreme_thick_mm);
+            NativeInspectThickness(inspectorsHandle, anVoxelThicknesses, tooThinThickness, tooThickThickness, mouldMinThickness,
+                                mouldMinThicknessFar, min_extreme_thick_mm, max_extreme_thick_mm);
         }
 
         public PagedList<MeshCoord> GetTooThinVoxels() {

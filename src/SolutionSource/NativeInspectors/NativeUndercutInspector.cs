@@ -14,7 +14,7 @@ internal sealed partial class UndercutInspector : IUndercutInspector {
                 foundValid = true;
             }
 
-            if(v <= 5) {
+            if(v >= 0 && v <= 5) {
 
                 return true;
             }
