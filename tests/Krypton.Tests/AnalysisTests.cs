@@ -77,6 +77,8 @@ namespace Krypton.Tests
                 Assert.InRange(scores.Manufacturability, 1u, 100u);
                 Assert.InRange(scores.Cost, 1u, 100u);
                 Assert.InRange(scores.Sustainability, 1u, 100u);
+                // A cycle of about 31 s: 26 s to cool 3 mm of ABS, 5 s to open the mould.
+                Assert.Equal(40u, Value(rules, RuleIds.ProductionCost));
             }
             finally
             {

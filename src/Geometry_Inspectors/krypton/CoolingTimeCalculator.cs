@@ -18,7 +18,7 @@ namespace App.Analysis {
 			plastic = aPlastic;
 			extent = aMesh.MeshExtent;
 			double diffusivity = aPlastic.ThermalConductivity / (aPlastic.MeltDensity * aPlastic.SpecificHeat);
-			double logTerm = Math.Log10 ((aPlastic.MeltTemp - aPlastic.MouldTemp) / (aPlastic.EjectionTemp - aPlastic.MouldTemp));
+			double logTerm = Math.Log ((aPlastic.MeltTemp - aPlastic.MouldTemp) / (aPlastic.EjectionTemp - aPlastic.MouldTemp));
 			coolingFactor = 0.1013 * logTerm / diffusivity;
 			nominalTime = CoolingTime (mesh.ThicknessAttributes.Nominal);
 		}
