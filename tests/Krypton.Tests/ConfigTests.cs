@@ -15,7 +15,7 @@ namespace Krypton.Tests
     public class ConfigTests
     {
         /// <summary>Points ApplicationData (Mono reads XDG_CONFIG_HOME on each call) at a temporary folder, deleted afterwards.</summary>
-        private sealed class TempConfig : IDisposable
+        internal sealed class TempConfig : IDisposable
         {
             private readonly string mOld = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             private readonly string mDir = Path.Combine(Path.GetTempPath(), "krypton-config-" + Guid.NewGuid().ToString("N"));

@@ -51,5 +51,26 @@ namespace Krypton.Tests
                 Assert.Equal(aUndercutAlert, Alerts(rules, RuleIds.Undercuts));
             }
         }
+
+        /// <summary>
+        /// The knife-edge rule, switched on in the settings, scores the share of the surface that is sharp-edged by its
+        /// own bands: the rims of the 60 x 40 x 10 mm block with 5° of draft are about 0.6 % of it, with 20° about 4 %.
+        /// </summary>
+        [Theory]
+        [InlineData(5.0, 100u)]
+        [InlineData(20.0, 80u)]
+        public void KnifeEdges(double aDraft, uint aValue)
+        {
+            using (var config = new ConfigTests.TempConfig())
+            {
+                config.Write("<krypton><rule ruleId=\"KnifeEdge\" enabled=\"true\"/></krypton>");
+                var (doc, rules) = Analyse(new BoxPartProvider(60, 40, 10, "ABS", new Vertex(30, 20, 0)) { Draft = aDraft });
+                using (doc)
+                {
+                    Assert.Equal(aValue, Value(rules, RuleIds.KnifeEdge));
+                    Assert.Equal(aValue < 100, Alerts(rules, RuleIds.KnifeEdge));
+                }
+            }
+        }
     }
 }

@@ -138,7 +138,7 @@ namespace Krypton.Rules
         mRules.Add(new RuleEntry(RuleIds.Weldlines, WeldLineRule.CreateDefaultDataRanges()));
         mRules.Add(new RuleEntry(RuleIds.SinkMarks, SinkMarksRule.CreateDefaultRanges()));
         mRules.Add(new RuleEntry(RuleIds.ShortShot, ShortShotRule.CreateShortShotRanges()));
-        mRules.Add(new RuleEntry(RuleIds.KnifeEdge, ShortShotRule.CreateShortShotRanges()));
+        mRules.Add(new RuleEntry(RuleIds.KnifeEdge, KnifeEdgeRule.CreateKnifeEdgeRanges()));
       }
 
       LoadRanges();

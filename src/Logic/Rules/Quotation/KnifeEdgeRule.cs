@@ -66,7 +66,7 @@ namespace App.Analysis {
                 }
                 var num = this.meshModel.Bounds.Count / (double)this.model.Mesh.SurfaceVoxels;
                 if (num * 100.0 > 0.01) {
-                    return 0.5;
+                    return num * 100.0;
                 }
                 return 0.0;
             }
