@@ -190,9 +190,6 @@ namespace App.Analysis
                 return;
             }
 
-            analysisTask.Document.PostDisposed += HandleDocumentDisposed;
-
-
             lock (_lock)
             {
                 bool foundAnotherTask = false;
@@ -206,7 +203,10 @@ namespace App.Analysis
                     }
                 }
                 if (false == foundAnotherTask)
+                {
                     _queue.Enqueue(analysisTask);
+                    analysisTask.Document.PostDisposed += HandleDocumentDisposed;
+                }
             }
 
             OnProcessed(analysisTask);
@@ -264,7 +264,7 @@ namespace App.Analysis
                 while (_queue.Count > 0)
                 {
                     DocumentChange analysisTask = _queue.Dequeue();
-                    if (false == object.ReferenceEquals(analysisTask.Document, sender))
+                    if (analysisTask.IsHandled || false == object.ReferenceEquals(analysisTask.Document, sender))
                         queue.Enqueue(analysisTask);
                     else
                         analysisTasks.Add(analysisTask);

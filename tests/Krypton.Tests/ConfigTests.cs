@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using App.Analysis;
@@ -100,6 +101,50 @@ namespace Krypton.Tests
                 {
                     DataRangeManager.GetManager().Release();
                     ConfigWrapper.Reset();
+                }
+            }
+        }
+
+        [Fact]
+        public void DraftThresholdFromTheFileAppliesToTheFirstAnalysis()
+        {
+            using (var config = new TempConfig())
+            {
+                try
+                {
+                    config.Write("<krypton><draftInspector sin=\"6\"/></krypton>");
+                    ConfigWrapper.Reset(); // as at the start
+                    var (doc, rules) = AnalysisTests.Analyse(new BoxPartProvider(60, 40, 10, "ABS", new Vertex(30, 20, 0)) { Draft = 5 });
+                    doc.Dispose();
+                    Assert.True(AnalysisTests.Alerts(rules, RuleIds.DraftAngle), "5° of draft is less than the 6° asked for");
+                }
+                finally
+                {
+                    ConfigWrapper.Reset();
+                }
+            }
+        }
+
+        [Fact]
+        public void ProcessingValuesAreReadInTheFilesFormatUnderAnyCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            using (var config = new TempConfig())
+            {
+                try
+                {
+                    CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // decimal comma
+                    config.Write("<krypton><ruleAncillary><ait val=\"50000000.5\"/>" +
+                                 "<processingWeight veryLow=\"2.5\" low=\"7.5\" medium=\"12.5\" high=\"17.5\" veryHigh=\"22.5\"/></ruleAncillary></krypton>");
+                    DataRangeManager.GetManager().Release();
+                    DataRangeManager manager = DataRangeManager.GetManager();
+                    Assert.Equal(new[] { 50000000.5, 2.5, 7.5, 12.5, 17.5, 22.5 }, new[] { manager.MaxPressureDrop, manager.EnergyWeightVeryLow,
+                        manager.EnergyWeightLow, manager.EnergyWeightMedium, manager.EnergyWeightHigh, manager.EnergyWeightVeryHigh });
+                }
+                finally
+                {
+                    CultureInfo.CurrentCulture = culture;
+                    DataRangeManager.GetManager().Release();
                 }
             }
         }

@@ -176,7 +176,8 @@ namespace App.Analysis {
 				doc.LoadXml (xml) ;
 				return doc ;
 				
-			} catch {
+			} catch (System.Exception e) {
+				System.Diagnostics.Trace.WriteLine ("Error loading configurations: " + e.Message) ;
 				return null ;
 			}
 		}

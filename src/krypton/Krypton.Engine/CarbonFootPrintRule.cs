@@ -50,7 +50,7 @@ namespace App.Analysis
             }
 
             if (mModel.Plastic.CO2 <= 0 ||
-                (mModel.Attribs.Volume <= 0 &&
+                (mModel.Attribs.Volume <= 0 ||
                  mModel.Plastic.SolidDensity <= 0))
             {
                 return false;

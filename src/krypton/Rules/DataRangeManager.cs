@@ -325,7 +325,7 @@ namespace Krypton.Rules
       if (Extract(aNode, ref val))
       {
         double result;
-        if (double.TryParse(val, out result))
+        if (TryParse(val, out result))
         {
           out_val = result;
           return true;
@@ -406,11 +406,11 @@ namespace Krypton.Rules
     {
       try
       {
-        mEnergyWeightVeryLow = double.Parse(aProcWeightNode.Attributes[kVeryLow].Value);
-        mEnergyWeightLow = double.Parse(aProcWeightNode.Attributes[kLow].Value);
-        mEnergyWeightMedium = double.Parse(aProcWeightNode.Attributes[kMedium].Value);
-        mEnergyWeightHigh = double.Parse(aProcWeightNode.Attributes[kHigh].Value);
-        mEnergyWeightVeryHigh = double.Parse(aProcWeightNode.Attributes[kVeryHigh].Value);
+        mEnergyWeightVeryLow = double.Parse(aProcWeightNode.Attributes[kVeryLow].Value, mNumFormat);
+        mEnergyWeightLow = double.Parse(aProcWeightNode.Attributes[kLow].Value, mNumFormat);
+        mEnergyWeightMedium = double.Parse(aProcWeightNode.Attributes[kMedium].Value, mNumFormat);
+        mEnergyWeightHigh = double.Parse(aProcWeightNode.Attributes[kHigh].Value, mNumFormat);
+        mEnergyWeightVeryHigh = double.Parse(aProcWeightNode.Attributes[kVeryHigh].Value, mNumFormat);
       }
       catch {}
     }
@@ -442,7 +442,7 @@ namespace Krypton.Rules
 
             // LOAD DEFAULT
             uint uDef = 0;
-            if (!uint.TryParse(dataRangesNode.Attributes[kDefAttr].Value, out uDef))
+            if (!uint.TryParse(dataRangesNode.Attributes[kDefAttr]?.Value, out uDef))
             {
               uDef = 20;
             }
@@ -615,6 +615,12 @@ namespace Krypton.Rules
       {
         File.Delete(GetConfigFile());
         mRules = null;
+        mMaxPressureDrop = 100000000;
+        mEnergyWeightVeryLow = 5d;
+        mEnergyWeightLow = 10d;
+        mEnergyWeightMedium = 15d;
+        mEnergyWeightHigh = 20d;
+        mEnergyWeightVeryHigh = 25d;
         Init();
       }
       catch
