@@ -277,6 +277,10 @@ namespace Krypton.Tests
                     Assert.True(button.Width >= button.PreferredSize.Width, button.Text + " " + button.Width + " < " + button.PreferredSize.Width);
                     Assert.DoesNotContain(exports, other => other != button && other.Bounds.IntersectsWith(button.Bounds));
                 }
+                Directory.CreateDirectory(Path.Combine(dir, "Box.ctm")); // a folder stands where the file goes: the save fails
+                exports[1].PerformClick();
+                Assert.StartsWith(MessageBoxIcon.Error + ": ", PanelField(host, "mMessage").Text);
+                Directory.Delete(Path.Combine(dir, "Box.ctm"));
                 exports[1].PerformClick();
                 Assert.EndsWith("Box.ctm", PanelField(host, "mMessage").Text);
 

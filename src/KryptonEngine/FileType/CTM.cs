@@ -129,6 +129,7 @@ namespace App.Analysis
             catch(Exception ex)
             {
                 System.Diagnostics.Trace.WriteLine("CTM._file_handler raised exception:- " + ex.Message);
+                (sender as KryptonUI.IKryptonUI)?.ShowMessageBox(ex.Message, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
     }
