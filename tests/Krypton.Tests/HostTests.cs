@@ -264,8 +264,9 @@ namespace Krypton.Tests
             {
                 Directory.CreateDirectory(dir);
                 Environment.CurrentDirectory = dir; // the provider's CTMFileName "Box.ctm" is relative
-                ShowPanel(doc, host); // the host's order: its view first, then the change
+                KryptonView view = ShowPanel(doc, host); // the host's order: its view first, then the change
                 AnalysisTests.Change(doc);
+                Assert.All(view.Exports, item => Assert.Null(item.Icon)); // a host's menu reads each item's icon: none has one
                 Button[] exports = PanelField(host, "mExports").Controls.OfType<Button>().ToArray();
                 // The report launcher has no analyser here; the document's save command is live once analysed.
                 Assert.Equal(new[] { ("Krypton.Simulator", false), ("Save", true), ("Save as...", true) }, exports.Select(b => (b.Text, b.Enabled)));

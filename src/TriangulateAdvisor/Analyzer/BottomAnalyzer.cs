@@ -76,7 +76,7 @@ namespace App.Analysis
         /// <summary>
         /// Адрес справки
         /// </summary>
-        public Uri HelpUrl { get { return new Uri("", UriKind.Absolute); } }
+        public Uri HelpUrl { get { return null; } }
         /// <summary>
         /// Возвращает псевдоним анализатора
         /// </summary>
