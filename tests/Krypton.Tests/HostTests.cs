@@ -254,6 +254,42 @@ namespace Krypton.Tests
         }
 
         [Fact]
+        public void FinishedPartViewReachesTheHighlighterOnceAfterTheUserSwitchesAssemblyParts()
+        {
+            string hostName = GeneralConfig.HostName;
+            ISimulationDFM sim = ISimulationDFMFactory.GetInstance("Sandbox", null, null); // the assembly's documents are the managed ones
+            var assembly = AssemblyDocHelper<object>.GetHelper(new object());
+            var highlighter = new RecordingHighlighter();
+            var host = new Form();
+            try
+            {
+                var providers = new[] { Box(), new BoxPartProvider(100, 20, 0.4, "PP", new Vertex(0, 10, 0.2)) };
+                foreach (BoxPartProvider provider in providers)
+                {
+                    provider.ParentAssembly = assembly;
+                    provider.Highlighter = highlighter;
+                    assembly.Add(provider);
+                    sim.Manage(provider.Document, provider);
+                }
+                var doc = (IChangeableDocument)sim.GetManagedDoc(providers[0].Document, providers[0]);
+                KryptonView view = ShowPanel(doc, host);
+                IIndicatorData box = view.AssemblyParts.Single(p => p.Data == doc), foil = view.AssemblyParts.Single(p => p.Data != doc);
+                foreach (IIndicatorData part in new[] { box, foil, box })
+                    view.SelectPart(part);
+                view.FinishedPartView.RequestSaveImage();
+                Assert.Equal(new[] { "SaveImage" }, highlighter.PartView);
+            }
+            finally
+            {
+                sim.Release();
+                Environment.SetEnvironmentVariable("RUNNING_DMS", null);
+                GeneralConfig.HostName = hostName;
+                assembly.Clear();
+                host.Dispose();
+            }
+        }
+
+        [Fact]
         public void ExportButtonWritesTheModelFile()
         {
             string cwd = Environment.CurrentDirectory;

@@ -13,6 +13,7 @@ namespace Krypton.Tests
         public readonly List<(HighlightDetails Details, VoxelResultType Type)> Highlights = new List<(HighlightDetails, VoxelResultType)>();
         public readonly List<bool> Stops = new List<bool>();
         public readonly List<string> Animations = new List<string>();
+        public readonly List<string> PartView = new List<string>();
 
         /// <summary>The host's animation action, read back by the plug-in when it plays.</summary>
         public IAnimationAction AnimationAction { get; set; }
@@ -28,7 +29,7 @@ namespace Krypton.Tests
         public UserControl CreateFinishedPartViewScene(HighlightDetails aDetails, bool aShow) => null;
         public bool FPVAllowed => false;
         public void ShowMaterialProperties() { }
-        public void SaveFinishedPartImage() { }
+        public void SaveFinishedPartImage() => PartView.Add("SaveImage");
         public void HighlightFinishedPartDefects(bool aShow) { }
         public void ShowFinishedPartEnvironment(bool aShow) { }
         public event EventHandler<EventArgs<uint>> FrameChanged { add { } remove { } }

@@ -529,6 +529,12 @@ namespace App.Analysis
                 if (fvp != null)
                 {
                     fvp.Show -= this.mRuleService.OnSceneRequested;
+                    fvp.SaveImage -= this.mRuleService.OnSaveImageRequested;
+                    fvp.ShowMaterialProperties -= this.mRuleService.OnMaterialRequested;
+                    fvp.HighlightDefects -= this.mRuleService.OnDefectsRequested;
+                    fvp.ShowEnvironment -= this.mRuleService.OnEnvironmentRequested;
+                    fvp.CreateSceneControl -= this.mRuleService.OnRefreshRequested;
+                    this.mRuleService.ViewCreated -= fvp.FPVSceneControlCreated;
                 }
             }
         }
