@@ -233,15 +233,22 @@ namespace Krypton.Tests
         {
             IChangeableDocument doc = AnalysisTests.Open(Box());
             var host = new Form();
+            var second = new Form();
             try
             {
                 ShowPanel(doc, host);
                 Assert.Single(host.Controls.OfType<ViewPanel>());
                 Assert.True(doc.IsKryptonUIVisible(host.Handle));
+                ShowPanel(doc, second); // the same part in a second host window
+                int updates = 0;
+                doc.Updated += (s, e) => updates++;
+                AnalysisTests.Change(doc);
+                Assert.Equal(1, updates); // the document hears the analysis queue once, however many views it has
                 doc.HideUI(host.Handle);
                 Assert.False(doc.IsKryptonUIVisible(host.Handle));
 
                 doc.RemoveView(host.Handle);
+                doc.RemoveView(second.Handle);
                 doc.GetViews(out var views);
                 Assert.Empty(views);
                 Assert.Empty(host.Controls.OfType<ViewPanel>());
@@ -250,6 +257,7 @@ namespace Krypton.Tests
             {
                 doc.Dispose();
                 host.Dispose();
+                second.Dispose();
             }
         }
 

@@ -834,8 +834,11 @@ namespace App.Analysis
                 if (!inAssemblyCached)
                     view.HideUI();
 
-                mEngine.IndicatorsUpdated -= this.ddnEngine_RunResultsAvailable;
-                mEngine.IoProblem -= this.KUI_ConfigIOProblem;
+                if (mViewControllers.Count < 1)
+                {
+                    mEngine.IndicatorsUpdated -= this.ddnEngine_RunResultsAvailable;
+                    mEngine.IoProblem -= this.KUI_ConfigIOProblem;
+                }
                 mEngine.HelpRequested -= view.ShowHelp;
                 mEngine.DialogRequested -= view.ShowDialog;
                 view.UserRequestedAnalysis -= this.AnalysisDocument_OnUIRequestedAnalysis;
@@ -848,15 +851,19 @@ namespace App.Analysis
 
                 view.GetUserFocus -= this.AnalysisDocument_GetUserFocus;
 
-                mRuleService.ActionRaised -= KryptonUI_HighlighterUsed;
+                if (mViewControllers.Count < 1)
+                    mRuleService.ActionRaised -= KryptonUI_HighlighterUsed;
                 view.HighlightWindowClosed -= mRuleService.OnHighlightReset;
 
                 // Dispose of the UI if it is not shared with another document of the assembly
                 if (!inAssemblyCached)
                     view.Destroy();
 
-                DocumentAnalyzer.Instance.Added -= this.Analyzer_DocumentRegistered;
-                DocumentAnalyzer.Instance.Renamed -= this.Analyzer_DocumentRegistered;
+                if (mViewControllers.Count < 1)
+                {
+                    DocumentAnalyzer.Instance.Added -= this.Analyzer_DocumentRegistered;
+                    DocumentAnalyzer.Instance.Renamed -= this.Analyzer_DocumentRegistered;
+                }
             }
         }
 

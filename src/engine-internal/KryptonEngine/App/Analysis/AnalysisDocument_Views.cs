@@ -36,8 +36,12 @@ namespace App.Analysis
 
             mViewControllers.Add(aHWnd, view);
 
-            mEngine.IndicatorsUpdated += this.ddnEngine_RunResultsAvailable;
-            mEngine.IoProblem += this.KUI_ConfigIOProblem;
+            // The document's own handlers: connected with the first view, as RemoveView disconnects them with the last
+            if (mViewControllers.Count == 1)
+            {
+                mEngine.IndicatorsUpdated += this.ddnEngine_RunResultsAvailable;
+                mEngine.IoProblem += this.KUI_ConfigIOProblem;
+            }
             mEngine.HelpRequested += view.ShowHelp;
             mEngine.DialogRequested += view.ShowDialog;
             view.UserRequestedAnalysis += this.AnalysisDocument_OnUIRequestedAnalysis;
@@ -50,11 +54,15 @@ namespace App.Analysis
 
             view.GetUserFocus += this.AnalysisDocument_GetUserFocus;
 
-            mRuleService.ActionRaised += KryptonUI_HighlighterUsed;
+            if (mViewControllers.Count == 1)
+                mRuleService.ActionRaised += KryptonUI_HighlighterUsed;
             view.HighlightWindowClosed += mRuleService.OnHighlightReset;
 
-            DocumentAnalyzer.Instance.Added += this.Analyzer_DocumentRegistered;
-            DocumentAnalyzer.Instance.Renamed += this.Analyzer_DocumentRegistered;
+            if (mViewControllers.Count == 1)
+            {
+                DocumentAnalyzer.Instance.Added += this.Analyzer_DocumentRegistered;
+                DocumentAnalyzer.Instance.Renamed += this.Analyzer_DocumentRegistered;
+            }
 
             this.CreatedHandlersForInAssemblyDocsAndParts();
 
