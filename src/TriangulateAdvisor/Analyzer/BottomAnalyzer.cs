@@ -124,7 +124,7 @@ namespace App.Analysis
                 {
                     StartInfo = new ProcessStartInfo
                     (Language.iGeometry_QuotationMark + this._executablePath + Language.iGeometry_QuotationMark,
-                    Language.iGeometry_Space + propertyFile.FilePath + Language.iGeometry_Space)
+                    Language.iGeometry_QuotationMark + propertyFile.FilePath + Language.iGeometry_QuotationMark)
                 };
                 process.Start();
             }
