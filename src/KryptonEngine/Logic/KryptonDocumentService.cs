@@ -830,6 +830,7 @@ namespace App.Analysis
                 }
                 else
                 {
+                    highlighter.FrameChanged -= new EventHandler<CLRTools.EventArgs<uint>>( RaiseFrameChanged );
                     highlighter.FrameChanged += new EventHandler<CLRTools.EventArgs<uint>>( RaiseFrameChanged );
 
                     highlighter.PlayAnimation( details );
@@ -1020,6 +1021,7 @@ namespace App.Analysis
                     animationAction.Terminated += new System.EventHandler( StopAnimation );
                 }
 
+                highlighter.FrameChanged -= new EventHandler<CLRTools.EventArgs<uint>>(RaiseFrameChanged);
                 highlighter.FrameChanged += new EventHandler<CLRTools.EventArgs<uint>>(RaiseFrameChanged);
 
                 highlighter.LoopAnimation( details,
