@@ -1394,6 +1394,7 @@ namespace App.Analysis
 
         public void Release()
         {
+            HaltAnimation( this, null );
             StopHighlighting( true );
 
             bool removed = instances.Remove( this );
