@@ -720,7 +720,7 @@ namespace App.Analysis
             var eventArgs = (e as EventArgs<LocationsChangeInfo>);
 
             // Update the proxy UIs accordingly
-            if (eventArgs != null && eventArgs.Value.LocationCount > 0)
+            if (eventArgs != null && eventArgs.Value.LocationCount >= 0)
             {
                 LocationsChangeInfo eventData = eventArgs.Value;
                 UpdateInjectionLocationsCount((uint)eventData.LocationCount);
