@@ -106,7 +106,7 @@ namespace App.Analysis
                 var eventName = (e as EventArgs<Krypton.PostEventName>).Value;
                 if (Krypton.PostEventName.SaveAs == eventName || (Krypton.PostEventName.Save == eventName && string.IsNullOrEmpty(((Krypton.IKryptonDoc)document).CTMFileName)))
                 {
-                    SaveFileDialog saveFileDialog1 = new SaveFileDialog();
+                    using SaveFileDialog saveFileDialog1 = new SaveFileDialog();
                     saveFileDialog1.Filter = KryptonRes.Properties.Resources.CTMFileType;
                     if (DialogResult.OK != saveFileDialog1.ShowDialog())
                     {
