@@ -14,7 +14,7 @@ internal sealed partial class ExternalViewerCommand : CommandBase
             ReportExporter theExporter = new ReportExporter(theSource);
             theExporter.Export();
 
-            Process theViewer = new Process();
+            using Process theViewer = new Process();
             theViewer.StartInfo = new ProcessStartInfo(StringDecoder.Decode(-32384366) + m_viewerPath + StringDecoder.Decode(-32384366),
                 StringDecoder.Decode(-32384358) + theExporter.GetOutputFilename() + StringDecoder.Decode(-32384366));
             theViewer.Start();
@@ -22,6 +22,7 @@ internal sealed partial class ExternalViewerCommand : CommandBase
         catch (Exception ex)
         {
             Trace.WriteLine(StringDecoder.Decode(-32384345) + ex.Message);
+            (sender as KryptonUI.IKryptonUI)?.ShowMessageBox(ex.Message, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
         }
     }
     #endregion
