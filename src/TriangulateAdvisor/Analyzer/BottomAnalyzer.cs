@@ -120,7 +120,7 @@ namespace App.Analysis
                 PropertyFileWriter propertyFile =
                     new PropertyFileWriter(new ModelDescription(_document.Model, _document.DocumentName));
                 propertyFile.Save(false);
-                var process = new Process()
+                using var process = new Process()
                 {
                     StartInfo = new ProcessStartInfo
                     (Language.iGeometry_QuotationMark + this._executablePath + Language.iGeometry_QuotationMark,
@@ -131,6 +131,7 @@ namespace App.Analysis
             catch (Exception exc)
             {
                 Trace.WriteLine(Language.iGeometry_Exception + exc.Message);
+                (aSender as KryptonUI.IKryptonUI)?.ShowMessageBox(exc.Message, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             }
         }
         #endregion
