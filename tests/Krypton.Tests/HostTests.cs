@@ -233,15 +233,22 @@ namespace Krypton.Tests
         {
             IChangeableDocument doc = AnalysisTests.Open(Box());
             var host = new Form();
+            var second = new Form();
             try
             {
                 ShowPanel(doc, host);
                 Assert.Single(host.Controls.OfType<ViewPanel>());
                 Assert.True(doc.IsKryptonUIVisible(host.Handle));
+                ShowPanel(doc, second); // the same part in a second host window
+                int updates = 0;
+                doc.Updated += (s, e) => updates++;
+                AnalysisTests.Change(doc);
+                Assert.Equal(1, updates); // the document hears the analysis queue once, however many views it has
                 doc.HideUI(host.Handle);
                 Assert.False(doc.IsKryptonUIVisible(host.Handle));
 
                 doc.RemoveView(host.Handle);
+                doc.RemoveView(second.Handle);
                 doc.GetViews(out var views);
                 Assert.Empty(views);
                 Assert.Empty(host.Controls.OfType<ViewPanel>());
@@ -249,6 +256,43 @@ namespace Krypton.Tests
             finally
             {
                 doc.Dispose();
+                host.Dispose();
+                second.Dispose();
+            }
+        }
+
+        [Fact]
+        public void FinishedPartViewReachesTheHighlighterOnceAfterTheUserSwitchesAssemblyParts()
+        {
+            string hostName = GeneralConfig.HostName;
+            ISimulationDFM sim = ISimulationDFMFactory.GetInstance("Sandbox", null, null); // the assembly's documents are the managed ones
+            var assembly = AssemblyDocHelper<object>.GetHelper(new object());
+            var highlighter = new RecordingHighlighter();
+            var host = new Form();
+            try
+            {
+                var providers = new[] { Box(), new BoxPartProvider(100, 20, 0.4, "PP", new Vertex(0, 10, 0.2)) };
+                foreach (BoxPartProvider provider in providers)
+                {
+                    provider.ParentAssembly = assembly;
+                    provider.Highlighter = highlighter;
+                    assembly.Add(provider);
+                    sim.Manage(provider.Document, provider);
+                }
+                var doc = (IChangeableDocument)sim.GetManagedDoc(providers[0].Document, providers[0]);
+                KryptonView view = ShowPanel(doc, host);
+                IIndicatorData box = view.AssemblyParts.Single(p => p.Data == doc), foil = view.AssemblyParts.Single(p => p.Data != doc);
+                foreach (IIndicatorData part in new[] { box, foil, box })
+                    view.SelectPart(part);
+                view.FinishedPartView.RequestSaveImage();
+                Assert.Equal(new[] { "SaveImage" }, highlighter.PartView);
+            }
+            finally
+            {
+                sim.Release();
+                Environment.SetEnvironmentVariable("RUNNING_DMS", null);
+                GeneralConfig.HostName = hostName;
+                assembly.Clear();
                 host.Dispose();
             }
         }
@@ -264,8 +308,9 @@ namespace Krypton.Tests
             {
                 Directory.CreateDirectory(dir);
                 Environment.CurrentDirectory = dir; // the provider's CTMFileName "Box.ctm" is relative
-                ShowPanel(doc, host); // the host's order: its view first, then the change
+                KryptonView view = ShowPanel(doc, host); // the host's order: its view first, then the change
                 AnalysisTests.Change(doc);
+                Assert.All(view.Exports, item => Assert.Null(item.Icon)); // a host's menu reads each item's icon: none has one
                 Button[] exports = PanelField(host, "mExports").Controls.OfType<Button>().ToArray();
                 // The report launcher has no analyser here; the document's save command is live once analysed.
                 Assert.Equal(new[] { ("Krypton.Simulator", false), ("Save", true), ("Save as...", true) }, exports.Select(b => (b.Text, b.Enabled)));
@@ -277,6 +322,10 @@ namespace Krypton.Tests
                     Assert.True(button.Width >= button.PreferredSize.Width, button.Text + " " + button.Width + " < " + button.PreferredSize.Width);
                     Assert.DoesNotContain(exports, other => other != button && other.Bounds.IntersectsWith(button.Bounds));
                 }
+                Directory.CreateDirectory(Path.Combine(dir, "Box.ctm")); // a folder stands where the file goes: the save fails
+                exports[1].PerformClick();
+                Assert.StartsWith(MessageBoxIcon.Error + ": ", PanelField(host, "mMessage").Text);
+                Directory.Delete(Path.Combine(dir, "Box.ctm"));
                 exports[1].PerformClick();
                 Assert.EndsWith("Box.ctm", PanelField(host, "mMessage").Text);
 

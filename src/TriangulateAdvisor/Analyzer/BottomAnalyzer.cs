@@ -76,7 +76,7 @@ namespace App.Analysis
         /// <summary>
         /// Адрес справки
         /// </summary>
-        public Uri HelpUrl { get { return new Uri("", UriKind.Absolute); } }
+        public Uri HelpUrl { get { return null; } }
         /// <summary>
         /// Возвращает псевдоним анализатора
         /// </summary>
@@ -120,17 +120,18 @@ namespace App.Analysis
                 PropertyFileWriter propertyFile =
                     new PropertyFileWriter(new ModelDescription(_document.Model, _document.DocumentName));
                 propertyFile.Save(false);
-                var process = new Process()
+                using var process = new Process()
                 {
                     StartInfo = new ProcessStartInfo
                     (Language.iGeometry_QuotationMark + this._executablePath + Language.iGeometry_QuotationMark,
-                    Language.iGeometry_Space + propertyFile.FilePath + Language.iGeometry_Space)
+                    Language.iGeometry_QuotationMark + propertyFile.FilePath + Language.iGeometry_QuotationMark)
                 };
                 process.Start();
             }
             catch (Exception exc)
             {
                 Trace.WriteLine(Language.iGeometry_Exception + exc.Message);
+                (aSender as KryptonUI.IKryptonUI)?.ShowMessageBox(exc.Message, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             }
         }
         #endregion
