@@ -70,13 +70,13 @@ namespace App.Analysis {
                         num = this.meshModel.ZOffset;
                         break;
                 }
-                if (num < 1.0) {
+                if (num < LowOffset) {
                     return 0u;
                 }
-                if (num < 15.0) {
+                if (num < MediumOffset) {
                     return 1u;
                 }
-                if (num < 30.0) {
+                if (num < HighOffset) {
                     return 2u;
                 }
                 return 3u;
@@ -84,13 +84,13 @@ namespace App.Analysis {
         }
         private uint FacetComplexity {
             get {
-                if (this.model.FacetRep.FacetsCount < 5000) {
+                if (this.model.FacetRep.FacetsCount < LowFacetCount) {
                     return 0u;
                 }
-                if (this.model.FacetRep.FacetsCount < 10000) {
+                if (this.model.FacetRep.FacetsCount < MediumFacetCount) {
                     return 1u;
                 }
-                if (this.model.FacetRep.FacetsCount < 20000) {
+                if (this.model.FacetRep.FacetsCount < HighFacetCount) {
                     return 2u;
                 }
                 return 3u;
@@ -136,7 +136,7 @@ namespace App.Analysis {
             if (this.meshModel == null || (this.model == null || this.model.Attribs == null || this.model.Attribs.BoundingBox == null || this.model.FacetRep == null)) {
                 return false;
             }
-            this.mouldBaseCost = 20000.0 * this.PartHeight + 500000.0 * this.ProjectedArea + 2500.0 * this.Complexity + 6000.0;
+            this.mouldBaseCost = HeightCostFactor * this.PartHeight + AreaCostFactor * this.ProjectedArea + ComplexityCostFactor * this.Complexity + BaseCost;
             return base.Run();
         }
         public override uint IndicatorValue {
