@@ -14,9 +14,9 @@ namespace App.Analysis {
         private const double AreaCostFactor = 500000.0;
         private const double ComplexityCostFactor = 2500.0;
         private const double BaseCost = 6000.0;
-        private const double LowOffset = 1.0;
-        private const double MediumOffset = 15.0;
-        private const double HighOffset = 30.0;
+        private const double LowUndercutPercent = 1.0;
+        private const double MediumUndercutPercent = 15.0;
+        private const double HighUndercutPercent = 30.0;
         private const int LowFacetCount = 5000;
         private const int MediumFacetCount = 10000;
         private const int HighFacetCount = 20000;
@@ -56,27 +56,27 @@ namespace App.Analysis {
         public override string Id => RuleIds.MouldBaseCost;
         public override string Description => KR.MouldBaseCostDesc;
         public override string KeyFactor => KR.MouldBaseCostKeyFactor;
-        private uint OffsetComplexity {
+        private uint UndercutComplexity {
             get {
-                double num = 0.0;
+                double undercutPercent = 0.0;
                 switch (this.meshModel.Axis) {
                     case Axis.X:
-                        num = this.meshModel.XOffset;
+                        undercutPercent = this.meshModel.XOffset;
                         break;
                     case Axis.Y:
-                        num = this.meshModel.YOffset;
+                        undercutPercent = this.meshModel.YOffset;
                         break;
                     case Axis.Z:
-                        num = this.meshModel.ZOffset;
+                        undercutPercent = this.meshModel.ZOffset;
                         break;
                 }
-                if (num < LowOffset) {
+                if (undercutPercent < LowUndercutPercent) {
                     return 0u;
                 }
-                if (num < MediumOffset) {
+                if (undercutPercent < MediumUndercutPercent) {
                     return 1u;
                 }
-                if (num < HighOffset) {
+                if (undercutPercent < HighUndercutPercent) {
                     return 2u;
                 }
                 return 3u;
@@ -96,7 +96,7 @@ namespace App.Analysis {
                 return 3u;
             }
         }
-        private uint Complexity => Math.Min(4u, this.OffsetComplexity + this.FacetComplexity);
+        private uint Complexity => Math.Min(4u, this.UndercutComplexity + this.FacetComplexity);
         public override void SetupDefaultAction() {
             var ruleActionHandler = this.DefaultAction.Execute;
             var dialogActionDetails = new DialogActionDetails(this.Name, this.GetCostDetails(), this.IndicatorValue);
