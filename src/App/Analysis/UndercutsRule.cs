@@ -71,7 +71,7 @@ namespace App.Analysis
 
 		public override string KeyFactor => Resources.UndercutsKeyFactor;
 
-		public double UndercutLength
+		public double UndercutPercent
 		{
 			get
 			{
@@ -104,7 +104,7 @@ namespace App.Analysis
 				{
 					return 0u;
 				}
-				return dataRanges.GetIndicatorVal(UndercutLength);
+				return dataRanges.GetIndicatorVal(UndercutPercent);
 			}
 		}
 
