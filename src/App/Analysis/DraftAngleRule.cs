@@ -42,7 +42,7 @@ namespace App.Analysis
             RuleActionHandler Handler = DefaultAction.Execute;
 
             //only highlight if a problem exists
-            if (!HasSteepDraft)
+            if (!HasLowDraft)
             {
                 List<KeyValuePair<String, String>> Values = new List<KeyValuePair<string, string>>();
                 Values.Add(new KeyValuePair<string, string>(Resources.NoDraftAngles, string.Empty));
@@ -102,7 +102,7 @@ namespace App.Analysis
             }
         }
 
-        public double DraftAngle
+        public double LowDraftPercent
         {
             get 
             {
@@ -111,21 +111,21 @@ namespace App.Analysis
                     return 0.0d;
                 }
 
-                double Angle = 0.0d;
+                double Percent = 0.0d;
 
                 switch (m_MeshModel.Axis)
                 {
                     case Axis.X:
-                        Angle = m_MeshModel.XScale;
+                        Percent = m_MeshModel.XScale;
                         break;
                     case Axis.Y:
-                        Angle = m_MeshModel.YScale;
+                        Percent = m_MeshModel.YScale;
                         break;
                     case Axis.Z:
-                        Angle = m_MeshModel.ZScale;
+                        Percent = m_MeshModel.ZScale;
                         break;
                 }
-                return Angle;
+                return Percent;
             }
         }
 
@@ -134,19 +134,18 @@ namespace App.Analysis
             get 
             {
                 if (m_Ranges == null) return 0;
-                return m_Ranges.GetIndicatorVal(this.DraftAngle);
+                return m_Ranges.GetIndicatorVal(this.LowDraftPercent);
             }
         }
         #endregion
 
         #region Private Methods
 
-        public bool HasSteepDraft
+        public bool HasLowDraft
         {
             get 
             {
-                double Angle = this.DraftAngle;
-                return Angle > 0.1;
+                return this.LowDraftPercent > 0.1;
             }
         }
 
