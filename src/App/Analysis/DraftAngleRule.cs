@@ -62,7 +62,7 @@ namespace App.Analysis
 
         public override bool Run()
         {
-            bool Success = base.Run();
+            base.Run();
 
             return m_MeshModel != null;
         }

@@ -48,7 +48,7 @@ namespace App.Analysis {
             this.DefaultAction.Execute = ruleActionHandler;
         }
         public override bool Run() {
-            bool result = base.Run();
+            base.Run();
             return this.meshModel != null;
         }
         

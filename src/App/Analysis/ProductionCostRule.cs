@@ -76,7 +76,7 @@ namespace App.Analysis
 
             mCycleTimeSec = mVoxelResults.InjectionTime + _meshModel.Spacing + MouldOpenTimeSeconds;
 
-            bool result = base.Run();
+            base.Run();
 
             return true;
         }

@@ -43,7 +43,7 @@ namespace App.Analysis
         
         public override bool Run()
         {
-            bool result = base.Run();
+            base.Run();
 
             return mModel?.Plastic != null;
         }

@@ -40,7 +40,7 @@ namespace App.Analysis
         
         public override bool Run()
         {
-            bool result = base.Run();
+            base.Run();
 
             return mVoxResults != null;
         }

@@ -92,7 +92,7 @@ namespace App.Analysis
 
 		public override bool Run()
 		{
-			bool result = base.Run();
+			base.Run();
 			if (meshModel == null)
 			{
 				return false;

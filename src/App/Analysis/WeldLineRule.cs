@@ -53,7 +53,7 @@ namespace App.Analysis
 
 		public override bool Run()
 		{
-			bool ok = base.Run();
+			base.Run();
 			return _meshResults != null;
 		}
 
