@@ -134,32 +134,32 @@ namespace App.Analysis
 				highlightAction.ResultType = VoxelResultType.SinkMarks;
 				highlightAction.Execute = DefaultAction.Execute;
 				Alert alert = new Alert(highlightAction);
-				List<MeshCoord> list2 = new List<MeshCoord>();
-				bool result = WallThicknessRule.ExceedsCoverageThreshold(meshModel.Centers, model.Mesh);
-				result = WallThicknessRule.ExceedsCoverageThreshold(meshModel.Corners, model.Mesh) || result;
-				result = WallThicknessRule.ExceedsCoverageThreshold(meshModel.Tangents, model.Mesh) || result;
-				IList<RuleAction> list3;
-				if (result)
+				List<MeshCoord> thickCoords = new List<MeshCoord>();
+				bool hasThickRegions = WallThicknessRule.ExceedsCoverageThreshold(meshModel.Centers, model.Mesh);
+				hasThickRegions = WallThicknessRule.ExceedsCoverageThreshold(meshModel.Corners, model.Mesh) || hasThickRegions;
+				hasThickRegions = WallThicknessRule.ExceedsCoverageThreshold(meshModel.Tangents, model.Mesh) || hasThickRegions;
+				IList<RuleAction> defaultActions;
+				if (hasThickRegions)
 				{
 					if (meshModel.Centers != null)
 					{
-						list2.AddRange(meshModel.Centers);
+						thickCoords.AddRange(meshModel.Centers);
 					}
 					if (meshModel.Corners != null)
 					{
-						list2.AddRange(meshModel.Corners);
+						thickCoords.AddRange(meshModel.Corners);
 					}
 					if (meshModel.Tangents != null)
 					{
-						list2.AddRange(meshModel.Tangents);
+						thickCoords.AddRange(meshModel.Tangents);
 					}
-					HighlightDetails details2 = new HighlightDetails(list2, model.FacetRep, model.Mesh, model.Results, model.Plastic, true);
+					HighlightDetails details2 = new HighlightDetails(thickCoords, model.FacetRep, model.Mesh, model.Results, model.Plastic, true);
 					HighlightAction highlightAction2 = new HighlightAction(this, KryptonRes.Properties.Resources.ShowRegionsTooThick, details2, KryptonRes.Properties.Resources.ShowRegionsTooThick_Tip);
 					highlightAction2.Execute = DefaultAction.Execute;
 					alert.AddAction(highlightAction2);
 				}
-				list3 = CreateDefaultAnalysisActions(this, model.FacetRep, model.Mesh, voxelResults, model.Plastic);
-				alert.AddActions(list3);
+				defaultActions = CreateDefaultAnalysisActions(this, model.FacetRep, model.Mesh, voxelResults, model.Plastic);
+				alert.AddActions(defaultActions);
 				list.Add(alert);
 				CachedAlerts = list;
 				return list;
