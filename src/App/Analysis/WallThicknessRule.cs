@@ -63,8 +63,8 @@ namespace App.Analysis
 			{
 				return false;
 			}
-			double num = (double)coords.Count / (double)(mesh.InternalVoxels + mesh.SurfaceVoxels) * 100.0;
-			return num > 1.0;
+			double coveragePercent = (double)coords.Count / (double)(mesh.InternalVoxels + mesh.SurfaceVoxels) * 100.0;
+			return coveragePercent > 1.0;
 		}
 
 		private void AddHighlightAlert(IList<ColoredMeshCoord> coords, string actionName, string tip, List<Alert> alerts)
@@ -82,11 +82,9 @@ namespace App.Analysis
 
 		public override void SetupDefaultAction()
 		{
-			string description = Resources.WallThickness;
-			string description2 = Resources.WallThicknessDesc;
 			RuleActionHandler execute = DefaultAction.Execute;
 			HighlightDetails details = new HighlightDetails(model.FacetRep, model.Mesh, voxelResults, model.Plastic);
-			DefaultAction = new ShowAnalysisResultsAction(this, details, VoxelResultType.WallThickness, description, description2);
+			DefaultAction = new ShowAnalysisResultsAction(this, details, VoxelResultType.WallThickness, Resources.WallThickness, Resources.WallThicknessDesc);
 			DefaultAction.Execute = execute;
 		}
 
@@ -171,28 +169,28 @@ namespace App.Analysis
 					return CachedAlerts;
 				}
 				List<Alert> list = new List<Alert>();
-				List<ColoredMeshCoord> list2 = new List<ColoredMeshCoord>();
+				List<ColoredMeshCoord> regions = new List<ColoredMeshCoord>();
 				if (ExceedsCoverageThreshold(meshModel.Edges, model.Mesh))
 				{
-					list2.Add(new ColoredMeshCoord(meshModel.Edges, DefectColorScheme.Type2));
-					AddHighlightAlert(list2, Resources.WallThickAction_TooThin, Resources.WallThickTip_TooThin, list);
+					regions.Add(new ColoredMeshCoord(meshModel.Edges, DefectColorScheme.Type2));
+					AddHighlightAlert(regions, Resources.WallThickAction_TooThin, Resources.WallThickTip_TooThin, list);
 				}
 				else if (ExceedsCoverageThreshold(meshModel.Centers, model.Mesh))
 				{
-					list2.Add(new ColoredMeshCoord(meshModel.Centers, DefectColorScheme.Type3));
-					AddHighlightAlert(list2, Resources.WallThickAction_TooThick, Resources.WallThickTip_TooThick, list);
+					regions.Add(new ColoredMeshCoord(meshModel.Centers, DefectColorScheme.Type3));
+					AddHighlightAlert(regions, Resources.WallThickAction_TooThick, Resources.WallThickTip_TooThick, list);
 				}
 				else if (ExceedsCoverageThreshold(meshModel.Uvs, model.Mesh) || ExceedsCoverageThreshold(meshModel.Corners, model.Mesh))
 				{
 					if (ExceedsCoverageThreshold(meshModel.Uvs, model.Mesh))
 					{
-						list2.Add(new ColoredMeshCoord(meshModel.Uvs, DefectColorScheme.Type2));
+						regions.Add(new ColoredMeshCoord(meshModel.Uvs, DefectColorScheme.Type2));
 					}
 					if (ExceedsCoverageThreshold(meshModel.Corners, model.Mesh))
 					{
-						list2.Add(new ColoredMeshCoord(meshModel.Corners, DefectColorScheme.Type3));
+						regions.Add(new ColoredMeshCoord(meshModel.Corners, DefectColorScheme.Type3));
 					}
-					AddHighlightAlert(list2, Resources.WallThickAction_LargeVariation, Resources.WallThickTip_LargeVariation, list);
+					AddHighlightAlert(regions, Resources.WallThickAction_LargeVariation, Resources.WallThickTip_LargeVariation, list);
 				}
 				CachedAlerts = list;
 				return list;
