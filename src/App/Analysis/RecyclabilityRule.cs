@@ -33,7 +33,7 @@ namespace App.Analysis
             RuleActionHandler ruleActionHandler = DefaultAction.Execute;
 
             var details = new List<KeyValuePair<string, string>>();
-            details.Add(GetRecyclibilityFormattedDetail());
+            details.Add(GetRecyclabilityFormattedDetail());
             
             var dialogActionDetails = new DialogActionDetails(Resources.Recyclability, details, IndicatorValue);
 
@@ -104,19 +104,19 @@ namespace App.Analysis
             }
         }
 
-        KeyValuePair<string, string> GetRecyclibilityFormattedDetail()
+        KeyValuePair<string, string> GetRecyclabilityFormattedDetail()
         {
-            string estimatedSlipValue = Resources.VeryHigh;
+            string recyclabilityLevel = Resources.VeryHigh;
             if (IndicatorValue <= (uint)60 * 10 / 30)
-                estimatedSlipValue = Resources.VeryLow;
+                recyclabilityLevel = Resources.VeryLow;
             else if (IndicatorValue <= (uint)60 * 20 / 30)
-                estimatedSlipValue = Resources.Low;
+                recyclabilityLevel = Resources.Low;
             else if (IndicatorValue <= (uint)60 * 30 / 30)
-                estimatedSlipValue = Resources.Med;
+                recyclabilityLevel = Resources.Med;
             else if (IndicatorValue <= (uint)60 * 40 / 30)
-                estimatedSlipValue = Resources.High;
+                recyclabilityLevel = Resources.High;
 
-            return new KeyValuePair<string, string>(Resources.PartRecyclability, estimatedSlipValue);
+            return new KeyValuePair<string, string>(Resources.PartRecyclability, recyclabilityLevel);
         }
 
         public override bool HasAlerts
@@ -141,7 +141,7 @@ namespace App.Analysis
                     return CachedAlerts;
 
                 var detailsList = new List<KeyValuePair<string, string>>();
-                detailsList.Add(GetRecyclibilityFormattedDetail());
+                detailsList.Add(GetRecyclabilityFormattedDetail());
 
                 var dialogActionDetails = new DialogActionDetails(Resources.Recyclability, detailsList, IndicatorValue);
 
