@@ -62,9 +62,9 @@ namespace App.Analysis
                 || m_Model.Plastic.CreationEnergy <= 0)
             { return false; }
 
-            double ConstantMultiplier = m_Model.Plastic.CreationEnergy + Weight_Energy();
+            double EnergyPerMass = m_Model.Plastic.CreationEnergy + ProcessingEnergyWeight();
 
-            m_EmbodiedEnergy = ConstantMultiplier * m_Model.Attribs.Volume * m_Model.Plastic.SolidDensity;
+            m_EmbodiedEnergy = EnergyPerMass * m_Model.Attribs.Volume * m_Model.Plastic.SolidDensity;
 
             return IsValid();
         }
@@ -146,7 +146,7 @@ namespace App.Analysis
             }
         }
 
-        private double Weight_Energy()
+        private double ProcessingEnergyWeight()
         {
             switch (m_Model.Plastic.ProcessingEnergy)
             {
