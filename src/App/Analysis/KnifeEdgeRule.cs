@@ -64,9 +64,9 @@ namespace App.Analysis {
                 if (this.meshModel.Bounds == null) {
                     return 0.0;
                 }
-                var num = this.meshModel.Bounds.Count / (double)this.model.Mesh.SurfaceVoxels;
-                if (num * 100.0 > 0.01) {
-                    return num * 100.0;
+                var sharpEdgeShare = this.meshModel.Bounds.Count / (double)this.model.Mesh.SurfaceVoxels;
+                if (sharpEdgeShare * 100.0 > 0.01) {
+                    return sharpEdgeShare * 100.0;
                 }
                 return 0.0;
             }
