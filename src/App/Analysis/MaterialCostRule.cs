@@ -48,8 +48,8 @@ namespace App.Analysis {
             if (this.model.Plastic == null || (this.model.Plastic.Cost <= 0.0 || this.model.Plastic.SolidDensity <= 0.0)) {
                 return false;
             }
-            var num = this.model.Attribs.Volume * (1.0 + 0.1 * this.model.NumberOfInjectionLocations) * this.model.Plastic.SolidDensity;
-            this.materialCost = this.model.Plastic.Cost * num;
+            var shotMass = this.model.Attribs.Volume * (1.0 + 0.1 * this.model.NumberOfInjectionLocations) * this.model.Plastic.SolidDensity;
+            this.materialCost = this.model.Plastic.Cost * shotMass;
             return base.Run();
         }
         public override string Name => KR.MaterialCost;
