@@ -127,12 +127,12 @@ namespace App.Analysis
                 var alerts = new List<Alert>();
 
                 HighlightDetails highlightDetails = new HighlightDetails(m_model.FacetRep, m_model.Mesh, m_model.Results, m_model.Plastic);
-                HighlightAction anyAction = new HighlightAction(this, Resources.ShortShot, highlightDetails, KryptonRes.Properties.Resources.ShortShot_Tip);
+                HighlightAction unfilledAction = new HighlightAction(this, Resources.ShortShot, highlightDetails, KryptonRes.Properties.Resources.ShortShot_Tip);
 
-                anyAction.ResultType = VoxelResultType.UnfilledRegions;
-                anyAction.Execute = DefaultAction.Execute;
+                unfilledAction.ResultType = VoxelResultType.UnfilledRegions;
+                unfilledAction.Execute = DefaultAction.Execute;
 
-                var alert = new Alert(anyAction);
+                var alert = new Alert(unfilledAction);
                 var coordinates = new List<MeshCoord>();
 
                 var hasRegions = WallThicknessRule.ExceedsCoverageThreshold(mMeshModel.Edges, m_model.Mesh);
