@@ -20,7 +20,6 @@ namespace App.Analysis
             if (DataRangeManager.GetManager().TryGetRange(Id, out ranges))
             {
                 mDataRanges = ranges;
-                ranges = null;
             }
             else
             {
