@@ -124,22 +124,22 @@ namespace Krypton.Rules
         public static IList<RuleAction> CreateDefaultAnalysisActions(IRuleBase aRule, FacetedRep aFacetRep, 
             IVoxelMesh aMesh, IVoxelMeshResults aResults, Material.Plastic aPlastic)
         {
-            List<RuleAction> Actions = new List<RuleAction>();
+            List<RuleAction> actions = new List<RuleAction>();
 
-            AdjustInjectionLocationsAction Location = new AdjustInjectionLocationsAction(aRule, 
+            AdjustInjectionLocationsAction adjustLocationsAction = new AdjustInjectionLocationsAction(aRule, 
                 Resources.AdjustInjectionLocationAction, 
                 Resources.AdjustInjectionLocation_Tip);
-            Location.Execute = aRule.DefaultAction.Execute;
-            Actions.Add(Location);
+            adjustLocationsAction.Execute = aRule.DefaultAction.Execute;
+            actions.Add(adjustLocationsAction);
 
-            HighlightDetails Details = new HighlightDetails(aFacetRep, aMesh, aResults, aPlastic);
-            AnimationAction Action = new AnimationAction(aRule, Details, VoxelResultType.Fill,
+            HighlightDetails details = new HighlightDetails(aFacetRep, aMesh, aResults, aPlastic);
+            AnimationAction animationAction = new AnimationAction(aRule, details, VoxelResultType.Fill,
                 Resources.Animation,
                 Resources.Animation_Tip);
-            Action.Execute = aRule.DefaultAction.Execute;
-            Actions.Add(Action);
+            animationAction.Execute = aRule.DefaultAction.Execute;
+            actions.Add(animationAction);
 
-            return Actions;
+            return actions;
         }
         #endregion
 
