@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using XmlString = System.String;
 
 namespace Krypton.Rules
 {
