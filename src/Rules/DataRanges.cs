@@ -22,12 +22,12 @@ namespace Krypton.Rules
         }
         public UInt32 GetIndicatorVal(Double aRuleValue)
         {
-            foreach (DataRange iR in this)
+            foreach (DataRange range in this)
             {
-                if (iR.Min <= aRuleValue)
+                if (range.Min <= aRuleValue)
                 {
-                    if (iR.Max >= aRuleValue)
-                        return iR.IndicatorVal;
+                    if (range.Max >= aRuleValue)
+                        return range.IndicatorVal;
                 }
             }
             return Default;
@@ -39,14 +39,14 @@ namespace Krypton.Rules
             if (this.Count == 0) return;
             aMin = Double.MaxValue;
             aMax = Double.MinValue;
-            foreach (var ir in this)
+            foreach (var range in this)
             {
-                if (ir.Min < aMin)
-                    if (ir.Min != 0 || aIncludeZero)
-                        aMin = ir.Min;
-                if(ir.Max > aMax)
-                    if (ir.Max != 0 || aIncludeZero)
-                        aMax = ir.Max;
+                if (range.Min < aMin)
+                    if (range.Min != 0 || aIncludeZero)
+                        aMin = range.Min;
+                if(range.Max > aMax)
+                    if (range.Max != 0 || aIncludeZero)
+                        aMax = range.Max;
             }
         }
 
