@@ -73,7 +73,7 @@ namespace Krypton.Rules
         return file;
       }
 
-      DirectoryInfo di = Directory.CreateDirectory(Path.GetDirectoryName(file));
+      Directory.CreateDirectory(Path.GetDirectoryName(file));
       File.Create(file).Close();
       return file;
     }
@@ -374,7 +374,7 @@ namespace Krypton.Rules
         {
           if (processingNode.Name == kRuleIdMaxPressureDrop)
           {
-            bool bResult = Extract(processingNode, ref mMaxPressureDrop);
+            Extract(processingNode, ref mMaxPressureDrop);
             return;
           }
         }
@@ -550,7 +550,7 @@ namespace Krypton.Rules
       XmlElement dataRanges = aDoc.CreateElement(kDataRangesNode);
       XmlAttribute ruleIdAttr = aDoc.CreateAttribute(kRuleIdAttr);
       ruleIdAttr.Value = aRuleId;
-      XmlAttribute ruleIdAttrAdded = dataRanges.Attributes.Append(ruleIdAttr);
+      dataRanges.Attributes.Append(ruleIdAttr);
       aDoc.DocumentElement.AppendChild(dataRanges);
       return dataRanges;
     }
@@ -565,7 +565,7 @@ namespace Krypton.Rules
         while (dataRangesNode.ChildNodes.Count > 0)
         {
           // remove child
-          XmlNode removed = dataRangesNode.RemoveChild(dataRangesNode.ChildNodes[0]);
+          dataRangesNode.RemoveChild(dataRangesNode.ChildNodes[0]);
         }
       }
 
@@ -587,8 +587,6 @@ namespace Krypton.Rules
 
       foreach (DataRange child in aRange)
       {
-        Dictionary<string, object> dic = new Dictionary<string, object>();
-
         XmlElement irange = aDoc.CreateElement(kRangeNode);
         XmlAttribute minAttr = aDoc.CreateAttribute(kMinAttr);
         XmlAttribute maxAttr = aDoc.CreateAttribute(kMaxAttr);
@@ -597,15 +595,11 @@ namespace Krypton.Rules
         maxAttr.Value = ToString(child.Max);
         valAttr.Value = child.IndicatorVal.ToString();
 
-        XmlAttribute minAttrAdded = irange.Attributes.Append(minAttr);
-        XmlAttribute maxAttrAdded = irange.Attributes.Append(maxAttr);
-        XmlAttribute valAttrAdded = irange.Attributes.Append(valAttr);
+        irange.Attributes.Append(minAttr);
+        irange.Attributes.Append(maxAttr);
+        irange.Attributes.Append(valAttr);
 
-        dic.Add(kMinAttr, child.Min);
-        dic.Add(kMaxAttr, child.Max);
-        dic.Add(kValAttr, child.IndicatorVal);
-
-        XmlNode addedNode = aDataRangesNode.AppendChild(irange);
+        aDataRangesNode.AppendChild(irange);
       }
     }
 
