@@ -147,7 +147,7 @@ namespace Krypton.Rules
     private void LoadRanges()
     {
       XmlDocument doc = LoadConfigDoc();
-      LoadDefaults(doc);
+      LoadDataRanges(doc);
       LoadMaxPressureDrop(doc);
       LoadProcessingWeights(doc);
     }
@@ -415,7 +415,7 @@ namespace Krypton.Rules
       catch {}
     }
 
-    private void LoadDefaults(XmlDocument aDoc)
+    private void LoadDataRanges(XmlDocument aDoc)
     {
       if (aDoc == null)
       {
