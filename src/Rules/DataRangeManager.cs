@@ -587,7 +587,7 @@ namespace Krypton.Rules
 
       foreach (DataRange child in aRange)
       {
-        XmlElement irange = aDoc.CreateElement(kRangeNode);
+        XmlElement rangeElement = aDoc.CreateElement(kRangeNode);
         XmlAttribute minAttr = aDoc.CreateAttribute(kMinAttr);
         XmlAttribute maxAttr = aDoc.CreateAttribute(kMaxAttr);
         XmlAttribute valAttr = aDoc.CreateAttribute(kValAttr);
@@ -595,11 +595,11 @@ namespace Krypton.Rules
         maxAttr.Value = ToString(child.Max);
         valAttr.Value = child.IndicatorVal.ToString();
 
-        irange.Attributes.Append(minAttr);
-        irange.Attributes.Append(maxAttr);
-        irange.Attributes.Append(valAttr);
+        rangeElement.Attributes.Append(minAttr);
+        rangeElement.Attributes.Append(maxAttr);
+        rangeElement.Attributes.Append(valAttr);
 
-        aDataRangesNode.AppendChild(irange);
+        aDataRangesNode.AppendChild(rangeElement);
       }
     }
 
