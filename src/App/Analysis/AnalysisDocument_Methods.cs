@@ -862,7 +862,7 @@ namespace App.Analysis
                 if (mViewControllers.Count < 1)
                 {
                     DocumentAnalyzer.Instance.Added -= this.Analyzer_DocumentRegistered;
-                    DocumentAnalyzer.Instance.Renamed -= this.Analyzer_DocumentRegistered;
+                    DocumentAnalyzer.Instance.Ignored -= this.Analyzer_DocumentRegistered;
                 }
             }
         }

@@ -123,31 +123,31 @@ namespace App.Analysis
             }
         }
 
-        event Action<DocumentChange> _eventRenamed = null;
-        public event Action<DocumentChange> Renamed
+        event Action<DocumentChange> _eventIgnored = null;
+        public event Action<DocumentChange> Ignored
         {
             add
             {
-                Action<DocumentChange> a = _eventRenamed;
+                Action<DocumentChange> a = _eventIgnored;
                 Action<DocumentChange> b;
                 do
                 {
                     b = a;
                     Action<DocumentChange> c = (Action<DocumentChange>)Delegate.Combine(b, value);
-                    a = System.Threading.Interlocked.CompareExchange(ref _eventRenamed, c, b);
+                    a = System.Threading.Interlocked.CompareExchange(ref _eventIgnored, c, b);
                 }
                 while (a != b);
             }
 
             remove
             {
-                Action<DocumentChange> a = _eventRenamed;
+                Action<DocumentChange> a = _eventIgnored;
                 Action<DocumentChange> b;
                 do
                 {
                     b = a;
                     Action<DocumentChange> c = (Action<DocumentChange>)Delegate.Remove(b, value);
-                    a = System.Threading.Interlocked.CompareExchange(ref _eventRenamed, c, b);
+                    a = System.Threading.Interlocked.CompareExchange(ref _eventIgnored, c, b);
                 }
                 while (a != b);
             }
@@ -155,7 +155,7 @@ namespace App.Analysis
 
         object _lock = new object();
         Queue<DocumentChange> _queue = new Queue<DocumentChange>();
-        List<DocumentChange> _tasks = new List<DocumentChange>();
+        List<DocumentChange> _ignoredTasks = new List<DocumentChange>();
 
         AutoResetEvent _event = new System.Threading.AutoResetEvent(false);
         readonly bool bUseAnalysisThread = GeneralConfig.UseAnalysisThread;
@@ -185,7 +185,7 @@ namespace App.Analysis
         {
             if (ForceIgnore(analysisTask))
             {
-                OnAdded(analysisTask);
+                OnIgnored(analysisTask);
 
                 return;
             }
@@ -209,7 +209,7 @@ namespace App.Analysis
                 }
             }
 
-            OnProcessed(analysisTask);
+            OnAdded(analysisTask);
         }
         public void Unregister(IChangeableDocument dataProvider)
         {
@@ -251,7 +251,7 @@ namespace App.Analysis
                 _queue = queue;
             }
 
-            OnProcessed(analysisTask);
+            OnAdded(analysisTask);
         }
         void HandleDocumentDisposed(object sender, EventArgs e)
         {
@@ -375,7 +375,7 @@ namespace App.Analysis
             }
         }
 
-        public bool Remove(IChangeableDocument dataProvider)
+        public bool IsIgnored(IChangeableDocument dataProvider)
         {
             Predicate<DocumentChange> predicate = (analysisTask) =>
             {
@@ -384,7 +384,7 @@ namespace App.Analysis
 
             lock (_lock)
             {
-                return _tasks.Find(predicate) != null;
+                return _ignoredTasks.Find(predicate) != null;
             }
         }
 
@@ -393,21 +393,21 @@ namespace App.Analysis
             lock (_lock)
             {
                 if (false == Contains(dataProvider))
-                    return Remove(dataProvider);
+                    return IsIgnored(dataProvider);
                 return true;
             }
         }
 
-        protected virtual void OnProcessed(DocumentChange analysisTask)
+        protected virtual void OnAdded(DocumentChange analysisTask)
         {
-            Predicate<DocumentChange> predicate = (ananlysisTask) =>
+            Predicate<DocumentChange> predicate = (ignoredTask) =>
             {
-                return object.ReferenceEquals(ananlysisTask.Document, analysisTask.Document);
+                return object.ReferenceEquals(ignoredTask.Document, analysisTask.Document);
             };
 
             lock (_lock)
             {
-                _tasks.RemoveAll(predicate);
+                _ignoredTasks.RemoveAll(predicate);
             }
 
             if (_eventAdded != null)
@@ -423,15 +423,15 @@ namespace App.Analysis
             if (_eventRemoved != null)
                 _eventRemoved(analysisTask);
         }
-        protected virtual void OnAdded(DocumentChange analysisTask)
+        protected virtual void OnIgnored(DocumentChange analysisTask)
         {
             lock (_lock)
             {
-                _tasks.Add(analysisTask);
+                _ignoredTasks.Add(analysisTask);
             }
 
-            if (_eventRenamed != null)
-                _eventRenamed(analysisTask);
+            if (_eventIgnored != null)
+                _eventIgnored(analysisTask);
         }
         protected virtual void OnStarted(DocumentChange analysisTask)
         {

@@ -9,13 +9,13 @@ namespace App.Analysis
     event Action<DocumentChange> Added;
     event Action<DocumentChange> Removed;
     event Action<DocumentChange> Cleared;
-    event Action<DocumentChange> Renamed;
+    event Action<DocumentChange> Ignored;
     void Register(IChangeableDocument document, DocumentChangeType changeType);
     void Register(DocumentChange change);
     void Unregister(IChangeableDocument document);
     DocumentChange[] Documents { get; }
     bool Contains(IChangeableDocument document);
-    bool Remove(IChangeableDocument document);
+    bool IsIgnored(IChangeableDocument document);
     bool IsRegistered(IChangeableDocument document);
     void Clear();
   }
