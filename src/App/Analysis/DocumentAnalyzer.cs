@@ -157,7 +157,7 @@ namespace App.Analysis
         Queue<DocumentChange> _queue = new Queue<DocumentChange>();
         List<DocumentChange> _ignoredTasks = new List<DocumentChange>();
 
-        AutoResetEvent _event = new System.Threading.AutoResetEvent(false);
+        AutoResetEvent _taskQueued = new System.Threading.AutoResetEvent(false);
         readonly bool bUseAnalysisThread = GeneralConfig.UseAnalysisThread;
 
         private DocumentAnalyzer()
@@ -177,9 +177,9 @@ namespace App.Analysis
             _backgroundWorker.RunWorkerAsync(ThreadHelper.CurrentUICulture);
         }
 
-        public void Register(IChangeableDocument dataProvider, DocumentChangeType documentChangeType)
+        public void Register(IChangeableDocument document, DocumentChangeType documentChangeType)
         {
-            Register(new DocumentChange(dataProvider, documentChangeType));
+            Register(new DocumentChange(document, documentChangeType));
         }
         public void Register(DocumentChange analysisTask)
         {
@@ -211,17 +211,17 @@ namespace App.Analysis
 
             OnAdded(analysisTask);
         }
-        public void Unregister(IChangeableDocument dataProvider)
+        public void Unregister(IChangeableDocument document)
         {
-            DocumentChange analysisTask = new DocumentChange(dataProvider, DocumentChangeType.Removed);
+            DocumentChange analysisTask = new DocumentChange(document, DocumentChangeType.Removed);
             analysisTask.IsSynced = true;
 
-            bool bDataProviderIsInAnotherTask = false;
+            bool bDocumentIsInAnotherTask = false;
             lock (_lock)
             {
                 Queue<DocumentChange> queue = new Queue<DocumentChange>();
 
-                bool bTasksToIgnoreLeft = false;
+                bool bAnalysisTaskQueued = false;
                 while (_queue.Count > 0)
                 {
                     DocumentChange checkAnalysisTask = _queue.Dequeue();
@@ -229,23 +229,23 @@ namespace App.Analysis
                         queue.Enqueue(checkAnalysisTask);
                     else
                     {
-                        if (false == bTasksToIgnoreLeft)
+                        if (false == bAnalysisTaskQueued)
                         {
                             queue.Enqueue(analysisTask);
-                            bTasksToIgnoreLeft = true;
+                            bAnalysisTaskQueued = true;
                         }
 
                         if (false == object.ReferenceEquals(checkAnalysisTask.Document, analysisTask.Document))
                             queue.Enqueue(checkAnalysisTask);
                         else
-                            bDataProviderIsInAnotherTask = true;
+                            bDocumentIsInAnotherTask = true;
                     }
                 }
 
-                if (false == bTasksToIgnoreLeft)
+                if (false == bAnalysisTaskQueued)
                     queue.Enqueue(analysisTask);
 
-                if (false == bDataProviderIsInAnotherTask)
+                if (false == bDocumentIsInAnotherTask)
                     analysisTask.Document.PostDisposed += HandleDocumentDisposed;
 
                 _queue = queue;
@@ -305,7 +305,7 @@ namespace App.Analysis
 
                 if (null == analysisTask)
                 {
-                    _event.WaitOne();
+                    _taskQueued.WaitOne();
                     continue;
                 }
 
@@ -359,13 +359,13 @@ namespace App.Analysis
             }
         }
 
-        public bool Contains(IChangeableDocument dataProvider)
+        public bool Contains(IChangeableDocument document)
         {
             lock (_lock)
             {
                 foreach (DocumentChange analysisTask in _queue)
                 {
-                    if (object.ReferenceEquals(analysisTask.Document, dataProvider))
+                    if (object.ReferenceEquals(analysisTask.Document, document))
                     {
                         if (false == analysisTask.IsHandled)
                             return true;
@@ -375,11 +375,11 @@ namespace App.Analysis
             }
         }
 
-        public bool IsIgnored(IChangeableDocument dataProvider)
+        public bool IsIgnored(IChangeableDocument document)
         {
             Predicate<DocumentChange> predicate = (analysisTask) =>
             {
-                return object.ReferenceEquals(analysisTask.Document, dataProvider);
+                return object.ReferenceEquals(analysisTask.Document, document);
             };
 
             lock (_lock)
@@ -388,12 +388,12 @@ namespace App.Analysis
             }
         }
 
-        public bool IsRegistered(IChangeableDocument dataProvider)
+        public bool IsRegistered(IChangeableDocument document)
         {
             lock (_lock)
             {
-                if (false == Contains(dataProvider))
-                    return IsIgnored(dataProvider);
+                if (false == Contains(document))
+                    return IsIgnored(document);
                 return true;
             }
         }
@@ -414,7 +414,7 @@ namespace App.Analysis
                 _eventAdded(analysisTask);
 
             if (bUseAnalysisThread)
-                _event.Set();
+                _taskQueued.Set();
             else
                 BackgroundWorkerHandler(new DoWorkEventArgs(ThreadHelper.CurrentUICulture));
         }
