@@ -358,11 +358,11 @@ namespace App.Analysis
 
                     if (loopCount == 0)
                     {
-                        this.mEngine.RunningChanged += this.mRuleService_ShowPullLocationsActioned;
-                        this.mEngine.Started += this.mRuleService_AddLocationsActioned;
-                        this.mEngine.Finished += this.mRuleService_ResetActioned;
-                        this.mEngine.Failed += this.mRuleService_ClickActioned;
-                        this.mEngine.Cancelled += this.mRuleService_DoneActioned;
+                        this.mEngine.RunningChanged += this.Engine_ShowInjectionLocationsRequested;
+                        this.mEngine.Started += this.Engine_AddInjectionLocationsRequested;
+                        this.mEngine.Finished += this.Engine_RemoveInjectionLocationsRequested;
+                        this.mEngine.Failed += this.Engine_MoveInjectionLocationsRequested;
+                        this.mEngine.Cancelled += this.Engine_InjectionLocationsDone;
                         interactor.LocationsChanged += this.Interactor_LocationsChanged;
                         interactor.UserCancelled += this.Interactor_UserCancelled;
 
@@ -382,7 +382,7 @@ namespace App.Analysis
                                 ui.InjectionLocationsProxy.ResponseCADUndoRedo;
                         }
 
-                        AnalysisCompleted += this.mHandleInjectionLocationsSync;
+                        AnalysisCompleted += this.HandleInjectionLocationsSync;
                     }
                 }
 
@@ -398,7 +398,7 @@ namespace App.Analysis
                         this.mEngine.Closing += this.mRuleService.OnHaltRequested;
                     }
 
-                    this.mEngine.AnimationRequested += this.mRuleService_MessageHideActioned;
+                    this.mEngine.AnimationRequested += this.Engine_AnimationToolbarToggleRequested;
                     this.mRuleService.AnimationFinished += animateProxy.FinishAnimation;
                     this.mRuleService.FrameChanged += animateProxy.SetLastFrame;
 
@@ -430,8 +430,8 @@ namespace App.Analysis
         /// <summary>
         /// Handles the request to toggle the animation toolbar
         /// </summary>
-        /// <param name="messageBoxInfo"></param>
-        private void mRuleService_MessageHideActioned(RuleActionEventArgs messageBoxInfo)
+        /// <param name="e"></param>
+        private void Engine_AnimationToolbarToggleRequested(RuleActionEventArgs e)
         {
             foreach( IKryptonUI ui in this.mViewControllers.Values)
             {
@@ -442,7 +442,7 @@ namespace App.Analysis
         /// <summary>
         /// Passes the rules of the finished analysis on to the injection location interactor
         /// </summary>
-        private void mHandleInjectionLocationsSync(object sender, EventArgs e)
+        private void HandleInjectionLocationsSync(object sender, EventArgs e)
         {
             if (this.mDataProvider == null)
             {
@@ -481,11 +481,11 @@ namespace App.Analysis
                 if (interactor != null && proxy != null)
                 {
                     this.mEngine.InjectionAdjustRequested -= ui.ShowInjectionLocationsToolbar;
-                    this.mEngine.RunningChanged -= this.mRuleService_ShowPullLocationsActioned;
-                    this.mEngine.Started -= this.mRuleService_AddLocationsActioned;
-                    this.mEngine.Finished -= this.mRuleService_ResetActioned;
-                    this.mEngine.Failed -= this.mRuleService_ClickActioned;
-                    this.mEngine.Cancelled -= this.mRuleService_DoneActioned;
+                    this.mEngine.RunningChanged -= this.Engine_ShowInjectionLocationsRequested;
+                    this.mEngine.Started -= this.Engine_AddInjectionLocationsRequested;
+                    this.mEngine.Finished -= this.Engine_RemoveInjectionLocationsRequested;
+                    this.mEngine.Failed -= this.Engine_MoveInjectionLocationsRequested;
+                    this.mEngine.Cancelled -= this.Engine_InjectionLocationsDone;
                     interactor.LocationsChanged -= this.Interactor_LocationsChanged;
                     interactor.UserCancelled -= this.Interactor_UserCancelled;
 
@@ -502,7 +502,7 @@ namespace App.Analysis
                         tm.InjectionLocationModeChanged -=
                             ui.InjectionLocationsProxy.ResponseCADUndoRedo;
                     }
-                    AnalysisCompleted -= this.mHandleInjectionLocationsSync;
+                    AnalysisCompleted -= this.HandleInjectionLocationsSync;
                 }
 
                 IAnimateProxy animateProxy = ui.AnimateProxy;
@@ -513,7 +513,7 @@ namespace App.Analysis
                     this.mEngine.AnimationStopped -= this.mRuleService.OnStopRequested;
                     this.mEngine.ControlColorChanged -= this.mRuleService.OnLoopRequested;
                     this.mEngine.Closing -= this.mRuleService.OnHaltRequested;
-                    this.mEngine.AnimationRequested -= this.mRuleService_MessageHideActioned;
+                    this.mEngine.AnimationRequested -= this.Engine_AnimationToolbarToggleRequested;
                     this.mRuleService.AnimationFinished -= animateProxy.FinishAnimation;
                     this.mRuleService.FrameChanged -= animateProxy.SetLastFrame;
 
@@ -606,7 +606,7 @@ namespace App.Analysis
                 ui.HighlighterUsed(mEngine.Document, e.Value);
         }
 
-        private void KUI_ConfigIOProblem(object sender, string e)
+        private void Engine_IoProblem(object sender, string e)
         {
             foreach (IKryptonUI ui in mViewControllers.Values)
             {
@@ -615,7 +615,7 @@ namespace App.Analysis
             }
         }
 
-        private void ddnEngine_RunResultsAvailable(MouldAnalyzer sender, IIndicatorData results)
+        private void Engine_IndicatorsUpdated(MouldAnalyzer sender, IIndicatorData results)
         {
             foreach (IKryptonUI ui in mViewControllers.Values)
                 ui.SetRunResults(results);
@@ -743,33 +743,33 @@ namespace App.Analysis
             DocumentChanged( changeType);
         }
 
-        private void mRuleService_DoneActioned(object sender, EventArgs e)
+        private void Engine_InjectionLocationsDone(object sender, EventArgs e)
         {
             this.mDataProvider.GetInjectionLocationInteractor().Finish();
         }
 
-        private void mRuleService_ClickActioned(object sender, EventArgs e)
+        private void Engine_MoveInjectionLocationsRequested(object sender, EventArgs e)
         {
             IInjectionLocationInteractor interactor = this.mDataProvider.GetInjectionLocationInteractor();
             interactor.Finish();//Will send a LocationsChanged event only if necessary.
             interactor.MoveInjectionLocations();
         }
 
-        private void mRuleService_ResetActioned(object sender, EventArgs e)
+        private void Engine_RemoveInjectionLocationsRequested(object sender, EventArgs e)
         {
             IInjectionLocationInteractor interactor = this.mDataProvider.GetInjectionLocationInteractor();
             interactor.Finish();//Will send a LocationsChanged event only if necessary.
             interactor.RemoveInjectionLocations();
         }
 
-        private void mRuleService_AddLocationsActioned(object sender, EventArgs e)
+        private void Engine_AddInjectionLocationsRequested(object sender, EventArgs e)
         {
             IInjectionLocationInteractor interactor = this.mDataProvider.GetInjectionLocationInteractor();
             interactor.Finish();//Will send a LocationsChanged event only if necessary.
             interactor.AddInjectionLocations();
         }
 
-        private void mRuleService_ShowPullLocationsActioned(object sender, EventArgs<bool> e)
+        private void Engine_ShowInjectionLocationsRequested(object sender, EventArgs<bool> e)
         {
             Tuple<Vertex[], Vertex[], Vertex[], Vertex[]> locations = this.mDataProvider.GetInjectionLocations();
             if (this.mEngine != null &&
@@ -836,8 +836,8 @@ namespace App.Analysis
 
                 if (mViewControllers.Count < 1)
                 {
-                    mEngine.IndicatorsUpdated -= this.ddnEngine_RunResultsAvailable;
-                    mEngine.IoProblem -= this.KUI_ConfigIOProblem;
+                    mEngine.IndicatorsUpdated -= this.Engine_IndicatorsUpdated;
+                    mEngine.IoProblem -= this.Engine_IoProblem;
                 }
                 mEngine.HelpRequested -= view.ShowHelp;
                 mEngine.DialogRequested -= view.ShowDialog;

@@ -39,8 +39,8 @@ namespace App.Analysis
             // The document's own handlers: connected with the first view, as RemoveView disconnects them with the last
             if (mViewControllers.Count == 1)
             {
-                mEngine.IndicatorsUpdated += this.ddnEngine_RunResultsAvailable;
-                mEngine.IoProblem += this.KUI_ConfigIOProblem;
+                mEngine.IndicatorsUpdated += this.Engine_IndicatorsUpdated;
+                mEngine.IoProblem += this.Engine_IoProblem;
             }
             mEngine.HelpRequested += view.ShowHelp;
             mEngine.DialogRequested += view.ShowDialog;
