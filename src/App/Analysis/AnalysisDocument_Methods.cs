@@ -549,7 +549,7 @@ namespace App.Analysis
             AddView(aView, IntPtr.Zero, aBypassNativeWindow);
         }
 
-        private void MaterialSelector_MaterialRefreshed(object sender, EventArgs e)
+        private void Kui_RefreshMaterialMappingRequested(object sender, EventArgs e)
         {
             var before = mMaterialSelector.Material;
 
@@ -568,7 +568,7 @@ namespace App.Analysis
             }
         }
 
-        private void Kui_IsLoadMaterialMappingRequested(object sender, string e)
+        private void Kui_LoadMaterialMappingRequested(object sender, string e)
         {
             if (sender is IKryptonUI && (sender as IKryptonUI).CurrentMaterialSelector == mMaterialSelector)
             {
@@ -629,7 +629,7 @@ namespace App.Analysis
             }
         }
 
-        private void mActions_AssemblyPartsCurrentChanged(IAssemblyData parts)
+        private void AssemblyParts_CurrentChanged(IAssemblyData parts)
         {
             if (mRuleService != null)
                 mRuleService.CancelHighlight();
@@ -827,7 +827,7 @@ namespace App.Analysis
                 if (view.AssemblyParts != null)
                 {
                     if (mViewControllers.Count < 1)
-                        view.AssemblyParts.CurrentChanged -= this.mActions_AssemblyPartsCurrentChanged;
+                        view.AssemblyParts.CurrentChanged -= this.AssemblyParts_CurrentChanged;
                 }
 
                 // Hide the UI as it should no longer be displayed
@@ -845,8 +845,8 @@ namespace App.Analysis
                 view.CloseKrypton -= this.AnalysisDocument_CloseKrypton;
                 view.SetMaterialMapping -= this.Kui_SetMaterialMappingRequested;
                 view.ResetMaterialMapping -= this.Kui_ResetMaterialMappingRequested;
-                view.LoadMaterialMapping -= this.Kui_IsLoadMaterialMappingRequested;
-                view.RefreshMaterialMapping -= this.MaterialSelector_MaterialRefreshed;
+                view.LoadMaterialMapping -= this.Kui_LoadMaterialMappingRequested;
+                view.RefreshMaterialMapping -= this.Kui_RefreshMaterialMappingRequested;
                 view.ReRunEngine -= this.AnalysisDocument_ReRunEngine;
 
                 view.GetUserFocus -= this.AnalysisDocument_GetUserFocus;

@@ -48,8 +48,8 @@ namespace App.Analysis
             view.CloseKrypton += this.AnalysisDocument_CloseKrypton;
             view.SetMaterialMapping += this.Kui_SetMaterialMappingRequested;
             view.ResetMaterialMapping += this.Kui_ResetMaterialMappingRequested;
-            view.LoadMaterialMapping += this.Kui_IsLoadMaterialMappingRequested;
-            view.RefreshMaterialMapping += this.MaterialSelector_MaterialRefreshed;
+            view.LoadMaterialMapping += this.Kui_LoadMaterialMappingRequested;
+            view.RefreshMaterialMapping += this.Kui_RefreshMaterialMappingRequested;
             view.ReRunEngine += this.AnalysisDocument_ReRunEngine;
 
             view.GetUserFocus += this.AnalysisDocument_GetUserFocus;
@@ -70,7 +70,7 @@ namespace App.Analysis
             if (view.AssemblyParts != null)
             {
                 if (mViewControllers.Count == 1)
-                    view.AssemblyParts.CurrentChanged += this.mActions_AssemblyPartsCurrentChanged;
+                    view.AssemblyParts.CurrentChanged += this.AssemblyParts_CurrentChanged;
             }
 
             this.SynchronizeInjectionLocationWindowsDisplay(aHWnd);
