@@ -37,7 +37,7 @@ namespace App.Analysis
             this.Refreshed += mRuleService.OnPartChanged;
 
             mMaterialSelector = new MaterialSelector();
-            mMaterialSelector.Material = MaterialFromMaterialSelector();
+            mMaterialSelector.Material = MaterialFromDataProvider();
             mMaterialSelector.MaterialChanged += MaterialSelector_MaterialChanged;
 
             ITransactionManager transactionManager = mDataProvider.GetTransactionManager();

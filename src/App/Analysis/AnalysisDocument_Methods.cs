@@ -206,7 +206,7 @@ namespace App.Analysis
             }
         }
 
-        private void UpdateMaterialSelectorMaterial(ref Plastic plastic)
+        private void UseCustomMaterial(ref Plastic plastic)
         {
             IMaterial mat = mDataProvider.GetCustomMaterial();
             if (mat != null)
@@ -217,7 +217,7 @@ namespace App.Analysis
             }
         }
 
-        private IMaterial MaterialFromMaterialSelector()
+        private IMaterial MaterialFromDataProvider()
         {
             Plastic plastic = null;
             try
@@ -229,7 +229,7 @@ namespace App.Analysis
                 // The stored material is not readable, continue with the custom material.
             }            
 
-            UpdateMaterialSelectorMaterial(ref plastic);
+            UseCustomMaterial(ref plastic);
 
             return plastic;
         }
@@ -555,7 +555,7 @@ namespace App.Analysis
 
             using (var mark = new MaterialSelector.SuppressUpdatesTemporarily(mMaterialSelector))//Don't want the MaterialChanged event to fire, during a material update
             {
-                mMaterialSelector.Material = MaterialFromMaterialSelector();
+                mMaterialSelector.Material = MaterialFromDataProvider();
             }
 
             if ((before == null) != (mMaterialSelector.Material == null) ||
@@ -810,7 +810,7 @@ namespace App.Analysis
             if (this.DoesViewWithHWNDExist(aHWnd))
             {
                 this.SynchronizeInjectionLocationWindowsHide(aHWnd);
-                this.CreatedHandlersForInAssemblyDocsAndParts();
+                this.UpdateAssemblyPartsOfViews();
 
                 IKryptonUI view = mViewControllers[aHWnd];
 
@@ -927,7 +927,7 @@ namespace App.Analysis
                             IModel model = new AnalysisModel();
 
                             Plastic cadPlastic = mMaterialSelector.Material as Plastic;
-                            this.UpdateMaterialSelectorMaterial(ref cadPlastic);
+                            this.UseCustomMaterial(ref cadPlastic);
                             model.Plastic = cadPlastic;
 
                             model.Units = mDataProvider.Units;
@@ -969,7 +969,7 @@ namespace App.Analysis
                             if (mEngine.Model != null)
                             {
                                 Plastic cadPlastic = mMaterialSelector.Material as Plastic;
-                                this.UpdateMaterialSelectorMaterial(ref cadPlastic);
+                                this.UseCustomMaterial(ref cadPlastic);
                                 mEngine.Model.Plastic = cadPlastic;
                             }
                         }
@@ -1095,7 +1095,7 @@ namespace App.Analysis
             DocumentAnalyzer.Instance.Register(this, aChange);
         }
 
-        private void InvokeRaiseReadResults()
+        private void InvokeRaiseDataUnavailable()
         {
             if (Refreshed == null)
                 return;
@@ -1119,7 +1119,7 @@ namespace App.Analysis
 
         protected virtual void ScheduleDataUnavailable()
         {
-            InvokeOnUIThread(new MethodInvoker(InvokeRaiseReadResults));
+            InvokeOnUIThread(new MethodInvoker(InvokeRaiseDataUnavailable));
         }
 
         private void InvokeRaiseDataOutofDate()
@@ -1269,14 +1269,14 @@ namespace App.Analysis
 
         public void RefreshViews()
         {
-            CreatedHandlersForInAssemblyDocsAndParts();
+            UpdateAssemblyPartsOfViews();
         }
 
         /// <summary>
         /// Collects the analysis documents of all parts of the parent assembly and
         /// hands them to the views of this document.
         /// </summary>
-        private void CreatedHandlersForInAssemblyDocsAndParts()
+        private void UpdateAssemblyPartsOfViews()
         {
             IAssembly assembly = ParentAssembly;
             if (assembly == null || assembly.Count <= 0)

@@ -64,7 +64,7 @@ namespace App.Analysis
                 DocumentAnalyzer.Instance.Ignored += this.Analyzer_DocumentRegistered;
             }
 
-            this.CreatedHandlersForInAssemblyDocsAndParts();
+            this.UpdateAssemblyPartsOfViews();
 
             // Assembly stuff: connected with the first view, as RemoveView disconnects it with the last
             if (view.AssemblyParts != null)
