@@ -50,12 +50,12 @@ namespace App.Analysis
 
         ~AnalysisDocument()
         {
-            this.Dispose2(false);
+            this.Dispose(false);
         }
 
         public void Dispose()
         {
-            Dispose2(true);
+            Dispose(true);
             GC.SuppressFinalize(this);
         }
 
@@ -67,7 +67,7 @@ namespace App.Analysis
         /// being garbage collected), this parameter should be true. If this document
         /// is being garbage collected (as opposed to being disposed), this parameter
         /// should be false.</param>
-        protected virtual void Dispose2(bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (mDisposed)
                 return;
@@ -143,7 +143,7 @@ namespace App.Analysis
                 mViewControllers = null;
             }
 
-            this.mLockIsNotEnought = null;
+            this.mLockIsOutOfMemory = null;
             this.mDisposed = true;
 
             if (this.PostDisposed != null)
@@ -198,11 +198,11 @@ namespace App.Analysis
             {
                 this.EnsureNotDisposed();
 
-                HiddenProxyForm multiUse = mDataProvider as HiddenProxyForm;
-                if (multiUse == null)
+                HiddenProxyForm proxyForm = mDataProvider as HiddenProxyForm;
+                if (proxyForm == null)
                     return mDataProvider;
                 else
-                    return multiUse.Provider;
+                    return proxyForm.Provider;
             }
         }
 
@@ -894,7 +894,7 @@ namespace App.Analysis
 
         public void NotifyChange(DocumentChangeType aChange)
         {
-            using (new SuspendScope(this))
+            using (new AnalysisScope(this))
             {
                 try
                 {          
@@ -1531,12 +1531,12 @@ namespace App.Analysis
         {
             get
             {
-                lock (mLockIsNotEnought)
+                lock (mLockIsOutOfMemory)
                     return mIsOutOfMemory;
             }
             set
             {
-                lock (mLockIsNotEnought)
+                lock (mLockIsOutOfMemory)
                     mIsOutOfMemory = value;
             }
         }
@@ -1544,11 +1544,11 @@ namespace App.Analysis
         /// <summary>
         /// Marks the document as analysing for the lifetime of a using statement.
         /// </summary>
-        private class SuspendScope : IDisposable
+        private class AnalysisScope : IDisposable
         {
             private readonly AnalysisDocument mDoc;
 
-            public SuspendScope(AnalysisDocument aDoc)
+            public AnalysisScope(AnalysisDocument aDoc)
             {
                 mDoc = aDoc;
                 

@@ -35,7 +35,7 @@ namespace App.Analysis
         /// Object to use as the synchronization object for updating variables
         /// which should only be allowed to read and write by one thread at a time.
         /// </summary>
-        private object mLockIsNotEnought = new object();
+        private object mLockIsOutOfMemory = new object();
 
         /// <summary>
         /// Export options handed to the views.
