@@ -1003,7 +1003,7 @@ namespace App.Analysis
                                 return;
                             }
 
-                            if ((byte)mEngine.Analyze(state) != 0)
+                            if (mEngine.Analyze(state) != MouldAnalyzer.AnalysisStatus.Success)
                             {
                                 ScheduleDataUnavailable();
                                 mEngine.Model = null;
