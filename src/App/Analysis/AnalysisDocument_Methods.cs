@@ -50,12 +50,12 @@ namespace App.Analysis
 
         ~AnalysisDocument()
         {
-            this.Dispose2(false);
+            this.Dispose(false);
         }
 
         public void Dispose()
         {
-            Dispose2(true);
+            Dispose(true);
             GC.SuppressFinalize(this);
         }
 
@@ -67,7 +67,7 @@ namespace App.Analysis
         /// being garbage collected), this parameter should be true. If this document
         /// is being garbage collected (as opposed to being disposed), this parameter
         /// should be false.</param>
-        protected virtual void Dispose2(bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (mDisposed)
                 return;
@@ -143,7 +143,7 @@ namespace App.Analysis
                 mViewControllers = null;
             }
 
-            this.mLockIsNotEnought = null;
+            this.mLockIsOutOfMemory = null;
             this.mDisposed = true;
 
             if (this.PostDisposed != null)
@@ -198,15 +198,15 @@ namespace App.Analysis
             {
                 this.EnsureNotDisposed();
 
-                HiddenProxyForm multiUse = mDataProvider as HiddenProxyForm;
-                if (multiUse == null)
+                HiddenProxyForm proxyForm = mDataProvider as HiddenProxyForm;
+                if (proxyForm == null)
                     return mDataProvider;
                 else
-                    return multiUse.Provider;
+                    return proxyForm.Provider;
             }
         }
 
-        private void UpdateMaterialSelectorMaterial(ref Plastic plastic)
+        private void UseCustomMaterial(ref Plastic plastic)
         {
             IMaterial mat = mDataProvider.GetCustomMaterial();
             if (mat != null)
@@ -217,7 +217,7 @@ namespace App.Analysis
             }
         }
 
-        private IMaterial MaterialFromMaterialSelector()
+        private IMaterial MaterialFromDataProvider()
         {
             Plastic plastic = null;
             try
@@ -229,7 +229,7 @@ namespace App.Analysis
                 // The stored material is not readable, continue with the custom material.
             }            
 
-            UpdateMaterialSelectorMaterial(ref plastic);
+            UseCustomMaterial(ref plastic);
 
             return plastic;
         }
@@ -358,11 +358,11 @@ namespace App.Analysis
 
                     if (loopCount == 0)
                     {
-                        this.mEngine.RunningChanged += this.mRuleService_ShowPullLocationsActioned;
-                        this.mEngine.Started += this.mRuleService_AddLocationsActioned;
-                        this.mEngine.Finished += this.mRuleService_ResetActioned;
-                        this.mEngine.Failed += this.mRuleService_ClickActioned;
-                        this.mEngine.Cancelled += this.mRuleService_DoneActioned;
+                        this.mEngine.RunningChanged += this.Engine_ShowInjectionLocationsRequested;
+                        this.mEngine.Started += this.Engine_AddInjectionLocationsRequested;
+                        this.mEngine.Finished += this.Engine_RemoveInjectionLocationsRequested;
+                        this.mEngine.Failed += this.Engine_MoveInjectionLocationsRequested;
+                        this.mEngine.Cancelled += this.Engine_InjectionLocationsDone;
                         interactor.LocationsChanged += this.Interactor_LocationsChanged;
                         interactor.UserCancelled += this.Interactor_UserCancelled;
 
@@ -382,7 +382,7 @@ namespace App.Analysis
                                 ui.InjectionLocationsProxy.ResponseCADUndoRedo;
                         }
 
-                        AnalysisCompleted += this.mHandleInjectionLocationsSync;
+                        AnalysisCompleted += this.HandleInjectionLocationsSync;
                     }
                 }
 
@@ -398,7 +398,7 @@ namespace App.Analysis
                         this.mEngine.Closing += this.mRuleService.OnHaltRequested;
                     }
 
-                    this.mEngine.AnimationRequested += this.mRuleService_MessageHideActioned;
+                    this.mEngine.AnimationRequested += this.Engine_AnimationToolbarToggleRequested;
                     this.mRuleService.AnimationFinished += animateProxy.FinishAnimation;
                     this.mRuleService.FrameChanged += animateProxy.SetLastFrame;
 
@@ -430,8 +430,8 @@ namespace App.Analysis
         /// <summary>
         /// Handles the request to toggle the animation toolbar
         /// </summary>
-        /// <param name="messageBoxInfo"></param>
-        private void mRuleService_MessageHideActioned(RuleActionEventArgs messageBoxInfo)
+        /// <param name="e"></param>
+        private void Engine_AnimationToolbarToggleRequested(RuleActionEventArgs e)
         {
             foreach( IKryptonUI ui in this.mViewControllers.Values)
             {
@@ -442,7 +442,7 @@ namespace App.Analysis
         /// <summary>
         /// Passes the rules of the finished analysis on to the injection location interactor
         /// </summary>
-        private void mHandleInjectionLocationsSync(object sender, EventArgs e)
+        private void HandleInjectionLocationsSync(object sender, EventArgs e)
         {
             if (this.mDataProvider == null)
             {
@@ -481,11 +481,11 @@ namespace App.Analysis
                 if (interactor != null && proxy != null)
                 {
                     this.mEngine.InjectionAdjustRequested -= ui.ShowInjectionLocationsToolbar;
-                    this.mEngine.RunningChanged -= this.mRuleService_ShowPullLocationsActioned;
-                    this.mEngine.Started -= this.mRuleService_AddLocationsActioned;
-                    this.mEngine.Finished -= this.mRuleService_ResetActioned;
-                    this.mEngine.Failed -= this.mRuleService_ClickActioned;
-                    this.mEngine.Cancelled -= this.mRuleService_DoneActioned;
+                    this.mEngine.RunningChanged -= this.Engine_ShowInjectionLocationsRequested;
+                    this.mEngine.Started -= this.Engine_AddInjectionLocationsRequested;
+                    this.mEngine.Finished -= this.Engine_RemoveInjectionLocationsRequested;
+                    this.mEngine.Failed -= this.Engine_MoveInjectionLocationsRequested;
+                    this.mEngine.Cancelled -= this.Engine_InjectionLocationsDone;
                     interactor.LocationsChanged -= this.Interactor_LocationsChanged;
                     interactor.UserCancelled -= this.Interactor_UserCancelled;
 
@@ -502,7 +502,7 @@ namespace App.Analysis
                         tm.InjectionLocationModeChanged -=
                             ui.InjectionLocationsProxy.ResponseCADUndoRedo;
                     }
-                    AnalysisCompleted -= this.mHandleInjectionLocationsSync;
+                    AnalysisCompleted -= this.HandleInjectionLocationsSync;
                 }
 
                 IAnimateProxy animateProxy = ui.AnimateProxy;
@@ -513,7 +513,7 @@ namespace App.Analysis
                     this.mEngine.AnimationStopped -= this.mRuleService.OnStopRequested;
                     this.mEngine.ControlColorChanged -= this.mRuleService.OnLoopRequested;
                     this.mEngine.Closing -= this.mRuleService.OnHaltRequested;
-                    this.mEngine.AnimationRequested -= this.mRuleService_MessageHideActioned;
+                    this.mEngine.AnimationRequested -= this.Engine_AnimationToolbarToggleRequested;
                     this.mRuleService.AnimationFinished -= animateProxy.FinishAnimation;
                     this.mRuleService.FrameChanged -= animateProxy.SetLastFrame;
 
@@ -549,13 +549,13 @@ namespace App.Analysis
             AddView(aView, IntPtr.Zero, aBypassNativeWindow);
         }
 
-        private void MaterialSelector_MaterialRefreshed(object sender, EventArgs e)
+        private void Kui_RefreshMaterialMappingRequested(object sender, EventArgs e)
         {
             var before = mMaterialSelector.Material;
 
             using (var mark = new MaterialSelector.SuppressUpdatesTemporarily(mMaterialSelector))//Don't want the MaterialChanged event to fire, during a material update
             {
-                mMaterialSelector.Material = MaterialFromMaterialSelector();
+                mMaterialSelector.Material = MaterialFromDataProvider();
             }
 
             if ((before == null) != (mMaterialSelector.Material == null) ||
@@ -568,7 +568,7 @@ namespace App.Analysis
             }
         }
 
-        private void Kui_IsLoadMaterialMappingRequested(object sender, string e)
+        private void Kui_LoadMaterialMappingRequested(object sender, string e)
         {
             if (sender is IKryptonUI && (sender as IKryptonUI).CurrentMaterialSelector == mMaterialSelector)
             {
@@ -606,7 +606,7 @@ namespace App.Analysis
                 ui.HighlighterUsed(mEngine.Document, e.Value);
         }
 
-        private void KUI_ConfigIOProblem(object sender, string e)
+        private void Engine_IoProblem(object sender, string e)
         {
             foreach (IKryptonUI ui in mViewControllers.Values)
             {
@@ -615,7 +615,7 @@ namespace App.Analysis
             }
         }
 
-        private void ddnEngine_RunResultsAvailable(MouldAnalyzer sender, IIndicatorData results)
+        private void Engine_IndicatorsUpdated(MouldAnalyzer sender, IIndicatorData results)
         {
             foreach (IKryptonUI ui in mViewControllers.Values)
                 ui.SetRunResults(results);
@@ -629,7 +629,7 @@ namespace App.Analysis
             }
         }
 
-        private void mActions_AssemblyPartsCurrentChanged(IAssemblyData parts)
+        private void AssemblyParts_CurrentChanged(IAssemblyData parts)
         {
             if (mRuleService != null)
                 mRuleService.CancelHighlight();
@@ -743,33 +743,33 @@ namespace App.Analysis
             DocumentChanged( changeType);
         }
 
-        private void mRuleService_DoneActioned(object sender, EventArgs e)
+        private void Engine_InjectionLocationsDone(object sender, EventArgs e)
         {
             this.mDataProvider.GetInjectionLocationInteractor().Finish();
         }
 
-        private void mRuleService_ClickActioned(object sender, EventArgs e)
+        private void Engine_MoveInjectionLocationsRequested(object sender, EventArgs e)
         {
             IInjectionLocationInteractor interactor = this.mDataProvider.GetInjectionLocationInteractor();
             interactor.Finish();//Will send a LocationsChanged event only if necessary.
             interactor.MoveInjectionLocations();
         }
 
-        private void mRuleService_ResetActioned(object sender, EventArgs e)
+        private void Engine_RemoveInjectionLocationsRequested(object sender, EventArgs e)
         {
             IInjectionLocationInteractor interactor = this.mDataProvider.GetInjectionLocationInteractor();
             interactor.Finish();//Will send a LocationsChanged event only if necessary.
             interactor.RemoveInjectionLocations();
         }
 
-        private void mRuleService_AddLocationsActioned(object sender, EventArgs e)
+        private void Engine_AddInjectionLocationsRequested(object sender, EventArgs e)
         {
             IInjectionLocationInteractor interactor = this.mDataProvider.GetInjectionLocationInteractor();
             interactor.Finish();//Will send a LocationsChanged event only if necessary.
             interactor.AddInjectionLocations();
         }
 
-        private void mRuleService_ShowPullLocationsActioned(object sender, EventArgs<bool> e)
+        private void Engine_ShowInjectionLocationsRequested(object sender, EventArgs<bool> e)
         {
             Tuple<Vertex[], Vertex[], Vertex[], Vertex[]> locations = this.mDataProvider.GetInjectionLocations();
             if (this.mEngine != null &&
@@ -810,7 +810,7 @@ namespace App.Analysis
             if (this.DoesViewWithHWNDExist(aHWnd))
             {
                 this.SynchronizeInjectionLocationWindowsHide(aHWnd);
-                this.CreatedHandlersForInAssemblyDocsAndParts();
+                this.UpdateAssemblyPartsOfViews();
 
                 IKryptonUI view = mViewControllers[aHWnd];
 
@@ -827,7 +827,7 @@ namespace App.Analysis
                 if (view.AssemblyParts != null)
                 {
                     if (mViewControllers.Count < 1)
-                        view.AssemblyParts.CurrentChanged -= this.mActions_AssemblyPartsCurrentChanged;
+                        view.AssemblyParts.CurrentChanged -= this.AssemblyParts_CurrentChanged;
                 }
 
                 // Hide the UI as it should no longer be displayed
@@ -836,8 +836,8 @@ namespace App.Analysis
 
                 if (mViewControllers.Count < 1)
                 {
-                    mEngine.IndicatorsUpdated -= this.ddnEngine_RunResultsAvailable;
-                    mEngine.IoProblem -= this.KUI_ConfigIOProblem;
+                    mEngine.IndicatorsUpdated -= this.Engine_IndicatorsUpdated;
+                    mEngine.IoProblem -= this.Engine_IoProblem;
                 }
                 mEngine.HelpRequested -= view.ShowHelp;
                 mEngine.DialogRequested -= view.ShowDialog;
@@ -845,8 +845,8 @@ namespace App.Analysis
                 view.CloseKrypton -= this.AnalysisDocument_CloseKrypton;
                 view.SetMaterialMapping -= this.Kui_SetMaterialMappingRequested;
                 view.ResetMaterialMapping -= this.Kui_ResetMaterialMappingRequested;
-                view.LoadMaterialMapping -= this.Kui_IsLoadMaterialMappingRequested;
-                view.RefreshMaterialMapping -= this.MaterialSelector_MaterialRefreshed;
+                view.LoadMaterialMapping -= this.Kui_LoadMaterialMappingRequested;
+                view.RefreshMaterialMapping -= this.Kui_RefreshMaterialMappingRequested;
                 view.ReRunEngine -= this.AnalysisDocument_ReRunEngine;
 
                 view.GetUserFocus -= this.AnalysisDocument_GetUserFocus;
@@ -862,7 +862,7 @@ namespace App.Analysis
                 if (mViewControllers.Count < 1)
                 {
                     DocumentAnalyzer.Instance.Added -= this.Analyzer_DocumentRegistered;
-                    DocumentAnalyzer.Instance.Renamed -= this.Analyzer_DocumentRegistered;
+                    DocumentAnalyzer.Instance.Ignored -= this.Analyzer_DocumentRegistered;
                 }
             }
         }
@@ -894,7 +894,7 @@ namespace App.Analysis
 
         public void NotifyChange(DocumentChangeType aChange)
         {
-            using (new SuspendScope(this))
+            using (new AnalysisScope(this))
             {
                 try
                 {          
@@ -927,7 +927,7 @@ namespace App.Analysis
                             IModel model = new AnalysisModel();
 
                             Plastic cadPlastic = mMaterialSelector.Material as Plastic;
-                            this.UpdateMaterialSelectorMaterial(ref cadPlastic);
+                            this.UseCustomMaterial(ref cadPlastic);
                             model.Plastic = cadPlastic;
 
                             model.Units = mDataProvider.Units;
@@ -969,7 +969,7 @@ namespace App.Analysis
                             if (mEngine.Model != null)
                             {
                                 Plastic cadPlastic = mMaterialSelector.Material as Plastic;
-                                this.UpdateMaterialSelectorMaterial(ref cadPlastic);
+                                this.UseCustomMaterial(ref cadPlastic);
                                 mEngine.Model.Plastic = cadPlastic;
                             }
                         }
@@ -1003,7 +1003,7 @@ namespace App.Analysis
                                 return;
                             }
 
-                            if ((byte)mEngine.Analyze(state) != 0)
+                            if (mEngine.Analyze(state) != MouldAnalyzer.AnalysisStatus.Success)
                             {
                                 ScheduleDataUnavailable();
                                 mEngine.Model = null;
@@ -1095,7 +1095,7 @@ namespace App.Analysis
             DocumentAnalyzer.Instance.Register(this, aChange);
         }
 
-        private void InvokeRaiseReadResults()
+        private void InvokeRaiseDataUnavailable()
         {
             if (Refreshed == null)
                 return;
@@ -1119,7 +1119,7 @@ namespace App.Analysis
 
         protected virtual void ScheduleDataUnavailable()
         {
-            InvokeOnUIThread(new MethodInvoker(InvokeRaiseReadResults));
+            InvokeOnUIThread(new MethodInvoker(InvokeRaiseDataUnavailable));
         }
 
         private void InvokeRaiseDataOutofDate()
@@ -1269,14 +1269,14 @@ namespace App.Analysis
 
         public void RefreshViews()
         {
-            CreatedHandlersForInAssemblyDocsAndParts();
+            UpdateAssemblyPartsOfViews();
         }
 
         /// <summary>
         /// Collects the analysis documents of all parts of the parent assembly and
         /// hands them to the views of this document.
         /// </summary>
-        private void CreatedHandlersForInAssemblyDocsAndParts()
+        private void UpdateAssemblyPartsOfViews()
         {
             IAssembly assembly = ParentAssembly;
             if (assembly == null || assembly.Count <= 0)
@@ -1531,12 +1531,12 @@ namespace App.Analysis
         {
             get
             {
-                lock (mLockIsNotEnought)
+                lock (mLockIsOutOfMemory)
                     return mIsOutOfMemory;
             }
             set
             {
-                lock (mLockIsNotEnought)
+                lock (mLockIsOutOfMemory)
                     mIsOutOfMemory = value;
             }
         }
@@ -1544,11 +1544,11 @@ namespace App.Analysis
         /// <summary>
         /// Marks the document as analysing for the lifetime of a using statement.
         /// </summary>
-        private class SuspendScope : IDisposable
+        private class AnalysisScope : IDisposable
         {
             private readonly AnalysisDocument mDoc;
 
-            public SuspendScope(AnalysisDocument aDoc)
+            public AnalysisScope(AnalysisDocument aDoc)
             {
                 mDoc = aDoc;
                 

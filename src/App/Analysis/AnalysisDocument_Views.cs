@@ -39,8 +39,8 @@ namespace App.Analysis
             // The document's own handlers: connected with the first view, as RemoveView disconnects them with the last
             if (mViewControllers.Count == 1)
             {
-                mEngine.IndicatorsUpdated += this.ddnEngine_RunResultsAvailable;
-                mEngine.IoProblem += this.KUI_ConfigIOProblem;
+                mEngine.IndicatorsUpdated += this.Engine_IndicatorsUpdated;
+                mEngine.IoProblem += this.Engine_IoProblem;
             }
             mEngine.HelpRequested += view.ShowHelp;
             mEngine.DialogRequested += view.ShowDialog;
@@ -48,8 +48,8 @@ namespace App.Analysis
             view.CloseKrypton += this.AnalysisDocument_CloseKrypton;
             view.SetMaterialMapping += this.Kui_SetMaterialMappingRequested;
             view.ResetMaterialMapping += this.Kui_ResetMaterialMappingRequested;
-            view.LoadMaterialMapping += this.Kui_IsLoadMaterialMappingRequested;
-            view.RefreshMaterialMapping += this.MaterialSelector_MaterialRefreshed;
+            view.LoadMaterialMapping += this.Kui_LoadMaterialMappingRequested;
+            view.RefreshMaterialMapping += this.Kui_RefreshMaterialMappingRequested;
             view.ReRunEngine += this.AnalysisDocument_ReRunEngine;
 
             view.GetUserFocus += this.AnalysisDocument_GetUserFocus;
@@ -61,16 +61,16 @@ namespace App.Analysis
             if (mViewControllers.Count == 1)
             {
                 DocumentAnalyzer.Instance.Added += this.Analyzer_DocumentRegistered;
-                DocumentAnalyzer.Instance.Renamed += this.Analyzer_DocumentRegistered;
+                DocumentAnalyzer.Instance.Ignored += this.Analyzer_DocumentRegistered;
             }
 
-            this.CreatedHandlersForInAssemblyDocsAndParts();
+            this.UpdateAssemblyPartsOfViews();
 
             // Assembly stuff: connected with the first view, as RemoveView disconnects it with the last
             if (view.AssemblyParts != null)
             {
                 if (mViewControllers.Count == 1)
-                    view.AssemblyParts.CurrentChanged += this.mActions_AssemblyPartsCurrentChanged;
+                    view.AssemblyParts.CurrentChanged += this.AssemblyParts_CurrentChanged;
             }
 
             this.SynchronizeInjectionLocationWindowsDisplay(aHWnd);

@@ -123,31 +123,31 @@ namespace App.Analysis
             }
         }
 
-        event Action<DocumentChange> _eventRenamed = null;
-        public event Action<DocumentChange> Renamed
+        event Action<DocumentChange> _eventIgnored = null;
+        public event Action<DocumentChange> Ignored
         {
             add
             {
-                Action<DocumentChange> a = _eventRenamed;
+                Action<DocumentChange> a = _eventIgnored;
                 Action<DocumentChange> b;
                 do
                 {
                     b = a;
                     Action<DocumentChange> c = (Action<DocumentChange>)Delegate.Combine(b, value);
-                    a = System.Threading.Interlocked.CompareExchange(ref _eventRenamed, c, b);
+                    a = System.Threading.Interlocked.CompareExchange(ref _eventIgnored, c, b);
                 }
                 while (a != b);
             }
 
             remove
             {
-                Action<DocumentChange> a = _eventRenamed;
+                Action<DocumentChange> a = _eventIgnored;
                 Action<DocumentChange> b;
                 do
                 {
                     b = a;
                     Action<DocumentChange> c = (Action<DocumentChange>)Delegate.Remove(b, value);
-                    a = System.Threading.Interlocked.CompareExchange(ref _eventRenamed, c, b);
+                    a = System.Threading.Interlocked.CompareExchange(ref _eventIgnored, c, b);
                 }
                 while (a != b);
             }
@@ -155,9 +155,9 @@ namespace App.Analysis
 
         object _lock = new object();
         Queue<DocumentChange> _queue = new Queue<DocumentChange>();
-        List<DocumentChange> _tasks = new List<DocumentChange>();
+        List<DocumentChange> _ignoredTasks = new List<DocumentChange>();
 
-        AutoResetEvent _event = new System.Threading.AutoResetEvent(false);
+        AutoResetEvent _taskQueued = new System.Threading.AutoResetEvent(false);
         readonly bool bUseAnalysisThread = GeneralConfig.UseAnalysisThread;
 
         private DocumentAnalyzer()
@@ -177,15 +177,15 @@ namespace App.Analysis
             _backgroundWorker.RunWorkerAsync(ThreadHelper.CurrentUICulture);
         }
 
-        public void Register(IChangeableDocument dataProvider, DocumentChangeType documentChangeType)
+        public void Register(IChangeableDocument document, DocumentChangeType documentChangeType)
         {
-            Register(new DocumentChange(dataProvider, documentChangeType));
+            Register(new DocumentChange(document, documentChangeType));
         }
         public void Register(DocumentChange analysisTask)
         {
             if (ForceIgnore(analysisTask))
             {
-                OnAdded(analysisTask);
+                OnIgnored(analysisTask);
 
                 return;
             }
@@ -209,19 +209,19 @@ namespace App.Analysis
                 }
             }
 
-            OnProcessed(analysisTask);
+            OnAdded(analysisTask);
         }
-        public void Unregister(IChangeableDocument dataProvider)
+        public void Unregister(IChangeableDocument document)
         {
-            DocumentChange analysisTask = new DocumentChange(dataProvider, DocumentChangeType.Removed);
+            DocumentChange analysisTask = new DocumentChange(document, DocumentChangeType.Removed);
             analysisTask.IsSynced = true;
 
-            bool bDataProviderIsInAnotherTask = false;
+            bool bDocumentIsInAnotherTask = false;
             lock (_lock)
             {
                 Queue<DocumentChange> queue = new Queue<DocumentChange>();
 
-                bool bTasksToIgnoreLeft = false;
+                bool bAnalysisTaskQueued = false;
                 while (_queue.Count > 0)
                 {
                     DocumentChange checkAnalysisTask = _queue.Dequeue();
@@ -229,29 +229,29 @@ namespace App.Analysis
                         queue.Enqueue(checkAnalysisTask);
                     else
                     {
-                        if (false == bTasksToIgnoreLeft)
+                        if (false == bAnalysisTaskQueued)
                         {
                             queue.Enqueue(analysisTask);
-                            bTasksToIgnoreLeft = true;
+                            bAnalysisTaskQueued = true;
                         }
 
                         if (false == object.ReferenceEquals(checkAnalysisTask.Document, analysisTask.Document))
                             queue.Enqueue(checkAnalysisTask);
                         else
-                            bDataProviderIsInAnotherTask = true;
+                            bDocumentIsInAnotherTask = true;
                     }
                 }
 
-                if (false == bTasksToIgnoreLeft)
+                if (false == bAnalysisTaskQueued)
                     queue.Enqueue(analysisTask);
 
-                if (false == bDataProviderIsInAnotherTask)
+                if (false == bDocumentIsInAnotherTask)
                     analysisTask.Document.PostDisposed += HandleDocumentDisposed;
 
                 _queue = queue;
             }
 
-            OnProcessed(analysisTask);
+            OnAdded(analysisTask);
         }
         void HandleDocumentDisposed(object sender, EventArgs e)
         {
@@ -305,7 +305,7 @@ namespace App.Analysis
 
                 if (null == analysisTask)
                 {
-                    _event.WaitOne();
+                    _taskQueued.WaitOne();
                     continue;
                 }
 
@@ -359,13 +359,13 @@ namespace App.Analysis
             }
         }
 
-        public bool Contains(IChangeableDocument dataProvider)
+        public bool Contains(IChangeableDocument document)
         {
             lock (_lock)
             {
                 foreach (DocumentChange analysisTask in _queue)
                 {
-                    if (object.ReferenceEquals(analysisTask.Document, dataProvider))
+                    if (object.ReferenceEquals(analysisTask.Document, document))
                     {
                         if (false == analysisTask.IsHandled)
                             return true;
@@ -375,46 +375,46 @@ namespace App.Analysis
             }
         }
 
-        public bool Remove(IChangeableDocument dataProvider)
+        public bool IsIgnored(IChangeableDocument document)
         {
             Predicate<DocumentChange> predicate = (analysisTask) =>
             {
-                return object.ReferenceEquals(analysisTask.Document, dataProvider);
+                return object.ReferenceEquals(analysisTask.Document, document);
             };
 
             lock (_lock)
             {
-                return _tasks.Find(predicate) != null;
+                return _ignoredTasks.Find(predicate) != null;
             }
         }
 
-        public bool IsRegistered(IChangeableDocument dataProvider)
+        public bool IsRegistered(IChangeableDocument document)
         {
             lock (_lock)
             {
-                if (false == Contains(dataProvider))
-                    return Remove(dataProvider);
+                if (false == Contains(document))
+                    return IsIgnored(document);
                 return true;
             }
         }
 
-        protected virtual void OnProcessed(DocumentChange analysisTask)
+        protected virtual void OnAdded(DocumentChange analysisTask)
         {
-            Predicate<DocumentChange> predicate = (ananlysisTask) =>
+            Predicate<DocumentChange> predicate = (ignoredTask) =>
             {
-                return object.ReferenceEquals(ananlysisTask.Document, analysisTask.Document);
+                return object.ReferenceEquals(ignoredTask.Document, analysisTask.Document);
             };
 
             lock (_lock)
             {
-                _tasks.RemoveAll(predicate);
+                _ignoredTasks.RemoveAll(predicate);
             }
 
             if (_eventAdded != null)
                 _eventAdded(analysisTask);
 
             if (bUseAnalysisThread)
-                _event.Set();
+                _taskQueued.Set();
             else
                 BackgroundWorkerHandler(new DoWorkEventArgs(ThreadHelper.CurrentUICulture));
         }
@@ -423,15 +423,15 @@ namespace App.Analysis
             if (_eventRemoved != null)
                 _eventRemoved(analysisTask);
         }
-        protected virtual void OnAdded(DocumentChange analysisTask)
+        protected virtual void OnIgnored(DocumentChange analysisTask)
         {
             lock (_lock)
             {
-                _tasks.Add(analysisTask);
+                _ignoredTasks.Add(analysisTask);
             }
 
-            if (_eventRenamed != null)
-                _eventRenamed(analysisTask);
+            if (_eventIgnored != null)
+                _eventIgnored(analysisTask);
         }
         protected virtual void OnStarted(DocumentChange analysisTask)
         {
