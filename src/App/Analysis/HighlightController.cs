@@ -534,15 +534,15 @@ namespace App.Analysis
         {
             currentAction.NeedResume = ( CurrentState == HighlightState.Active );
 
-            MouldAnalyzer.AnalysisMode plasticOwner = MouldAnalyzer.AnalysisMode.None;
+            MouldAnalyzer.AnalysisMode analyzerMode = MouldAnalyzer.AnalysisMode.None;
 
             if( sender is MouldAnalyzer )
             {
-                plasticOwner = ( sender as MouldAnalyzer ).Mode;
+                analyzerMode = ( sender as MouldAnalyzer ).Mode;
             }
 
             if( SimulationDfmService.FillingPreview &&
-                plasticOwner == default( MouldAnalyzer.AnalysisMode ) )
+                analyzerMode == default( MouldAnalyzer.AnalysisMode ) )
             {
                 state = HighlightState.Active;
             }
