@@ -368,7 +368,7 @@ namespace App.Analysis
 
                     if( proxyForm.InvokeRequired )
                     {
-                        object result = proxyForm.Invoke( method );
+                        proxyForm.Invoke( method );
                     }
                 }
             }
@@ -1397,7 +1397,7 @@ namespace App.Analysis
             HaltAnimation( this, null );
             StopHighlighting( true );
 
-            bool removed = instances.Remove( this );
+            instances.Remove( this );
 
             model = null;
             currentAction = null;
