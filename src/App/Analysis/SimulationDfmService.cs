@@ -144,7 +144,7 @@ namespace App.Analysis
 		/// </returns>
 		public Krypton.IKryptonDoc Manage(object aDoc, Krypton.IDataProvider aDataProvider)
 		{
-			IChangeableDocument doc = GetM(aDoc, aDataProvider);
+			IChangeableDocument doc = FindManagedDoc(aDoc, aDataProvider);
 			if (doc != null)
 				return doc;
 
@@ -161,7 +161,7 @@ namespace App.Analysis
 		/// <returns>
 		/// <see langword="true"/> if managed, otherwise <see langword="false"/>
 		/// </returns>
-		public bool IsManaged(object aDoc) => GetM(aDoc) != null;
+		public bool IsManaged(object aDoc) => FindManagedDoc(aDoc) != null;
 
 		/// <summary>
 		/// Remove the specified instance from management
@@ -253,9 +253,9 @@ namespace App.Analysis
         /// <returns>
         /// An <see cref="Krypton.IKryptonDoc"/> instance for the specified document
         /// </returns>
-        public Krypton.IKryptonDoc GetManagedDoc(object aDoc, Krypton.IDataProvider aDataProvider) => GetM(aDoc, aDataProvider);
+        public Krypton.IKryptonDoc GetManagedDoc(object aDoc, Krypton.IDataProvider aDataProvider) => FindManagedDoc(aDoc, aDataProvider);
         
-        private IChangeableDocument GetM(object aDoc, Krypton.IDataProvider aDataProvider = null)
+        private IChangeableDocument FindManagedDoc(object aDoc, Krypton.IDataProvider aDataProvider = null)
 		{
 			foreach (IChangeableDocument doc in instances)
 			{
