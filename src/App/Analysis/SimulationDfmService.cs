@@ -223,7 +223,7 @@ namespace App.Analysis
 				    }
 		    }
 
-		    bool result = instances.Remove(managedDoc);
+		    instances.Remove(managedDoc);
 		    managedDoc.Dispose();
 
 		    // Refresh the views of the remaining document
