@@ -31,8 +31,7 @@ namespace Krypton
             }
             foreach (var helpedDoc in AssemblyDocHelper<TAssemblyDoc>.myHelpers)
             {
-                var assemblyDoc = helpedDoc.myAssemblyDoc;
-                if (aAssembly.Equals(assemblyDoc))
+                if (aAssembly.Equals(helpedDoc.myAssemblyDoc))
                 {
                     return helpedDoc;
                 }
@@ -50,7 +49,7 @@ namespace Krypton
         public void Clear()
         {
             myProviders.Clear();
-            bool result = AssemblyDocHelper<TAssemblyDoc>.myHelpers.Remove(this);
+            AssemblyDocHelper<TAssemblyDoc>.myHelpers.Remove(this);
         }
 
         public bool Contains(IDataProvider item)
