@@ -368,7 +368,7 @@ namespace App.Analysis
 
                     if( proxyForm.InvokeRequired )
                     {
-                        object result = proxyForm.Invoke( method );
+                        proxyForm.Invoke( method );
                     }
                 }
             }
@@ -534,15 +534,15 @@ namespace App.Analysis
         {
             currentAction.NeedResume = ( CurrentState == HighlightState.Active );
 
-            MouldAnalyzer.AnalysisMode plasticOwner = MouldAnalyzer.AnalysisMode.None;
+            MouldAnalyzer.AnalysisMode analyzerMode = MouldAnalyzer.AnalysisMode.None;
 
             if( sender is MouldAnalyzer )
             {
-                plasticOwner = ( sender as MouldAnalyzer ).Mode;
+                analyzerMode = ( sender as MouldAnalyzer ).Mode;
             }
 
             if( SimulationDfmService.FillingPreview &&
-                plasticOwner == default( MouldAnalyzer.AnalysisMode ) )
+                analyzerMode == default( MouldAnalyzer.AnalysisMode ) )
             {
                 state = HighlightState.Active;
             }
@@ -1397,7 +1397,7 @@ namespace App.Analysis
             HaltAnimation( this, null );
             StopHighlighting( true );
 
-            bool removed = instances.Remove( this );
+            instances.Remove( this );
 
             model = null;
             currentAction = null;
