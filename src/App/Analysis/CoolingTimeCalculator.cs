@@ -45,11 +45,11 @@ namespace App.Analysis {
 			get { return this.thicknessTimes; }
 		}
 
-		public double NominalThickness {
+		public double NominalCoolingTime {
 			get { return nominalTime; }
 		}
 
-		public double MaximumThickness {
+		public double MaximumCoolingTime {
 			get { return maximumTime; }
 		}
 	}

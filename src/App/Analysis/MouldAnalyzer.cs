@@ -240,22 +240,22 @@ namespace App.Analysis
 
             CLRTools.DebugJobTimer timer = new CLRTools.DebugJobTimer(@"Create Voxel Strip");
             timer.Start(@" Construct Voxel Strip");
-            var constructor = new StripBuilder(model.Mesh, model.Plastic);
-            var voxelStrip = constructor.BuildVoxelStrip(PullDirection, injectionVoxels, totalLength);
+            var stripBuilder = new StripBuilder(model.Mesh, model.Plastic);
+            var voxelStrip = stripBuilder.BuildVoxelStrip(PullDirection, injectionVoxels, totalLength);
             timer.Stop();
             // Rebuild the strip when its measured length differs by more than 10%
-            using (var length = new VolumeMeasurement(model))
+            using (var measurement = new VolumeMeasurement(model))
             {
-                length.Measure(voxelStrip);
-                double newTotalLength = length.TotalLength;
+                measurement.Measure(voxelStrip);
+                double newTotalLength = measurement.TotalLength;
                 if (Math.Abs((newTotalLength - totalLength) / (newTotalLength + totalLength)) > 0.1)
                 {
                     timer.Start(@" Construct Voxel Strip");
-                    voxelStrip = constructor.BuildVoxelStrip(PullDirection, injectionVoxels, newTotalLength);
-                    length.Measure(voxelStrip);
+                    voxelStrip = stripBuilder.BuildVoxelStrip(PullDirection, injectionVoxels, newTotalLength);
+                    measurement.Measure(voxelStrip);
                     timer.Stop();
                 }
-                totalLength = length.TotalLength;
+                totalLength = measurement.TotalLength;
             }
 
             // Copy results to Krypton Data.
@@ -275,7 +275,7 @@ namespace App.Analysis
             // Evaluate rules
             var measurements = new MeshModel();
 
-            var rt2 = new CLRTools.DebugJobTimer(@"Rule Timer");
+            var ruleTimer = new CLRTools.DebugJobTimer(@"Rule Timer");
 
             // Set UseKnifeEdge stage
             bool useKnifeEdge = true;
@@ -286,7 +286,7 @@ namespace App.Analysis
                     break;
                 }
 
-            rt2.Start(@" Inspectors");
+            ruleTimer.Start(@" Inspectors");
             // initialize all for proper error reporting...
             using (var mouldInspect = Geometry.Inspectors.MouldingInspectorsFactory.Create(Model.Mesh, Model.FacetRep))
             {
@@ -327,19 +327,19 @@ namespace App.Analysis
                 }
             }
 
-            // Split Mold
-            var splitMoldInspect = new CoolingTimeCalculator(Model.Mesh, Model.Plastic);
-            splitMoldInspect.UpdateThickness();
-            measurements.Spacing = splitMoldInspect.MaximumThickness;
+            // Cooling time
+            var coolingTimeCalculator = new CoolingTimeCalculator(Model.Mesh, Model.Plastic);
+            coolingTimeCalculator.UpdateThickness();
+            measurements.Spacing = coolingTimeCalculator.MaximumCoolingTime;
             // Stop timer
-            rt2.Stop();
+            ruleTimer.Stop();
 
             // Process rules
             foreach (IModelRule rule in ruleManager)
             {
-                IMeshSourcesConsumer r1;
-                if ((r1 = rule as IMeshSourcesConsumer) != null)
-                    r1.AnalysisInput = measurements;
+                IMeshSourcesConsumer consumer;
+                if ((consumer = rule as IMeshSourcesConsumer) != null)
+                    consumer.AnalysisInput = measurements;
             }
         }
 
@@ -373,16 +373,14 @@ namespace App.Analysis
                 IValidatable ruleWrapper;
                 if ((ruleWrapper = rule as IValidatable) != null)
                 {
-                    bool res = ruleWrapper.IsValid();
+                    ruleWrapper.IsValid();
                 }
             }
         }
 
         protected void CalculateScores()
         {
-            var krypton = document;
-
-            krypton.Cost = krypton.Manufacturability = krypton.Sustainability = 0;
+            document.Cost = document.Manufacturability = document.Sustainability = 0;
 
             uint countCost = 0, countManufacturability = 0, countSustain = 0;
             uint minCost = UInt32.MaxValue, minManufacturability = UInt32.MaxValue, minSustain = UInt32.MaxValue;
@@ -400,19 +398,19 @@ namespace App.Analysis
                         {
                             case Krypton.IndicatorType.Cost:
                                 countCost++;
-                                krypton.Cost += (uint)(rule.IndicatorValue * rule.Weight);
+                                document.Cost += (uint)(rule.IndicatorValue * rule.Weight);
                                 if (rule.DominantValue)
                                     minCost = Math.Min(minCost, (uint)(rule.IndicatorValue * rule.Weight));
                                 break;
                             case Krypton.IndicatorType.Manufacturability:
                                 countManufacturability++;
-                                krypton.Manufacturability += (uint)(rule.IndicatorValue * rule.Weight);
+                                document.Manufacturability += (uint)(rule.IndicatorValue * rule.Weight);
                                 if (rule.DominantValue)
                                     minManufacturability = Math.Min(minManufacturability, (uint)(rule.IndicatorValue * rule.Weight));
                                 break;
                             case Krypton.IndicatorType.Sustainability:
                                 countSustain++;
-                                krypton.Sustainability += (uint)(rule.IndicatorValue * rule.Weight);
+                                document.Sustainability += (uint)(rule.IndicatorValue * rule.Weight);
                                 if (rule.DominantValue)
                                     minSustain = Math.Min(minSustain, (uint)(rule.IndicatorValue * rule.Weight));
                                 break;
@@ -426,21 +424,21 @@ namespace App.Analysis
 
             if (countCost > 0)
             {
-                krypton.Cost /= countCost;
+                document.Cost /= countCost;
                 if (minCost < UInt32.MaxValue)
-                    krypton.Cost = Math.Min(minCost, krypton.Cost);
+                    document.Cost = Math.Min(minCost, document.Cost);
             }
             if (countManufacturability > 0)
             {
-                krypton.Manufacturability /= countManufacturability;
+                document.Manufacturability /= countManufacturability;
                 if (minManufacturability < UInt32.MaxValue)
-                    krypton.Manufacturability = Math.Min(minManufacturability, krypton.Manufacturability);
+                    document.Manufacturability = Math.Min(minManufacturability, document.Manufacturability);
             }
             if (countSustain > 0)
             {
-                krypton.Sustainability /= countSustain;
+                document.Sustainability /= countSustain;
                 if (minSustain < UInt32.MaxValue)
-                    krypton.Sustainability = Math.Min(minSustain, krypton.Sustainability);
+                    document.Sustainability = Math.Min(minSustain, document.Sustainability);
             }
         }
 
