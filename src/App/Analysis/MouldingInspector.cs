@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 
 namespace App.Analysis {
     using static StringResources;
-    using durability_report_parameters = XmlConfigStore;
     using static Geometry.Unit;
     using Geometry;
     using Geometry.Inspectors;
@@ -225,7 +224,7 @@ namespace App.Analysis {
         [DllImport(SolverDllName, EntryPoint = "GetExtremeThickVoxels")]
         static extern void NativeGetExtremeThickVoxels(IntPtr inspectors, [In, Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] uint[] thick_voxels);
 
-        static double draftAngle = 0.5;
+        static double draftAngle = MinDraftAngle;
         static double draftAngleSine = 0.008726535498373935;
         static double knifeEdgeDistance = 0.001;
         static bool settingsLoaded;
@@ -241,11 +240,11 @@ namespace App.Analysis {
         }
 
         public void Dispose() {
-            Dispose4(true);
+            Dispose(true);
             GC.SuppressFinalize(this);
         }
 
-        protected virtual void Dispose4(bool disposing) {
+        protected virtual void Dispose(bool disposing) {
             if (disposed) {
                 return;
             }
@@ -275,7 +274,7 @@ namespace App.Analysis {
         }
 
         static void LoadSettings() {
-            using (var parameters = new durability_report_parameters()) {
+            using (var parameters = new XmlConfigStore()) {
                 tooThinRatio = parameters.VariantLowerTolerance;
                 tooThickRatio = parameters.VariantHighTolerance;
                 farTooThinRatio = parameters.LarglyVariantLowerTolerance;
@@ -287,7 +286,7 @@ namespace App.Analysis {
         }
 
         static void SaveSettings() {
-            using (var parameters = new durability_report_parameters()) {
+            using (var parameters = new XmlConfigStore()) {
                 parameters.VariantLowerTolerance = tooThinRatio;
                 parameters.VariantHighTolerance = tooThickRatio;
                 parameters.LarglyVariantLowerTolerance = farTooThinRatio;
@@ -422,7 +421,7 @@ namespace App.Analysis {
                 if (percent > 0) {
                     inspected = true;
                 }
-                if (percent >= 0 && percent <= 5) {
+                if (percent >= 0 && percent <= MaxUndercutPercent) {
                     return true;
                 }
             }
@@ -434,7 +433,7 @@ namespace App.Analysis {
         }
 
         public bool IsPartable(Axis aAxis) {
-            return UndercutPercent(aAxis) <= 5;
+            return UndercutPercent(aAxis) <= MaxUndercutPercent;
         }
 
         public double UndercutPercent(Axis aAxis) {
@@ -493,7 +492,7 @@ namespace App.Analysis {
 
         public void InspectKnifeEdges() {
             double knifeEdgeThickness = 0.001;
-            using (var parameters = new durability_report_parameters()) {
+            using (var parameters = new XmlConfigStore()) {
                 knifeEdgeThickness = parameters.KnifeEdgeThickness;
             }
             NativeInspectKnifeEdges(inspectorsHandle, knifeEdgeThickness);
