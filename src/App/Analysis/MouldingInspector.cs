@@ -505,11 +505,11 @@ namespace App.Analysis {
             if (edges_3_count > 0) {
                 IArrayBlock<uint> arrayBlock = MemoryBlocks.UIntBlockA;
                 lock (arrayBlock.Lock) {
-                    uint[] adOptionalParams = arrayBlock.Block;
-                    NativeGetKnifeEdges(inspectorsHandle, adOptionalParams);
+                    uint[] voxelCoords = arrayBlock.Block;
+                    NativeGetKnifeEdges(inspectorsHandle, voxelCoords);
                     for (int i = 0; i < edges_3_count; i += 3) {
-                        result.Add(new MeshCoord(adOptionalParams[i], adOptionalParams[i + 1],
-                            adOptionalParams[i + 2]));
+                        result.Add(new MeshCoord(voxelCoords[i], voxelCoords[i + 1],
+                            voxelCoords[i + 2]));
                     }
                 }
             }
@@ -519,18 +519,18 @@ namespace App.Analysis {
         public void InspectThickness() {
             LoadSettings();
 
-            float mouldMinThickness = voxelMesh.ThicknessAttributes.Nominal * (float)FarTooThinRatio;
+            float farTooThinThickness = voxelMesh.ThicknessAttributes.Nominal * (float)FarTooThinRatio;
             float tooThinThickness = voxelMesh.ThicknessAttributes.Nominal * (float)TooThinRatio;
-            float mouldMinThicknessFar = voxelMesh.ThicknessAttributes.Nominal * (float)FarTooThickRatio;
+            float farTooThickThickness = voxelMesh.ThicknessAttributes.Nominal * (float)FarTooThickRatio;
             float tooThickThickness = voxelMesh.ThicknessAttributes.Nominal * (float)TooThickRatio;
-            float min_extreme_thick_mm = 0.49f;
-            float max_extreme_thick_mm = 8.01f;
-            min_extreme_thick_mm = (float)CADToSILength(min_extreme_thick_mm, UnitLengthType.Millimetres);
-            max_extreme_thick_mm = (float)CADToSILength(max_extreme_thick_mm, UnitLengthType.Millimetres);
+            float extremeThinThickness = 0.49f;
+            float extremeThickThickness = 8.01f;
+            extremeThinThickness = (float)CADToSILength(extremeThinThickness, UnitLengthType.Millimetres);
+            extremeThickThickness = (float)CADToSILength(extremeThickThickness, UnitLengthType.Millimetres);
 
-            float[] anVoxelThicknesses = voxelMesh.ThicknessAttributes.Thicknesses.Block;
-            NativeInspectThickness(inspectorsHandle, anVoxelThicknesses, tooThinThickness, tooThickThickness, mouldMinThickness,
-                                mouldMinThicknessFar, min_extreme_thick_mm, max_extreme_thick_mm);
+            float[] voxelThicknesses = voxelMesh.ThicknessAttributes.Thicknesses.Block;
+            NativeInspectThickness(inspectorsHandle, voxelThicknesses, tooThinThickness, tooThickThickness, farTooThinThickness,
+                                farTooThickThickness, extremeThinThickness, extremeThickThickness);
         }
 
         public PagedList<MeshCoord> GetTooThinVoxels() {
@@ -540,11 +540,11 @@ namespace App.Analysis {
                                                             result = new PagedList<MeshCoord>();
                 IArrayBlock<uint> arrayBlock = MemoryBlocks.UIntBlockA;
                 lock (arrayBlock.Lock) {
-                    uint[] adOptionalParams = arrayBlock.Block;
-                    NativeGetTooThinVoxels(inspectorsHandle, adOptionalParams);
+                    uint[] voxelCoords = arrayBlock.Block;
+                    NativeGetTooThinVoxels(inspectorsHandle, voxelCoords);
                     for (int i = 0; i < tooThinVox3Count; i += 3) {
-                        result.Add(new MeshCoord(adOptionalParams[i], adOptionalParams[i + 1],
-                            adOptionalParams[i + 2]));
+                        result.Add(new MeshCoord(voxelCoords[i], voxelCoords[i + 1],
+                            voxelCoords[i + 2]));
                     }
                 }
                 return result;
@@ -559,11 +559,11 @@ namespace App.Analysis {
                                                             result = new PagedList<MeshCoord>();
                 IArrayBlock<uint> arrayBlock = MemoryBlocks.UIntBlockA;
                 lock (arrayBlock.Lock) {
-                    uint[] adOptionalParams = arrayBlock.Block;
-                    NativeGetTooThickVoxels(inspectorsHandle, adOptionalParams);
+                    uint[] voxelCoords = arrayBlock.Block;
+                    NativeGetTooThickVoxels(inspectorsHandle, voxelCoords);
                     for (int i = 0; i < tooThickVox3Count; i += 3) {
-                        result.Add(new MeshCoord(adOptionalParams[i], adOptionalParams[i + 1],
-                            adOptionalParams[i + 2]));
+                        result.Add(new MeshCoord(voxelCoords[i], voxelCoords[i + 1],
+                            voxelCoords[i + 2]));
                     }
                 }
                 return result;
@@ -577,11 +577,11 @@ namespace App.Analysis {
                 PagedList<MeshCoord> result = new PagedList<MeshCoord>();
                 IArrayBlock<uint> arrayBlock = MemoryBlocks.UIntBlockA;
                 lock (arrayBlock.Lock) {
-                    uint[] adOptionalParams = arrayBlock.Block;
-                    NativeGetFarTooThinVoxels(inspectorsHandle, adOptionalParams);
+                    uint[] voxelCoords = arrayBlock.Block;
+                    NativeGetFarTooThinVoxels(inspectorsHandle, voxelCoords);
                     for (int i = 0; i < farTooThinVox3Count; i += 3) {
-                        result.Add(new MeshCoord(adOptionalParams[i], adOptionalParams[i + 1],
-                            adOptionalParams[i + 2]));
+                        result.Add(new MeshCoord(voxelCoords[i], voxelCoords[i + 1],
+                            voxelCoords[i + 2]));
                     }
                 }
                 return result;
@@ -595,11 +595,11 @@ namespace App.Analysis {
                 PagedList<MeshCoord> result = new PagedList<MeshCoord>();
                 IArrayBlock<uint> arrayBlock = MemoryBlocks.UIntBlockA;
                 lock (arrayBlock.Lock) {
-                    uint[] adOptionalParams = arrayBlock.Block;
-                    NativeGetFarTooThickVoxels(inspectorsHandle, adOptionalParams);
+                    uint[] voxelCoords = arrayBlock.Block;
+                    NativeGetFarTooThickVoxels(inspectorsHandle, voxelCoords);
                     for (int i = 0; i < farTooThickVox3Count; i += 3) {
-                        result.Add(new MeshCoord(adOptionalParams[i], adOptionalParams[i + 1],
-                            adOptionalParams[i + 2]));
+                        result.Add(new MeshCoord(voxelCoords[i], voxelCoords[i + 1],
+                            voxelCoords[i + 2]));
                     }
                 }
                 return result;
@@ -613,11 +613,11 @@ namespace App.Analysis {
                 PagedList<MeshCoord> result = new PagedList<MeshCoord>();
                 IArrayBlock<uint> arrayBlock = MemoryBlocks.UIntBlockA;
                 lock (arrayBlock.Lock) {
-                    uint[] adOptionalParams = arrayBlock.Block;
-                    NativeGetExtremeThinVoxels(inspectorsHandle, adOptionalParams);
+                    uint[] voxelCoords = arrayBlock.Block;
+                    NativeGetExtremeThinVoxels(inspectorsHandle, voxelCoords);
                     for (int i = 0; i < extremeThinVox3Count; i += 3) {
-                        result.Add(new MeshCoord(adOptionalParams[i], adOptionalParams[i + 1],
-                            adOptionalParams[i + 2]));
+                        result.Add(new MeshCoord(voxelCoords[i], voxelCoords[i + 1],
+                            voxelCoords[i + 2]));
                     }
                 }
                 return result;
@@ -631,11 +631,11 @@ namespace App.Analysis {
                 PagedList<MeshCoord> result = new PagedList<MeshCoord>();
                 IArrayBlock<uint> arrayBlock = MemoryBlocks.UIntBlockA;
                 lock (arrayBlock.Lock) {
-                    uint[] adOptionalParams = arrayBlock.Block;
-                    NativeGetExtremeThickVoxels(inspectorsHandle, adOptionalParams);
+                    uint[] voxelCoords = arrayBlock.Block;
+                    NativeGetExtremeThickVoxels(inspectorsHandle, voxelCoords);
                     for (int i = 0; i < extremeThickVox3Count; i += 3) {
-                        result.Add(new MeshCoord(adOptionalParams[i], adOptionalParams[i + 1],
-                            adOptionalParams[i + 2]));
+                        result.Add(new MeshCoord(voxelCoords[i], voxelCoords[i + 1],
+                            voxelCoords[i + 2]));
                     }
                 }
                 return result;
