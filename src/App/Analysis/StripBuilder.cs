@@ -52,13 +52,13 @@ namespace App.Analysis
             _param = MaterialData.FromPlastic(plastic);
         }
 
-        public VoxelStrip BuildVoxelStrip(Axis axis, IList<MeshCoord> start, double speed)
+        public VoxelStrip BuildVoxelStrip(Axis axis, IList<MeshCoord> injectionVoxels, double totalLength)
         {
             DebugJobTimer dbg = new DebugJobTimer("VoxelFlow.FillFromAxis(...)");
             dbg.Start("All time");
-            uint[] coords = new uint[ start.Count * 3 ];//{x,y,z}
+            uint[] coords = new uint[ injectionVoxels.Count * 3 ];//{x,y,z}
             int index = -1;
-            foreach (MeshCoord p in start)
+            foreach (MeshCoord p in injectionVoxels)
             {
                 coords[++index] = (uint)p.X;
                 coords[++index] = (uint)p.Y;
@@ -95,7 +95,7 @@ namespace App.Analysis
                                                                      thicknesses: thicknesses,
                                                                      noVoxels: (int)(_resultVoxelMesh.InternalVoxels + _resultVoxelMesh.SurfaceVoxels),
                                                                      parameters: ref _param,
-                                                                     solidificationTemperature: speed,
+                                                                     solidificationTemperature: totalLength,
                                                                      axis: (int)axis,
                                                                      iNoBuildOnProgressSegments: ref noBuildOnProgressSegments,
                                                                      coords: coords,
@@ -118,16 +118,16 @@ namespace App.Analysis
                                     using (var treadLocalGridEquivalentFlowLength = new SwapBuffer<float>(buffer1.Block, newStrip.Results.GridEquivalentFlowLength, typeof(SolverOutOfMemoryException)))
                                     using (var treadLocalGridIds = new SwapBuffer<uint>(buffer2.Block, newStrip.Results.GridIds, typeof(SolverOutOfMemoryException)))
                                     {
-                                        double[] x = new double[newStrip.NoSegments];
-                                        double[] y = new double[newStrip.NoSegments];
-                                        double[] z = new double[newStrip.NoSegments];
-                                        double[] t = new double[newStrip.NoSegments];
-                                        double[] m = new double[newStrip.NoSegments];
-                                        NativeSolver.GetStrip(pStrip, x, y, z, t, m, buffer2.Block, buffer1.Block);
-                                        newStrip.CopyFrom(x, y, z, t, m);
+                                        double[] position = new double[newStrip.NoSegments];
+                                        double[] speed = new double[newStrip.NoSegments];
+                                        double[] thickness = new double[newStrip.NoSegments];
+                                        double[] length = new double[newStrip.NoSegments];
+                                        double[] area = new double[newStrip.NoSegments];
+                                        NativeSolver.GetStrip(pStrip, position, speed, thickness, length, area, buffer2.Block, buffer1.Block);
+                                        newStrip.CopyFrom(position, speed, thickness, length, area);
                                     }
                                 }
-                                newStrip.Results.CalcFillTime(speed);
+                                newStrip.Results.CalcFillTime(totalLength);
                                 newStrip.Results.InitialAResult(VoxelResultType.EquivalentFlowLength);
                                 var equivalentLength = newStrip.Results.GetResults(VoxelResultType.EquivalentFlowLength);
                                 using (var treadLocalEquivalentLength = new SwapBuffer<float>(buffer1.Block, equivalentLength, typeof(SolverOutOfMemoryException)))
@@ -164,14 +164,14 @@ namespace App.Analysis
                                 newStrip.Results.InitialWeldLineResult(weldline_ids_count);
 
                                 {
-                                    float[] debugTimes = buffer1.Block;
-                                    IList<float> testValues = (newStrip.Results.WeightOfVoxelsOnWeldLines == null) ? new PagedList<float>(0) : newStrip.Results.WeightOfVoxelsOnWeldLines;
+                                    float[] weightBuffer = buffer1.Block;
+                                    IList<float> weights = (newStrip.Results.WeightOfVoxelsOnWeldLines == null) ? new PagedList<float>(0) : newStrip.Results.WeightOfVoxelsOnWeldLines;
 
-                                    using (var treadLocalGridFillTime = new SwapBuffer<float>(debugTimes, testValues, typeof(SolverOutOfMemoryException)))
+                                    using (var treadLocalGridFillTime = new SwapBuffer<float>(weightBuffer, weights, typeof(SolverOutOfMemoryException)))
                                     {
                                         uint[] ids = buffer2.Block;
-                                        IList<uint> id_values = (newStrip.Results.VoxelsOnWeldLines == null) ? new PagedList<uint>(0) : newStrip.Results.VoxelsOnWeldLines;
-                                        using (var treadLocalGridResId = new SwapBuffer<uint>(ids, id_values, typeof(SolverOutOfMemoryException)))
+                                        IList<uint> voxelIds = (newStrip.Results.VoxelsOnWeldLines == null) ? new PagedList<uint>(0) : newStrip.Results.VoxelsOnWeldLines;
+                                        using (var treadLocalGridResId = new SwapBuffer<uint>(ids, voxelIds, typeof(SolverOutOfMemoryException)))
                                         {
                                             NativeSolver.GetVoxelsOnWeldLines(pWeldLines, buffer2.Block, buffer1.Block);
                                         }
