@@ -76,10 +76,10 @@ namespace Geometry.Inspectors
             if (YZArea == XZArea && YZArea == XYArea)
                 return Axis.Z; // всё равно
 
-            var didFaceMoreThanOther = Math.Max(YZArea, Math.Max(XZArea, XYArea));
-            if (didFaceMoreThanOther == YZArea)
+            var largestArea = Math.Max(YZArea, Math.Max(XZArea, XYArea));
+            if (largestArea == YZArea)
                 return Axis.X;
-            else if (didFaceMoreThanOther == XZArea)
+            else if (largestArea == XZArea)
                 return Axis.Y;
             return Axis.Z;
         }
@@ -94,9 +94,9 @@ namespace Geometry.Inspectors
         {
             if (_xUndercuts >= 50 && _yUndercuts >= 50 && _zUndercuts >= 50) return ClassicMethod();
             if (_xUndercuts == 0 && _yUndercuts == 0 && _zUndercuts == 0) return ClassicMethod();
-            var leastUndercutProbable = Math.Min(_xUndercuts, Math.Min(_yUndercuts, _zUndercuts));
-            if (leastUndercutProbable == _zUndercuts) return Axis.Z;
-            if (leastUndercutProbable == _yUndercuts) return Axis.Y;
+            var leastUndercut = Math.Min(_xUndercuts, Math.Min(_yUndercuts, _zUndercuts));
+            if (leastUndercut == _zUndercuts) return Axis.Z;
+            if (leastUndercut == _yUndercuts) return Axis.Y;
             return Axis.X;
         }
         #endregion
