@@ -38,16 +38,16 @@ namespace App.Analysis {
 		}
 
 		~XmlConfigStore () {
-			Dispose3 (false);
+			Dispose (false);
 		}
 
 		public void Dispose ()
 		{
-			Dispose3 (true);
+			Dispose (true);
 			GC.SuppressFinalize (this);
 		}
 
-		protected virtual void Dispose3 (bool disposing)
+		protected virtual void Dispose (bool disposing)
 		{
 			if (disposed) return;
 
