@@ -49,7 +49,7 @@ namespace App.Analysis
                 {
                     return false;
                 }
-                Krypton.IModel model = ((Krypton.IKryptonDoc)document).Model;
+                Krypton.IModel model = document.Model;
                 if (null == model)
                 {
                     return false;
@@ -104,7 +104,7 @@ namespace App.Analysis
             {
                 string text1;
                 var eventName = (e as EventArgs<Krypton.PostEventName>).Value;
-                if (Krypton.PostEventName.SaveAs == eventName || (Krypton.PostEventName.Save == eventName && string.IsNullOrEmpty(((Krypton.IKryptonDoc)document).CTMFileName)))
+                if (Krypton.PostEventName.SaveAs == eventName || (Krypton.PostEventName.Save == eventName && string.IsNullOrEmpty(document.CTMFileName)))
                 {
                     using SaveFileDialog saveFileDialog1 = new SaveFileDialog();
                     saveFileDialog1.Filter = KryptonRes.Properties.Resources.CTMFileType;
@@ -117,9 +117,9 @@ namespace App.Analysis
                 }
                 else
                 {
-                    text1 = ((Krypton.IKryptonDoc)document).CTMFileName;
+                    text1 = document.CTMFileName;
                 }
-                PropertyFileWriter writer = new PropertyFileWriter(new ModelDescription(((Krypton.IKryptonDoc)document).Model, ((Krypton.IKryptonDoc)document).DocumentName), text1);
+                PropertyFileWriter writer = new PropertyFileWriter(new ModelDescription(document.Model, document.DocumentName), text1);
                 writer.Save(false);
                 if (sender is Krypton.IPostEventExecuter postEventExecuter)
                 {
