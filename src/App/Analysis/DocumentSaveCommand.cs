@@ -102,28 +102,28 @@ namespace App.Analysis
         {
             try
             {
-                string text1;
+                string fileName;
                 var eventName = (e as EventArgs<Krypton.PostEventName>).Value;
                 if (Krypton.PostEventName.SaveAs == eventName || (Krypton.PostEventName.Save == eventName && string.IsNullOrEmpty(document.CTMFileName)))
                 {
-                    using SaveFileDialog saveFileDialog1 = new SaveFileDialog();
-                    saveFileDialog1.Filter = KryptonRes.Properties.Resources.CTMFileType;
-                    if (DialogResult.OK != saveFileDialog1.ShowDialog())
+                    using SaveFileDialog saveFileDialog = new SaveFileDialog();
+                    saveFileDialog.Filter = KryptonRes.Properties.Resources.CTMFileType;
+                    if (DialogResult.OK != saveFileDialog.ShowDialog())
                     {
                         return;
                     }
-                    text1 = saveFileDialog1.FileName;
+                    fileName = saveFileDialog.FileName;
                     eventName = Krypton.PostEventName.SaveAs;
                 }
                 else
                 {
-                    text1 = document.CTMFileName;
+                    fileName = document.CTMFileName;
                 }
-                PropertyFileWriter writer = new PropertyFileWriter(new ModelDescription(document.Model, document.DocumentName), text1);
+                PropertyFileWriter writer = new PropertyFileWriter(new ModelDescription(document.Model, document.DocumentName), fileName);
                 writer.Save(false);
                 if (sender is Krypton.IPostEventExecuter postEventExecuter)
                 {
-                    postEventExecuter.ExecutePostEvent(eventName, text1);
+                    postEventExecuter.ExecutePostEvent(eventName, fileName);
                 }
             }
             catch(Exception ex)
