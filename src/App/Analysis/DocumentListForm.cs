@@ -50,8 +50,8 @@ namespace App.Analysis
             for (int i = 0; i < currentImages.Length; i++)
             {
                 DocumentChange data = currentImages[i];
-                var items = this.imagesList.Items.Add(new ListViewItem(new string[]{
-                    ((IKryptonDoc)data.Document).DocumentName,
+                this.imagesList.Items.Add(new ListViewItem(new string[]{
+                    data.Document.DocumentName,
                     data.ChangeType.ToString(),
                     data.Timestamp.ToString(),
                     (data.IsHandled)? "+"+data.CompletedAt.ToString() : " - ",
