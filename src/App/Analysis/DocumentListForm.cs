@@ -40,16 +40,16 @@ namespace App.Analysis
         {            
             this.imagesList.Items.Clear();
 
-            DocumentChange[] currentImages = DocumentAnalyzer.Instance.Documents;
+            DocumentChange[] documents = DocumentAnalyzer.Instance.Documents;
 
-            if (currentImages == null || currentImages.Length == 0)
+            if (documents == null || documents.Length == 0)
             {
                 return;
             }
 
-            for (int i = 0; i < currentImages.Length; i++)
+            for (int i = 0; i < documents.Length; i++)
             {
-                DocumentChange data = currentImages[i];
+                DocumentChange data = documents[i];
                 this.imagesList.Items.Add(new ListViewItem(new string[]{
                     data.Document.DocumentName,
                     data.ChangeType.ToString(),
