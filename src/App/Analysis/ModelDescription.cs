@@ -15,7 +15,7 @@ namespace App.Analysis
             if (string.IsNullOrEmpty(mCadFilePath))
             {
                 string company = null, product = null;
-                bool found = CLRTools.AssemblyUtils.GetCompanyAndProduct(GetType(), ref company, ref product);
+                CLRTools.AssemblyUtils.GetCompanyAndProduct(GetType(), ref company, ref product);
                 mCadFilePath = string.Format(StringResources.DecryptString(1087), company, product);
             }
         }
