@@ -23,7 +23,6 @@ internal sealed partial class VoxelStripBuilder
             throw new InvalidOperationException();
         }
 
-        double procesTime = time;
         List<uint> interMarkers = new List<uint>();
         foreach (MeshCoord marker in markers)
         {
@@ -36,7 +35,7 @@ internal sealed partial class VoxelStripBuilder
         Trace.WriteLine(TraceChannels.VoxelStripMarkers, "Ex_deltaHolic");
         int intAxis = (int)axis, stripNums = 0;
 
-        GpuLongHandle gStripResult = G_CalcuVoxelStrip(m_result.RawData, m_result.AverageVoxelLayers, m_result.VoxelSize, (int)m_result.MeshWidth, (int)m_result.MeshHeight, (int)m_result.MeshDepth, m_result.GridThicknesses, (int)(m_result.InternalVoxels + m_result.SurfaceVoxels), out m_stripHandle, procesTime, intAxis, out stripNums, theNewMarkders, theNewMarkders.Length);
+        GpuLongHandle gStripResult = G_CalcuVoxelStrip(m_result.RawData, m_result.AverageVoxelLayers, m_result.VoxelSize, (int)m_result.MeshWidth, (int)m_result.MeshHeight, (int)m_result.MeshDepth, m_result.GridThicknesses, (int)(m_result.InternalVoxels + m_result.SurfaceVoxels), out m_stripHandle, time, intAxis, out stripNums, theNewMarkders, theNewMarkders.Length);
 
         VoxelStrip result = null;
 
