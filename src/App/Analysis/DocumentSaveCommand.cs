@@ -49,7 +49,7 @@ namespace App.Analysis
                 {
                     return false;
                 }
-                Krypton.IModel model = ((Krypton.IKryptonDoc)document).Model;
+                Krypton.IModel model = document.Model;
                 if (null == model)
                 {
                     return false;
@@ -102,28 +102,28 @@ namespace App.Analysis
         {
             try
             {
-                string text1;
+                string fileName;
                 var eventName = (e as EventArgs<Krypton.PostEventName>).Value;
-                if (Krypton.PostEventName.SaveAs == eventName || (Krypton.PostEventName.Save == eventName && string.IsNullOrEmpty(((Krypton.IKryptonDoc)document).CTMFileName)))
+                if (Krypton.PostEventName.SaveAs == eventName || (Krypton.PostEventName.Save == eventName && string.IsNullOrEmpty(document.CTMFileName)))
                 {
-                    using SaveFileDialog saveFileDialog1 = new SaveFileDialog();
-                    saveFileDialog1.Filter = KryptonRes.Properties.Resources.CTMFileType;
-                    if (DialogResult.OK != saveFileDialog1.ShowDialog())
+                    using SaveFileDialog saveFileDialog = new SaveFileDialog();
+                    saveFileDialog.Filter = KryptonRes.Properties.Resources.CTMFileType;
+                    if (DialogResult.OK != saveFileDialog.ShowDialog())
                     {
                         return;
                     }
-                    text1 = saveFileDialog1.FileName;
+                    fileName = saveFileDialog.FileName;
                     eventName = Krypton.PostEventName.SaveAs;
                 }
                 else
                 {
-                    text1 = ((Krypton.IKryptonDoc)document).CTMFileName;
+                    fileName = document.CTMFileName;
                 }
-                PropertyFileWriter writer = new PropertyFileWriter(new ModelDescription(((Krypton.IKryptonDoc)document).Model, ((Krypton.IKryptonDoc)document).DocumentName), text1);
+                PropertyFileWriter writer = new PropertyFileWriter(new ModelDescription(document.Model, document.DocumentName), fileName);
                 writer.Save(false);
                 if (sender is Krypton.IPostEventExecuter postEventExecuter)
                 {
-                    postEventExecuter.ExecutePostEvent(eventName, text1);
+                    postEventExecuter.ExecutePostEvent(eventName, fileName);
                 }
             }
             catch(Exception ex)
