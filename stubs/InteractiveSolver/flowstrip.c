@@ -1,5 +1,5 @@
 /* Stand-in for the native InteractiveSolverDLL (not available): the fill strip and weld lines that
- * src/BelraZo/KryptonSplitter/TFlowImage/StripBuilder.cs calls (BuildStrip, GetStrip, GetDebugVoxelResults,
+ * src/App/Analysis/StripBuilder.cs calls (BuildStrip, GetStrip, GetDebugVoxelResults,
  * CreateWeldLines, GetVoxelsOnWeldLines and the two releases), computed from the voxel grid, the per-voxel
  * thicknesses, the material and the gate voxels. */
 #include "interactive_solver.h"

@@ -1,5 +1,5 @@
 /* Stand-in for the native InteractiveSolverDLL (not available): the moulding inspectors that
- * src/C_/KryptonEngine/MouldingInspectors.cs calls (undercuts, low draft angles, wall-thickness classes, knife edges),
+ * src/App/Analysis/MouldingInspector.cs calls (undercuts, low draft angles, wall-thickness classes, knife edges),
  * computed from the voxel grid, the facets and the per-voxel thicknesses handed over. */
 #include "interactive_solver.h"
 #include <math.h>

@@ -1,5 +1,5 @@
 /* Stand-in for the native InteractiveSolverDLL (not available): the entry points the plug-in declares
- * (src/C_/KryptonEngine/MouldingInspectors.cs, src/BelraZo/KryptonSplitter/TFlowImage/StripBuilder.cs) and the
+ * (src/App/Analysis/MouldingInspector.cs, src/App/Analysis/StripBuilder.cs) and the
  * struct passed to BuildStrip. Exported names are the callers' (misspellings included). Units: metres, degrees
  * Celsius, SI otherwise. Arrays handed in are pinned only during a call: whatever is kept is copied.
  * Voxel grid: one state byte per cell, index x + W*(y + H*z); 0 empty, 1 internal, 2 surface. Voxel id k is the
@@ -13,7 +13,7 @@
 #define NO_VOXEL 0xFFFFFFFFu /* unfilled voxel / no weld line */
 
 /* Material passed by ref to BuildStrip. Sequential layout, same field order as the C# struct MaterialData
- * (src/SolutionSource/NativeInspectors/MaterialData.cs); both sides must match:
+ * (src/MaterialData_Fields.cs); both sides must match:
  *   char* TradeName; double MouldTemp, MouldTempRange[2] {min,max}, MeltTemp, MeltTempRange[2] {min,max},
  *   MeltTempAbsoluteMax, NoFlowTemp, EjectionTemp (deg C), MaxShear (1/s), MaxStress (Pa), MeltDensity (kg/m3),
  *   ThermalConductivity[2] {temp, W/(m K)}, SpecificHeat[2] {temp, J/(kg K)}, ViscosityCrossWLF[7];
