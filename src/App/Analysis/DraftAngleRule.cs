@@ -52,7 +52,7 @@ namespace App.Analysis
             }
             else
             {
-                HighlightDetails Details = new HighlightDetails(m_MeshModel.Faces, m_Model.FacetRep, m_Model.Mesh,  m_Model.Results, m_Model.Plastic);
+                HighlightDetails Details = new HighlightDetails(m_MeshModel.LowDraftTriangles, m_Model.FacetRep, m_Model.Mesh,  m_Model.Results, m_Model.Plastic);
                 DefaultAction = new HighlightAction(this, this.Name, Details, Resources.DraftAngleDesc);
             }
             
@@ -113,16 +113,16 @@ namespace App.Analysis
 
                 double Percent = 0.0d;
 
-                switch (m_MeshModel.Axis)
+                switch (m_MeshModel.PullDirection)
                 {
                     case Axis.X:
-                        Percent = m_MeshModel.XScale;
+                        Percent = m_MeshModel.XLowDraftPercent;
                         break;
                     case Axis.Y:
-                        Percent = m_MeshModel.YScale;
+                        Percent = m_MeshModel.YLowDraftPercent;
                         break;
                     case Axis.Z:
-                        Percent = m_MeshModel.ZScale;
+                        Percent = m_MeshModel.ZLowDraftPercent;
                         break;
                 }
                 return Percent;
@@ -163,7 +163,7 @@ namespace App.Analysis
                     return false;
                 }
 
-                else if ((m_MeshModel == null) || (m_MeshModel.Faces == null) || (m_Model == null))
+                else if ((m_MeshModel == null) || (m_MeshModel.LowDraftTriangles == null) || (m_Model == null))
                 {
                     return false;
                 }
@@ -186,7 +186,7 @@ namespace App.Analysis
                     return this.CachedAlerts;
                 }
 
-                if ((m_MeshModel == null) || (m_MeshModel.Faces == null) || (m_Model == null))
+                if ((m_MeshModel == null) || (m_MeshModel.LowDraftTriangles == null) || (m_Model == null))
                 {
                     return null;
                 }
@@ -212,7 +212,7 @@ namespace App.Analysis
 
                 List<Alert> Alerts = new List<Alert>();
 
-                HighlightDetails Details = new HighlightDetails(m_MeshModel.Faces, m_Model.FacetRep, m_Model.Mesh, m_Model.Results, m_Model.Plastic);
+                HighlightDetails Details = new HighlightDetails(m_MeshModel.LowDraftTriangles, m_Model.FacetRep, m_Model.Mesh, m_Model.Results, m_Model.Plastic);
                 HighlightAction Action = new HighlightAction(this, this.Name, Details, Tip);
                 Action.Execute = DefaultAction.Execute;
 

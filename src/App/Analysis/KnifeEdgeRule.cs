@@ -36,10 +36,10 @@ namespace App.Analysis {
                 this.DefaultAction = new ShowDialogAction(this, dialogActionDetails, this.Name, this.Description);
             } else if (this.meshModel != null) {
                 HighlightDetails highlightDetails = null;
-                if (this.meshModel.Bounds != null) {
-                    highlightDetails = new HighlightDetails(this.meshModel.Bounds, this.model.FacetRep, this.model.Mesh, this.model.Results, this.model.Plastic, false);
+                if (this.meshModel.KnifeEdgeVoxels != null) {
+                    highlightDetails = new HighlightDetails(this.meshModel.KnifeEdgeVoxels, this.model.FacetRep, this.model.Mesh, this.model.Results, this.model.Plastic, false);
                 } else {
-                    highlightDetails = new HighlightDetails(this.meshModel.Cells, this.model.FacetRep, this.model.Mesh, this.model.Results, this.model.Plastic);
+                    highlightDetails = new HighlightDetails(this.meshModel.KnifeEdgeTriangles, this.model.FacetRep, this.model.Mesh, this.model.Results, this.model.Plastic);
                 }
                 this.DefaultAction = new HighlightAction(this, this.Name, highlightDetails, this.Description) {
                     ResultType = VoxelResultType.SharpEdge
@@ -61,10 +61,10 @@ namespace App.Analysis {
                 if (this.meshModel == null) {
                     return 0.0;
                 }
-                if (this.meshModel.Bounds == null) {
+                if (this.meshModel.KnifeEdgeVoxels == null) {
                     return 0.0;
                 }
-                var sharpEdgeShare = this.meshModel.Bounds.Count / (double)this.model.Mesh.SurfaceVoxels;
+                var sharpEdgeShare = this.meshModel.KnifeEdgeVoxels.Count / (double)this.model.Mesh.SurfaceVoxels;
                 if (sharpEdgeShare * 100.0 > 0.01) {
                     return sharpEdgeShare * 100.0;
                 }
@@ -91,7 +91,7 @@ namespace App.Analysis {
         }
         public override bool HasAlerts {
             get {
-                if (this.meshModel == null || (this.meshModel.Cells == null && this.meshModel.Bounds == null) || this.model == null) {
+                if (this.meshModel == null || (this.meshModel.KnifeEdgeTriangles == null && this.meshModel.KnifeEdgeVoxels == null) || this.model == null) {
                     return false;
                 }
                 return this.IsCriticalIndicator;
@@ -105,16 +105,16 @@ namespace App.Analysis {
                 if (this.HasCachedAlerts) {
                     return this.CachedAlerts;
                 }
-                if (this.meshModel == null || (this.meshModel.Cells == null && this.meshModel.Bounds == null) || this.model == null) {
+                if (this.meshModel == null || (this.meshModel.KnifeEdgeTriangles == null && this.meshModel.KnifeEdgeVoxels == null) || this.model == null) {
                     return null;
                 }
                 var description = KR.RegionsProblematicForMouldDesign;
                 var list = new List<Alert>();
                 HighlightDetails highlightDetails = null;
-                if (this.meshModel.Bounds != null) {
-                    highlightDetails = new HighlightDetails(this.meshModel.Bounds, this.model.FacetRep, this.model.Mesh, this.model.Results, this.model.Plastic, false);
+                if (this.meshModel.KnifeEdgeVoxels != null) {
+                    highlightDetails = new HighlightDetails(this.meshModel.KnifeEdgeVoxels, this.model.FacetRep, this.model.Mesh, this.model.Results, this.model.Plastic, false);
                 } else {
-                    highlightDetails = new HighlightDetails(this.meshModel.Cells, this.model.FacetRep, this.model.Mesh, this.model.Results, this.model.Plastic);
+                    highlightDetails = new HighlightDetails(this.meshModel.KnifeEdgeTriangles, this.model.FacetRep, this.model.Mesh, this.model.Results, this.model.Plastic);
                 }
                 HighlightAction highlightAction = new HighlightAction(this, KR.KnifeEdge, highlightDetails, description) {
                     ResultType = VoxelResultType.SharpEdge

@@ -5,131 +5,131 @@ namespace App.Analysis
 
     internal class MeshModel
     {
-        Axis axis;
-        double xOffset;
-        double yOffset;
-        double zOffset;
-        PagedList<MeshCoord> vertices;
-        double xScale;
-        double yScale;
-        double zScale;
-        PagedList<Triangle> faces;
-        PagedList<MeshCoord> normals;
-        PagedList<MeshCoord> tangents;
-        PagedList<MeshCoord> uvs;
-        PagedList<MeshCoord> corners;
-        PagedList<MeshCoord> edges;
-        PagedList<MeshCoord> centers;
-        double spacing;
-        PagedList<MeshCoord> bounds;
-        PagedList<Triangle> cells;
+        Axis pullDirection;
+        double xUndercutPercent;
+        double yUndercutPercent;
+        double zUndercutPercent;
+        PagedList<MeshCoord> undercutVoxels;
+        double xLowDraftPercent;
+        double yLowDraftPercent;
+        double zLowDraftPercent;
+        PagedList<Triangle> lowDraftTriangles;
+        PagedList<MeshCoord> tooThinVoxels;
+        PagedList<MeshCoord> tooThickVoxels;
+        PagedList<MeshCoord> farTooThinVoxels;
+        PagedList<MeshCoord> farTooThickVoxels;
+        PagedList<MeshCoord> extremeThinVoxels;
+        PagedList<MeshCoord> extremeThickVoxels;
+        double maximumCoolingTime;
+        PagedList<MeshCoord> knifeEdgeVoxels;
+        PagedList<Triangle> knifeEdgeTriangles;
 
-        public Axis Axis
+        public Axis PullDirection
         {
-            get { return axis; }
-            set { axis = value; }
+            get { return pullDirection; }
+            set { pullDirection = value; }
         }
 
-        public double XOffset
+        public double XUndercutPercent
         {
-            get { return xOffset; }
-            set { xOffset = value; }
+            get { return xUndercutPercent; }
+            set { xUndercutPercent = value; }
         }
 
-        public double YOffset
+        public double YUndercutPercent
         {
-            get { return yOffset; }
-            set { yOffset = value; }
+            get { return yUndercutPercent; }
+            set { yUndercutPercent = value; }
         }
 
-        public double ZOffset
+        public double ZUndercutPercent
         {
-            get { return zOffset; }
-            set { zOffset = value; }
+            get { return zUndercutPercent; }
+            set { zUndercutPercent = value; }
         }
 
-        public PagedList<MeshCoord> Vertices
+        public PagedList<MeshCoord> UndercutVoxels
         {
-            get { return vertices; }
-            set { vertices = value; }
+            get { return undercutVoxels; }
+            set { undercutVoxels = value; }
         }
 
-        public double XScale
+        public double XLowDraftPercent
         {
-            get { return xScale; }
-            set { xScale = value; }
+            get { return xLowDraftPercent; }
+            set { xLowDraftPercent = value; }
         }
 
-        public double YScale
+        public double YLowDraftPercent
         {
-            get { return yScale; }
-            set { yScale = value; }
+            get { return yLowDraftPercent; }
+            set { yLowDraftPercent = value; }
         }
 
-        public double ZScale
+        public double ZLowDraftPercent
         {
-            get { return zScale; }
-            set { zScale = value; }
+            get { return zLowDraftPercent; }
+            set { zLowDraftPercent = value; }
         }
 
-        public PagedList<Triangle> Faces
+        public PagedList<Triangle> LowDraftTriangles
         {
-            get { return faces; }
-            set { faces = value; }
+            get { return lowDraftTriangles; }
+            set { lowDraftTriangles = value; }
         }
 
-        public PagedList<MeshCoord> Normals
+        public PagedList<MeshCoord> TooThinVoxels
         {
-            get { return normals; }
-            set { normals = value; }
+            get { return tooThinVoxels; }
+            set { tooThinVoxels = value; }
         }
 
-        public PagedList<MeshCoord> Tangents
+        public PagedList<MeshCoord> TooThickVoxels
         {
-            get { return tangents; }
-            set { tangents = value; }
+            get { return tooThickVoxels; }
+            set { tooThickVoxels = value; }
         }
 
-        public PagedList<MeshCoord> Uvs
+        public PagedList<MeshCoord> FarTooThinVoxels
         {
-            get { return uvs; }
-            set { uvs = value; }
+            get { return farTooThinVoxels; }
+            set { farTooThinVoxels = value; }
         }
 
-        public PagedList<MeshCoord> Corners
+        public PagedList<MeshCoord> FarTooThickVoxels
         {
-            get { return corners; }
-            set { corners = value; }
+            get { return farTooThickVoxels; }
+            set { farTooThickVoxels = value; }
         }
 
-        public PagedList<MeshCoord> Edges
+        public PagedList<MeshCoord> ExtremeThinVoxels
         {
-            get { return edges; }
-            set { edges = value; }
+            get { return extremeThinVoxels; }
+            set { extremeThinVoxels = value; }
         }
 
-        public PagedList<MeshCoord> Centers
+        public PagedList<MeshCoord> ExtremeThickVoxels
         {
-            get { return centers; }
-            set { centers = value; }
+            get { return extremeThickVoxels; }
+            set { extremeThickVoxels = value; }
         }
 
-        public double Spacing
+        public double MaximumCoolingTime
         {
-            get { return spacing; }
-            set { spacing = value; }
+            get { return maximumCoolingTime; }
+            set { maximumCoolingTime = value; }
         }
 
-        public PagedList<MeshCoord> Bounds
+        public PagedList<MeshCoord> KnifeEdgeVoxels
         {
-            get { return bounds; }
-            set { bounds = value; }
+            get { return knifeEdgeVoxels; }
+            set { knifeEdgeVoxels = value; }
         }
 
-        public PagedList<Triangle> Cells
+        public PagedList<Triangle> KnifeEdgeTriangles
         {
-            get { return cells; }
-            set { cells = value; }
+            get { return knifeEdgeTriangles; }
+            set { knifeEdgeTriangles = value; }
         }
     }
 }

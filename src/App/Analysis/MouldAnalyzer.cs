@@ -292,45 +292,45 @@ namespace App.Analysis
             {
                 // Undercut
                 mouldInspect.InspectUndercuts();
-                measurements.XOffset = mouldInspect.UndercutPercent(Geometry.Axis.X);
-                measurements.YOffset = mouldInspect.UndercutPercent(Geometry.Axis.Y);
-                measurements.ZOffset = mouldInspect.UndercutPercent(Geometry.Axis.Z);
+                measurements.XUndercutPercent = mouldInspect.UndercutPercent(Geometry.Axis.X);
+                measurements.YUndercutPercent = mouldInspect.UndercutPercent(Geometry.Axis.Y);
+                measurements.ZUndercutPercent = mouldInspect.UndercutPercent(Geometry.Axis.Z);
 
-                var pullInspector = Geometry.Inspectors.PullDirectionInspectorFactory.Create(Model.Mesh, measurements.XOffset, measurements.YOffset, measurements.ZOffset);
+                var pullInspector = Geometry.Inspectors.PullDirectionInspectorFactory.Create(Model.Mesh, measurements.XUndercutPercent, measurements.YUndercutPercent, measurements.ZUndercutPercent);
                 PullDirection = pullInspector.GetPullDirection();
-                measurements.Axis = PullDirection;
+                measurements.PullDirection = PullDirection;
 
-                measurements.Vertices = mouldInspect.GetUndercutVoxels(measurements.Axis);
+                measurements.UndercutVoxels = mouldInspect.GetUndercutVoxels(measurements.PullDirection);
 
                 // Draft
                 mouldInspect.InspectDraftAngle();
-                measurements.XScale = mouldInspect.GetLowDraftAnglePrecentage(Geometry.Axis.X);
-                measurements.YScale = mouldInspect.GetLowDraftAnglePrecentage(Geometry.Axis.Y);
-                measurements.ZScale = mouldInspect.GetLowDraftAnglePrecentage(Geometry.Axis.Z);
+                measurements.XLowDraftPercent = mouldInspect.GetLowDraftAnglePrecentage(Geometry.Axis.X);
+                measurements.YLowDraftPercent = mouldInspect.GetLowDraftAnglePrecentage(Geometry.Axis.Y);
+                measurements.ZLowDraftPercent = mouldInspect.GetLowDraftAnglePrecentage(Geometry.Axis.Z);
 
-                measurements.Faces = mouldInspect.GetLowDraftTriangles(PullDirection);
+                measurements.LowDraftTriangles = mouldInspect.GetLowDraftTriangles(PullDirection);
 
                 // Thickness
                 mouldInspect.InspectThickness();
-                measurements.Edges = mouldInspect.GetExtermeThinVoxels();
-                measurements.Centers = mouldInspect.GetExtremeThickVoxels();
-                measurements.Normals = mouldInspect.GetTooThinVoxels();
-                measurements.Tangents = mouldInspect.GetTooThickVoxels();
-                measurements.Uvs = mouldInspect.GetFarTooThinVoxels();
-                measurements.Corners = mouldInspect.GetFarTooThickVoxels();
+                measurements.ExtremeThinVoxels = mouldInspect.GetExtermeThinVoxels();
+                measurements.ExtremeThickVoxels = mouldInspect.GetExtremeThickVoxels();
+                measurements.TooThinVoxels = mouldInspect.GetTooThinVoxels();
+                measurements.TooThickVoxels = mouldInspect.GetTooThickVoxels();
+                measurements.FarTooThinVoxels = mouldInspect.GetFarTooThinVoxels();
+                measurements.FarTooThickVoxels = mouldInspect.GetFarTooThickVoxels();
 
                 // Knife Edge - if used.
                 if (useKnifeEdge)
                 {
                     mouldInspect.InspectKnifeEdges();
-                    measurements.Bounds = mouldInspect.GetKnifeEdges();
+                    measurements.KnifeEdgeVoxels = mouldInspect.GetKnifeEdges();
                 }
             }
 
             // Cooling time
             var coolingTimeCalculator = new CoolingTimeCalculator(Model.Mesh, Model.Plastic);
             coolingTimeCalculator.UpdateThickness();
-            measurements.Spacing = coolingTimeCalculator.MaximumCoolingTime;
+            measurements.MaximumCoolingTime = coolingTimeCalculator.MaximumCoolingTime;
             // Stop timer
             ruleTimer.Stop();
 

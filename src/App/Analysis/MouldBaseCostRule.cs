@@ -59,15 +59,15 @@ namespace App.Analysis {
         private uint UndercutComplexity {
             get {
                 double undercutPercent = 0.0;
-                switch (this.meshModel.Axis) {
+                switch (this.meshModel.PullDirection) {
                     case Axis.X:
-                        undercutPercent = this.meshModel.XOffset;
+                        undercutPercent = this.meshModel.XUndercutPercent;
                         break;
                     case Axis.Y:
-                        undercutPercent = this.meshModel.YOffset;
+                        undercutPercent = this.meshModel.YUndercutPercent;
                         break;
                     case Axis.Z:
-                        undercutPercent = this.meshModel.ZOffset;
+                        undercutPercent = this.meshModel.ZUndercutPercent;
                         break;
                 }
                 if (undercutPercent < LowUndercutPercent) {
@@ -106,7 +106,7 @@ namespace App.Analysis {
 
         private double PartHeight {
             get {
-                switch (this.meshModel.Axis) {
+                switch (this.meshModel.PullDirection) {
                     case Axis.X:
                         return this.model.Attribs.BoundingBox.Width;
                     case Axis.Y:
@@ -120,7 +120,7 @@ namespace App.Analysis {
         }
         private double ProjectedArea {
             get {
-                switch (this.meshModel.Axis) {
+                switch (this.meshModel.PullDirection) {
                     case Axis.X:
                         return this.model.Attribs.BoundingBox.Height * this.model.Attribs.BoundingBox.Depth;
                     case Axis.Y:

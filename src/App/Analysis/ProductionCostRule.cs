@@ -74,7 +74,7 @@ namespace App.Analysis
             if (mVoxelResults == null || _meshModel == null)
                 return false;
 
-            mCycleTimeSec = mVoxelResults.InjectionTime + _meshModel.Spacing + MouldOpenTimeSeconds;
+            mCycleTimeSec = mVoxelResults.InjectionTime + _meshModel.MaximumCoolingTime + MouldOpenTimeSeconds;
 
             base.Run();
 

@@ -98,13 +98,13 @@ namespace App.Analysis
                 if (m_model == null || mMeshModel == null)
                     return false;
             
-                if (WallThicknessRule.ExceedsCoverageThreshold(mMeshModel.Edges, m_model.Mesh))
+                if (WallThicknessRule.ExceedsCoverageThreshold(mMeshModel.ExtremeThinVoxels, m_model.Mesh))
                     return true;
 
-                if (WallThicknessRule.ExceedsCoverageThreshold(mMeshModel.Uvs, m_model.Mesh))
+                if (WallThicknessRule.ExceedsCoverageThreshold(mMeshModel.FarTooThinVoxels, m_model.Mesh))
                     return true;
 
-                if (WallThicknessRule.ExceedsCoverageThreshold(mMeshModel.Normals, m_model.Mesh))
+                if (WallThicknessRule.ExceedsCoverageThreshold(mMeshModel.TooThinVoxels, m_model.Mesh))
                     return true;
 
                 return false;
@@ -135,22 +135,22 @@ namespace App.Analysis
                 var alert = new Alert(unfilledAction);
                 var coordinates = new List<MeshCoord>();
 
-                var hasRegions = WallThicknessRule.ExceedsCoverageThreshold(mMeshModel.Edges, m_model.Mesh);
-                hasRegions |= WallThicknessRule.ExceedsCoverageThreshold(mMeshModel.Uvs, m_model.Mesh);
-                hasRegions |= WallThicknessRule.ExceedsCoverageThreshold(mMeshModel.Normals, m_model.Mesh);
+                var hasRegions = WallThicknessRule.ExceedsCoverageThreshold(mMeshModel.ExtremeThinVoxels, m_model.Mesh);
+                hasRegions |= WallThicknessRule.ExceedsCoverageThreshold(mMeshModel.FarTooThinVoxels, m_model.Mesh);
+                hasRegions |= WallThicknessRule.ExceedsCoverageThreshold(mMeshModel.TooThinVoxels, m_model.Mesh);
 
                 if (hasRegions)
                 {
-                    if (mMeshModel.Edges != null)
-                        if (mMeshModel.Edges.Count > 0)
-                            coordinates.AddRange(mMeshModel.Edges);
+                    if (mMeshModel.ExtremeThinVoxels != null)
+                        if (mMeshModel.ExtremeThinVoxels.Count > 0)
+                            coordinates.AddRange(mMeshModel.ExtremeThinVoxels);
 
-                    if (mMeshModel.Uvs != null && mMeshModel.Uvs.Count > 0)
-                        coordinates.AddRange(mMeshModel.Uvs);
+                    if (mMeshModel.FarTooThinVoxels != null && mMeshModel.FarTooThinVoxels.Count > 0)
+                        coordinates.AddRange(mMeshModel.FarTooThinVoxels);
 
-                    if (mMeshModel.Normals != null)
-                        if (mMeshModel.Normals.Count > 0)
-                            coordinates.AddRange(mMeshModel.Normals);
+                    if (mMeshModel.TooThinVoxels != null)
+                        if (mMeshModel.TooThinVoxels.Count > 0)
+                            coordinates.AddRange(mMeshModel.TooThinVoxels);
 
                     HighlightDetails highlightDetails2 = new HighlightDetails(coordinates, m_model.FacetRep, m_model.Mesh, m_model.Results, m_model.Plastic, true);
                     HighlightAction showThinWallDetails = new HighlightAction(this, KryptonRes.Properties.Resources.ShowRegionsTooThin, highlightDetails2, KryptonRes.Properties.Resources.ShowRegionsTooThin_Tip);

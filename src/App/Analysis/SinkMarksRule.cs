@@ -135,23 +135,23 @@ namespace App.Analysis
 				highlightAction.Execute = DefaultAction.Execute;
 				Alert alert = new Alert(highlightAction);
 				List<MeshCoord> thickCoords = new List<MeshCoord>();
-				bool hasThickRegions = WallThicknessRule.ExceedsCoverageThreshold(meshModel.Centers, model.Mesh);
-				hasThickRegions = WallThicknessRule.ExceedsCoverageThreshold(meshModel.Corners, model.Mesh) || hasThickRegions;
-				hasThickRegions = WallThicknessRule.ExceedsCoverageThreshold(meshModel.Tangents, model.Mesh) || hasThickRegions;
+				bool hasThickRegions = WallThicknessRule.ExceedsCoverageThreshold(meshModel.ExtremeThickVoxels, model.Mesh);
+				hasThickRegions = WallThicknessRule.ExceedsCoverageThreshold(meshModel.FarTooThickVoxels, model.Mesh) || hasThickRegions;
+				hasThickRegions = WallThicknessRule.ExceedsCoverageThreshold(meshModel.TooThickVoxels, model.Mesh) || hasThickRegions;
 				IList<RuleAction> defaultActions;
 				if (hasThickRegions)
 				{
-					if (meshModel.Centers != null)
+					if (meshModel.ExtremeThickVoxels != null)
 					{
-						thickCoords.AddRange(meshModel.Centers);
+						thickCoords.AddRange(meshModel.ExtremeThickVoxels);
 					}
-					if (meshModel.Corners != null)
+					if (meshModel.FarTooThickVoxels != null)
 					{
-						thickCoords.AddRange(meshModel.Corners);
+						thickCoords.AddRange(meshModel.FarTooThickVoxels);
 					}
-					if (meshModel.Tangents != null)
+					if (meshModel.TooThickVoxels != null)
 					{
-						thickCoords.AddRange(meshModel.Tangents);
+						thickCoords.AddRange(meshModel.TooThickVoxels);
 					}
 					HighlightDetails details2 = new HighlightDetails(thickCoords, model.FacetRep, model.Mesh, model.Results, model.Plastic, true);
 					HighlightAction highlightAction2 = new HighlightAction(this, KryptonRes.Properties.Resources.ShowRegionsTooThick, details2, KryptonRes.Properties.Resources.ShowRegionsTooThick_Tip);

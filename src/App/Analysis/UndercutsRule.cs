@@ -47,7 +47,7 @@ namespace App.Analysis
 			}
 			else
 			{
-				HighlightDetails details2 = new HighlightDetails(meshModel.Vertices, model.FacetRep, model.Mesh, model.Results, model.Plastic, center: true);
+				HighlightDetails details2 = new HighlightDetails(meshModel.UndercutVoxels, model.FacetRep, model.Mesh, model.Results, model.Plastic, center: true);
 				DefaultAction = new HighlightAction(this, Name, details2, Description);
 			}
 			DefaultAction.Execute = execute;
@@ -80,16 +80,16 @@ namespace App.Analysis
 					return 0.0;
 				}
 				double result = 0.0;
-				switch (meshModel.Axis)
+				switch (meshModel.PullDirection)
 				{
 				case Axis.X:
-					result = meshModel.XOffset;
+					result = meshModel.XUndercutPercent;
 					break;
 				case Axis.Y:
-					result = meshModel.YOffset;
+					result = meshModel.YUndercutPercent;
 					break;
 				case Axis.Z:
-					result = meshModel.ZOffset;
+					result = meshModel.ZUndercutPercent;
 					break;
 				}
 				return result;
@@ -135,7 +135,7 @@ namespace App.Analysis
 		{
 			get
 			{
-				if (meshModel == null || meshModel.Vertices == null || model == null)
+				if (meshModel == null || meshModel.UndercutVoxels == null || model == null)
 				{
 					return false;
 				}
@@ -155,13 +155,13 @@ namespace App.Analysis
 				{
 					return CachedAlerts;
 				}
-				if (meshModel == null || meshModel.Vertices == null || model == null)
+				if (meshModel == null || meshModel.UndercutVoxels == null || model == null)
 				{
 					return null;
 				}
 				string text = Resources.RegionsDifficultToEjectWithoutComplexTooling;
 				List<Alert> list = new List<Alert>();
-				HighlightDetails details = new HighlightDetails(meshModel.Vertices, model.FacetRep, model.Mesh, model.Results, model.Plastic, center: true);
+				HighlightDetails details = new HighlightDetails(meshModel.UndercutVoxels, model.FacetRep, model.Mesh, model.Results, model.Plastic, center: true);
 				RuleAction ruleAction = new HighlightAction(this, Resources.Undercuts, details, text);
 				ruleAction.Execute = DefaultAction.Execute;
 				Alert item = new Alert(ruleAction);

@@ -99,15 +99,15 @@ namespace App.Analysis
 			{
 				return false;
 			}
-			if (ExceedsCoverageThreshold(meshModel.Edges, model.Mesh))
+			if (ExceedsCoverageThreshold(meshModel.ExtremeThinVoxels, model.Mesh))
 			{
 				indicatorValue = 20u;
 			}
-			else if (ExceedsCoverageThreshold(meshModel.Centers, model.Mesh))
+			else if (ExceedsCoverageThreshold(meshModel.ExtremeThickVoxels, model.Mesh))
 			{
 				indicatorValue = 20u;
 			}
-			else if (ExceedsCoverageThreshold(meshModel.Uvs, model.Mesh) || ExceedsCoverageThreshold(meshModel.Corners, model.Mesh))
+			else if (ExceedsCoverageThreshold(meshModel.FarTooThinVoxels, model.Mesh) || ExceedsCoverageThreshold(meshModel.FarTooThickVoxels, model.Mesh))
 			{
 				indicatorValue = dataRanges.Default;
 			}
@@ -140,15 +140,15 @@ namespace App.Analysis
 				{
 					return false;
 				}
-				if (ExceedsCoverageThreshold(meshModel.Edges, model.Mesh))
+				if (ExceedsCoverageThreshold(meshModel.ExtremeThinVoxels, model.Mesh))
 				{
 					return true;
 				}
-				if (ExceedsCoverageThreshold(meshModel.Centers, model.Mesh))
+				if (ExceedsCoverageThreshold(meshModel.ExtremeThickVoxels, model.Mesh))
 				{
 					return true;
 				}
-				if (ExceedsCoverageThreshold(meshModel.Uvs, model.Mesh) || ExceedsCoverageThreshold(meshModel.Corners, model.Mesh))
+				if (ExceedsCoverageThreshold(meshModel.FarTooThinVoxels, model.Mesh) || ExceedsCoverageThreshold(meshModel.FarTooThickVoxels, model.Mesh))
 				{
 					return true;
 				}
@@ -170,25 +170,25 @@ namespace App.Analysis
 				}
 				List<Alert> list = new List<Alert>();
 				List<ColoredMeshCoord> regions = new List<ColoredMeshCoord>();
-				if (ExceedsCoverageThreshold(meshModel.Edges, model.Mesh))
+				if (ExceedsCoverageThreshold(meshModel.ExtremeThinVoxels, model.Mesh))
 				{
-					regions.Add(new ColoredMeshCoord(meshModel.Edges, DefectColorScheme.Type2));
+					regions.Add(new ColoredMeshCoord(meshModel.ExtremeThinVoxels, DefectColorScheme.Type2));
 					AddHighlightAlert(regions, Resources.WallThickAction_TooThin, Resources.WallThickTip_TooThin, list);
 				}
-				else if (ExceedsCoverageThreshold(meshModel.Centers, model.Mesh))
+				else if (ExceedsCoverageThreshold(meshModel.ExtremeThickVoxels, model.Mesh))
 				{
-					regions.Add(new ColoredMeshCoord(meshModel.Centers, DefectColorScheme.Type3));
+					regions.Add(new ColoredMeshCoord(meshModel.ExtremeThickVoxels, DefectColorScheme.Type3));
 					AddHighlightAlert(regions, Resources.WallThickAction_TooThick, Resources.WallThickTip_TooThick, list);
 				}
-				else if (ExceedsCoverageThreshold(meshModel.Uvs, model.Mesh) || ExceedsCoverageThreshold(meshModel.Corners, model.Mesh))
+				else if (ExceedsCoverageThreshold(meshModel.FarTooThinVoxels, model.Mesh) || ExceedsCoverageThreshold(meshModel.FarTooThickVoxels, model.Mesh))
 				{
-					if (ExceedsCoverageThreshold(meshModel.Uvs, model.Mesh))
+					if (ExceedsCoverageThreshold(meshModel.FarTooThinVoxels, model.Mesh))
 					{
-						regions.Add(new ColoredMeshCoord(meshModel.Uvs, DefectColorScheme.Type2));
+						regions.Add(new ColoredMeshCoord(meshModel.FarTooThinVoxels, DefectColorScheme.Type2));
 					}
-					if (ExceedsCoverageThreshold(meshModel.Corners, model.Mesh))
+					if (ExceedsCoverageThreshold(meshModel.FarTooThickVoxels, model.Mesh))
 					{
-						regions.Add(new ColoredMeshCoord(meshModel.Corners, DefectColorScheme.Type3));
+						regions.Add(new ColoredMeshCoord(meshModel.FarTooThickVoxels, DefectColorScheme.Type3));
 					}
 					AddHighlightAlert(regions, Resources.WallThickAction_LargeVariation, Resources.WallThickTip_LargeVariation, list);
 				}

@@ -138,10 +138,10 @@ namespace App.Analysis
 
 				// Setup up the 'show variable thickness' highlight action
 				var points = new List<MeshCoord>();
-				if (WallThicknessRule.ExceedsCoverageThreshold(_analysisInput.Uvs, _model.Mesh)) 	points.AddRange(_analysisInput.Uvs);
-				if (WallThicknessRule.ExceedsCoverageThreshold(_analysisInput.Corners, _model.Mesh)) 	points.AddRange(_analysisInput.Corners);
-				if (WallThicknessRule.ExceedsCoverageThreshold(_analysisInput.Normals, _model.Mesh)) 	points.AddRange(_analysisInput.Normals);
-				if (WallThicknessRule.ExceedsCoverageThreshold(_analysisInput.Tangents, _model.Mesh)) points.AddRange(_analysisInput.Tangents);
+				if (WallThicknessRule.ExceedsCoverageThreshold(_analysisInput.FarTooThinVoxels, _model.Mesh)) 	points.AddRange(_analysisInput.FarTooThinVoxels);
+				if (WallThicknessRule.ExceedsCoverageThreshold(_analysisInput.FarTooThickVoxels, _model.Mesh)) 	points.AddRange(_analysisInput.FarTooThickVoxels);
+				if (WallThicknessRule.ExceedsCoverageThreshold(_analysisInput.TooThinVoxels, _model.Mesh)) 	points.AddRange(_analysisInput.TooThinVoxels);
+				if (WallThicknessRule.ExceedsCoverageThreshold(_analysisInput.TooThickVoxels, _model.Mesh)) points.AddRange(_analysisInput.TooThickVoxels);
 
 				if (points.Count > 0)
 				{
