@@ -358,19 +358,19 @@ namespace App.Analysis
 
                     if (loopCount == 0)
                     {
-                        this.mEngine.RunningChanged += this.Engine_ShowInjectionLocationsRequested;
-                        this.mEngine.Started += this.Engine_AddInjectionLocationsRequested;
-                        this.mEngine.Finished += this.Engine_RemoveInjectionLocationsRequested;
-                        this.mEngine.Failed += this.Engine_MoveInjectionLocationsRequested;
-                        this.mEngine.Cancelled += this.Engine_InjectionLocationsDone;
+                        this.mEngine.ShowInjectionLocationsRequested += this.Engine_ShowInjectionLocationsRequested;
+                        this.mEngine.AddInjectionLocationsRequested += this.Engine_AddInjectionLocationsRequested;
+                        this.mEngine.RemoveInjectionLocationsRequested += this.Engine_RemoveInjectionLocationsRequested;
+                        this.mEngine.MoveInjectionLocationsRequested += this.Engine_MoveInjectionLocationsRequested;
+                        this.mEngine.InjectionLocationsDone += this.Engine_InjectionLocationsDone;
                         interactor.LocationsChanged += this.Interactor_LocationsChanged;
                         interactor.UserCancelled += this.Interactor_UserCancelled;
 
-                        proxy.ShowInjectionLocations += this.mEngine.HandleRunningChanged;
-                        proxy.AddInjectionLocations += this.mEngine.HandleStarted;
-                        proxy.RemoveInjectionLocations += this.mEngine.HandleFinished;
-                        proxy.MoveInjectionLocations += this.mEngine.HandleFailed;
-                        proxy.Done += this.mEngine.HandleCancelled;
+                        proxy.ShowInjectionLocations += this.mEngine.HandleShowInjectionLocations;
+                        proxy.AddInjectionLocations += this.mEngine.HandleAddInjectionLocations;
+                        proxy.RemoveInjectionLocations += this.mEngine.HandleRemoveInjectionLocations;
+                        proxy.MoveInjectionLocations += this.mEngine.HandleMoveInjectionLocations;
+                        proxy.Done += this.mEngine.HandleInjectionLocationsDone;
 
                         proxy.HostTakesUIResponsibility = interactor.TakesUIResponsibility;
                         proxy.GetUserFocus += AnalysisDocument_GetUserFocus;
@@ -391,22 +391,22 @@ namespace App.Analysis
                 {
                     if (loopCount == 0 || this.mAnimateHWND == viewHandle) 
                     {
-                        this.mEngine.AnimationChanged += this.mRuleService.OnAnimationRequested;
-                        this.mEngine.AnimationStarted += this.mRuleService.OnPauseRequested;
-                        this.mEngine.AnimationStopped += this.mRuleService.OnStopRequested;
-                        this.mEngine.ControlColorChanged += this.mRuleService.OnLoopRequested;
-                        this.mEngine.Closing += this.mRuleService.OnHaltRequested;
+                        this.mEngine.AnimationPlayRequested += this.mRuleService.OnAnimationRequested;
+                        this.mEngine.AnimationPauseRequested += this.mRuleService.OnPauseRequested;
+                        this.mEngine.AnimationStopRequested += this.mRuleService.OnStopRequested;
+                        this.mEngine.AnimationLoopRequested += this.mRuleService.OnLoopRequested;
+                        this.mEngine.AnimationHaltRequested += this.mRuleService.OnHaltRequested;
                     }
 
                     this.mEngine.AnimationRequested += this.Engine_AnimationToolbarToggleRequested;
                     this.mRuleService.AnimationFinished += animateProxy.FinishAnimation;
                     this.mRuleService.FrameChanged += animateProxy.SetLastFrame;
 
-                    animateProxy.Play += this.mEngine.HandleAnimationChanged;
-                    animateProxy.Pause += this.mEngine.HandleAnimationStarted;
-                    animateProxy.Stop += this.mEngine.HandleAnimationStopped;
-                    animateProxy.Loop += this.mEngine.HandleControlColorChanged;
-                    animateProxy.Done += this.mEngine.HandleClosing;
+                    animateProxy.Play += this.mEngine.HandleAnimationPlay;
+                    animateProxy.Pause += this.mEngine.HandleAnimationPause;
+                    animateProxy.Stop += this.mEngine.HandleAnimationStop;
+                    animateProxy.Loop += this.mEngine.HandleAnimationLoop;
+                    animateProxy.Done += this.mEngine.HandleAnimationHalt;
 
                     animateProxy.GetUserFocus += AnalysisDocument_GetUserFocus;
                 }
@@ -481,19 +481,19 @@ namespace App.Analysis
                 if (interactor != null && proxy != null)
                 {
                     this.mEngine.InjectionAdjustRequested -= ui.ShowInjectionLocationsToolbar;
-                    this.mEngine.RunningChanged -= this.Engine_ShowInjectionLocationsRequested;
-                    this.mEngine.Started -= this.Engine_AddInjectionLocationsRequested;
-                    this.mEngine.Finished -= this.Engine_RemoveInjectionLocationsRequested;
-                    this.mEngine.Failed -= this.Engine_MoveInjectionLocationsRequested;
-                    this.mEngine.Cancelled -= this.Engine_InjectionLocationsDone;
+                    this.mEngine.ShowInjectionLocationsRequested -= this.Engine_ShowInjectionLocationsRequested;
+                    this.mEngine.AddInjectionLocationsRequested -= this.Engine_AddInjectionLocationsRequested;
+                    this.mEngine.RemoveInjectionLocationsRequested -= this.Engine_RemoveInjectionLocationsRequested;
+                    this.mEngine.MoveInjectionLocationsRequested -= this.Engine_MoveInjectionLocationsRequested;
+                    this.mEngine.InjectionLocationsDone -= this.Engine_InjectionLocationsDone;
                     interactor.LocationsChanged -= this.Interactor_LocationsChanged;
                     interactor.UserCancelled -= this.Interactor_UserCancelled;
 
-                    proxy.ShowInjectionLocations -= this.mEngine.HandleRunningChanged;
-                    proxy.AddInjectionLocations -= this.mEngine.HandleStarted;
-                    proxy.RemoveInjectionLocations -= this.mEngine.HandleFinished;
-                    proxy.MoveInjectionLocations -= this.mEngine.HandleFailed;
-                    proxy.Done -= this.mEngine.HandleCancelled;
+                    proxy.ShowInjectionLocations -= this.mEngine.HandleShowInjectionLocations;
+                    proxy.AddInjectionLocations -= this.mEngine.HandleAddInjectionLocations;
+                    proxy.RemoveInjectionLocations -= this.mEngine.HandleRemoveInjectionLocations;
+                    proxy.MoveInjectionLocations -= this.mEngine.HandleMoveInjectionLocations;
+                    proxy.Done -= this.mEngine.HandleInjectionLocationsDone;
                     proxy.GetUserFocus -= this.AnalysisDocument_GetUserFocus;
 
                     ITransactionManager tm = mDataProvider.GetTransactionManager();
@@ -508,20 +508,20 @@ namespace App.Analysis
                 IAnimateProxy animateProxy = ui.AnimateProxy;
                 if (animateProxy != null)
                 {
-                    this.mEngine.AnimationChanged -= this.mRuleService.OnAnimationRequested;
-                    this.mEngine.AnimationStarted -= this.mRuleService.OnPauseRequested;
-                    this.mEngine.AnimationStopped -= this.mRuleService.OnStopRequested;
-                    this.mEngine.ControlColorChanged -= this.mRuleService.OnLoopRequested;
-                    this.mEngine.Closing -= this.mRuleService.OnHaltRequested;
+                    this.mEngine.AnimationPlayRequested -= this.mRuleService.OnAnimationRequested;
+                    this.mEngine.AnimationPauseRequested -= this.mRuleService.OnPauseRequested;
+                    this.mEngine.AnimationStopRequested -= this.mRuleService.OnStopRequested;
+                    this.mEngine.AnimationLoopRequested -= this.mRuleService.OnLoopRequested;
+                    this.mEngine.AnimationHaltRequested -= this.mRuleService.OnHaltRequested;
                     this.mEngine.AnimationRequested -= this.Engine_AnimationToolbarToggleRequested;
                     this.mRuleService.AnimationFinished -= animateProxy.FinishAnimation;
                     this.mRuleService.FrameChanged -= animateProxy.SetLastFrame;
 
-                    animateProxy.Play -= this.mEngine.HandleAnimationChanged;
-                    animateProxy.Pause -= this.mEngine.HandleAnimationStarted;
-                    animateProxy.Stop -= this.mEngine.HandleAnimationStopped;
-                    animateProxy.Loop -= this.mEngine.HandleControlColorChanged;
-                    animateProxy.Done -= this.mEngine.HandleClosing;
+                    animateProxy.Play -= this.mEngine.HandleAnimationPlay;
+                    animateProxy.Pause -= this.mEngine.HandleAnimationPause;
+                    animateProxy.Stop -= this.mEngine.HandleAnimationStop;
+                    animateProxy.Loop -= this.mEngine.HandleAnimationLoop;
+                    animateProxy.Done -= this.mEngine.HandleAnimationHalt;
                     animateProxy.GetUserFocus -= this.AnalysisDocument_GetUserFocus;
                 }
 

@@ -58,17 +58,17 @@ namespace App.Analysis
             ResultsRequested = null;
             HelpRequested = null;
             InjectionAdjustRequested = null;
-            RunningChanged = null;
-            Started = null;
-            Finished = null;
-            Failed = null;
-            Cancelled = null;
+            ShowInjectionLocationsRequested = null;
+            AddInjectionLocationsRequested = null;
+            RemoveInjectionLocationsRequested = null;
+            MoveInjectionLocationsRequested = null;
+            InjectionLocationsDone = null;
             AnimationRequested = null;
-            AnimationChanged = null;
-            AnimationStarted = null;
-            AnimationStopped = null;
-            ControlColorChanged = null;
-            Closing = null;
+            AnimationPlayRequested = null;
+            AnimationPauseRequested = null;
+            AnimationStopRequested = null;
+            AnimationLoopRequested = null;
+            AnimationHaltRequested = null;
             DialogRequested = null;
             ProcessStarting = null;
             StatusChanged = null;
@@ -474,27 +474,27 @@ namespace App.Analysis
         /// </summary>
         public event Krypton.Rules.RuleActionHandler InjectionAdjustRequested;
 
-        public event EventHandler<CLRTools.EventArgs<bool>> RunningChanged;
+        public event EventHandler<CLRTools.EventArgs<bool>> ShowInjectionLocationsRequested;
 
-        public event EventHandler Started;
+        public event EventHandler AddInjectionLocationsRequested;
 
-        public event EventHandler Finished;
+        public event EventHandler RemoveInjectionLocationsRequested;
 
-        public event EventHandler Failed;
+        public event EventHandler MoveInjectionLocationsRequested;
 
-        public event EventHandler Cancelled;
+        public event EventHandler InjectionLocationsDone;
 
         public event Krypton.Rules.RuleActionHandler AnimationRequested;
 
-        public event EventHandler<CLRTools.AnimationEventArgs> AnimationChanged;
+        public event EventHandler<CLRTools.AnimationEventArgs> AnimationPlayRequested;
 
-        public event EventHandler AnimationStarted;
+        public event EventHandler AnimationPauseRequested;
 
-        public event EventHandler AnimationStopped;
+        public event EventHandler AnimationStopRequested;
 
-        public event EventHandler<CLRTools.ControlColEventArgs> ControlColorChanged;
+        public event EventHandler<CLRTools.ControlColEventArgs> AnimationLoopRequested;
 
-        public event EventHandler Closing;
+        public event EventHandler AnimationHaltRequested;
 
         public event Action<Krypton.Rules.ShowDialogAction> DialogRequested;
 
@@ -609,59 +609,59 @@ namespace App.Analysis
                 ResultsRequested(e);
         }
 
-        protected virtual void OnRunningChanged(CLRTools.EventArgs<bool> e)
+        protected virtual void OnShowInjectionLocationsRequested(CLRTools.EventArgs<bool> e)
         {
-            if (RunningChanged != null)
-                RunningChanged(this, e);
+            if (ShowInjectionLocationsRequested != null)
+                ShowInjectionLocationsRequested(this, e);
         }
-        protected virtual void OnStarted()
+        protected virtual void OnAddInjectionLocationsRequested()
         {
-            if (Started != null)
-                Started(this, null);
-        }
-
-        protected virtual void OnFinished()
-        {
-            if (Finished != null)
-                Finished(this, null);
+            if (AddInjectionLocationsRequested != null)
+                AddInjectionLocationsRequested(this, null);
         }
 
-        protected virtual void OnFailed()
+        protected virtual void OnRemoveInjectionLocationsRequested()
         {
-            if (Failed != null)
-                Failed(this, null);
+            if (RemoveInjectionLocationsRequested != null)
+                RemoveInjectionLocationsRequested(this, null);
         }
 
-        protected virtual void OnCancelled()
+        protected virtual void OnMoveInjectionLocationsRequested()
         {
-            if (Cancelled != null)
-                Cancelled(this, null);
+            if (MoveInjectionLocationsRequested != null)
+                MoveInjectionLocationsRequested(this, null);
+        }
+
+        protected virtual void OnInjectionLocationsDone()
+        {
+            if (InjectionLocationsDone != null)
+                InjectionLocationsDone(this, null);
         }
 
 
-        public void HandleStarted(object sender, System.EventArgs e)
+        public void HandleAddInjectionLocations(object sender, System.EventArgs e)
         {
-            OnStarted();
+            OnAddInjectionLocationsRequested();
         }
 
-        public void HandleFinished(object sender, System.EventArgs e)
+        public void HandleRemoveInjectionLocations(object sender, System.EventArgs e)
         {
-            OnFinished();
+            OnRemoveInjectionLocationsRequested();
         }
 
-        public void HandleFailed(object sender, System.EventArgs e)
+        public void HandleMoveInjectionLocations(object sender, System.EventArgs e)
         {
-            OnFailed();
+            OnMoveInjectionLocationsRequested();
         }
 
-        public void HandleCancelled(object sender, System.EventArgs e)
+        public void HandleInjectionLocationsDone(object sender, System.EventArgs e)
         {
-            OnCancelled();
+            OnInjectionLocationsDone();
         }
 
-        public void HandleRunningChanged(object sender, CLRTools.EventArgs<bool> e)
+        public void HandleShowInjectionLocations(object sender, CLRTools.EventArgs<bool> e)
         {
-            OnRunningChanged(e);
+            OnShowInjectionLocationsRequested(e);
         }
         protected virtual void OnAnimationRequested(Krypton.Rules.RuleActionEventArgs e)
         {
@@ -669,60 +669,60 @@ namespace App.Analysis
                 AnimationRequested(e);
         }
 
-        protected virtual void OnAnimationChanged(CLRTools.AnimationEventArgs e)
+        protected virtual void OnAnimationPlayRequested(CLRTools.AnimationEventArgs e)
         {
-            if (AnimationChanged != null)
-                AnimationChanged(this, e);
+            if (AnimationPlayRequested != null)
+                AnimationPlayRequested(this, e);
         }
 
-        protected virtual void OnAnimationStarted()
+        protected virtual void OnAnimationPauseRequested()
         {
-            if (AnimationStarted != null)
-                AnimationStarted(this, null);
+            if (AnimationPauseRequested != null)
+                AnimationPauseRequested(this, null);
         }
 
-        protected virtual void OnAnimationStopped()
+        protected virtual void OnAnimationStopRequested()
         {
-            if (AnimationStopped != null)
-                AnimationStopped(this, null);
+            if (AnimationStopRequested != null)
+                AnimationStopRequested(this, null);
         }
 
-        protected virtual void OnControlColorChanged(CLRTools.ControlColEventArgs e)
+        protected virtual void OnAnimationLoopRequested(CLRTools.ControlColEventArgs e)
         {
-            if (ControlColorChanged != null)
-                ControlColorChanged(this, e);
+            if (AnimationLoopRequested != null)
+                AnimationLoopRequested(this, e);
         }
 
-        protected virtual void OnClosing()
+        protected virtual void OnAnimationHaltRequested()
         {
-            if (Closing != null)
-                Closing(this, null);
+            if (AnimationHaltRequested != null)
+                AnimationHaltRequested(this, null);
         }
 
 
-        public void HandleAnimationChanged(object sender, CLRTools.AnimationEventArgs args)
+        public void HandleAnimationPlay(object sender, CLRTools.AnimationEventArgs args)
         {
-            OnAnimationChanged(args);
+            OnAnimationPlayRequested(args);
         }
 
-        public void HandleAnimationStarted(object sender, System.EventArgs args)
+        public void HandleAnimationPause(object sender, System.EventArgs args)
         {
-            OnAnimationStarted();
+            OnAnimationPauseRequested();
         }
 
-        public void HandleAnimationStopped(object sender, System.EventArgs args)
+        public void HandleAnimationStop(object sender, System.EventArgs args)
         {
-            OnAnimationStopped();
+            OnAnimationStopRequested();
         }
 
-        public void HandleControlColorChanged(object sender, CLRTools.ControlColEventArgs args)
+        public void HandleAnimationLoop(object sender, CLRTools.ControlColEventArgs args)
         {
-            OnControlColorChanged(args);
+            OnAnimationLoopRequested(args);
         }
 
-        public void HandleClosing(object sender, System.EventArgs args)
+        public void HandleAnimationHalt(object sender, System.EventArgs args)
         {
-            OnClosing();
+            OnAnimationHaltRequested();
         }
 
         protected virtual void OnDialogRequested(Krypton.Rules.ShowDialogAction action)
