@@ -187,7 +187,7 @@ namespace Krypton.Tests
                 provider.Material = "PC";
                 provider.Gates = new[] { new Vertex(30, 20, 3) };
                 doc.DocumentChanged(DocumentChangeType.Inject);
-                Change(doc, () => DocumentAnalyzer.Instance.Unregister(doc)); // what the pane's Analyse button does
+                Change(doc, () => DocumentAnalyzer.Instance.AnalyseNow(doc)); // what the pane's Analyse button does
                 Assert.Equal("PC", doc.Model.Plastic.Id);
                 Assert.Equal(100u, Value(rules, RuleIds.ShortShot));
             }
@@ -225,7 +225,7 @@ namespace Krypton.Tests
             using (IChangeableDocument doc = Open(provider))
             {
                 bool unavailable = false;
-                doc.Refreshed += (s, e) => unavailable = true;
+                doc.DataUnavailable += (s, e) => unavailable = true;
                 Change(doc);
                 IndicatorModel scores = Scores(doc);
                 Assert.Equal(aReportedUnavailable, unavailable);

@@ -241,7 +241,7 @@ namespace Krypton.Tests
                 Assert.True(doc.IsKryptonUIVisible(host.Handle));
                 ShowPanel(doc, second); // the same part in a second host window
                 int updates = 0;
-                doc.Updated += (s, e) => updates++;
+                doc.DataOutOfDate += (s, e) => updates++;
                 AnalysisTests.Change(doc);
                 Assert.Equal(1, updates); // the document hears the analysis queue once, however many views it has
                 doc.HideUI(host.Handle);

@@ -34,7 +34,7 @@ namespace App.Analysis
             mEngine.HighlightRequested += mRuleService.HandleRuleAction;
             mEngine.ResultsRequested += mRuleService.HandleRuleAction;
             this.AnalysisStarted += mRuleService.OnResumeRequested;
-            this.Refreshed += mRuleService.OnPartChanged;
+            this.DataUnavailable += mRuleService.OnPartChanged;
 
             mMaterialSelector = new MaterialSelector();
             mMaterialSelector.Material = MaterialFromDataProvider();

@@ -94,7 +94,7 @@ namespace App.Analysis
                     mEngine.ResultsRequested -= mRuleService.HandleRuleAction;
                     AnalysisStarted -= mRuleService.OnResumeRequested;
                 }
-                Refreshed -= mRuleService.OnPartChanged;
+                DataUnavailable -= mRuleService.OnPartChanged;
                 mRuleService.Release();
 
                 mRuleService.TransactionInProgress = inTransaction;
@@ -662,7 +662,7 @@ namespace App.Analysis
 
             if (data.UI.AssemblyParts == null)
             {
-                DocumentAnalyzer.Instance.Unregister(this);
+                DocumentAnalyzer.Instance.AnalyseNow(this);
                 return;
             }
 
@@ -689,7 +689,7 @@ namespace App.Analysis
             }
 
             if (shouldRun)
-                DocumentAnalyzer.Instance.Unregister(this);
+                DocumentAnalyzer.Instance.AnalyseNow(this);
         }
 
         private void Interactor_UserCancelled(object sender, EventArgs e)
@@ -1097,7 +1097,7 @@ namespace App.Analysis
 
         private void InvokeRaiseDataUnavailable()
         {
-            if (Refreshed == null)
+            if (DataUnavailable == null)
                 return;
 
             if (!SimulationDfmService.FillingPreview)
@@ -1114,7 +1114,7 @@ namespace App.Analysis
                 }
             }
 
-            Refreshed(this, null);
+            DataUnavailable(this, null);
         }
 
         protected virtual void ScheduleDataUnavailable()
@@ -1143,8 +1143,8 @@ namespace App.Analysis
                 }
             }
 
-            if (Updated != null)
-                Updated(this, null);
+            if (DataOutOfDate != null)
+                DataOutOfDate(this, null);
         }
 
         protected virtual void ScheduleDataOutOfDate()

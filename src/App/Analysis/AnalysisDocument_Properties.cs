@@ -52,12 +52,12 @@ namespace App.Analysis
         /// <summary>
         /// Raised after the views have been told that the data of this document is unavailable.
         /// </summary>
-        public event EventHandler Refreshed;
+        public event EventHandler DataUnavailable;
 
         /// <summary>
         /// Raised after the views have been told that the data of this document is out of date.
         /// </summary>
-        public event EventHandler Updated;
+        public event EventHandler DataOutOfDate;
 
         public event EventHandler<EventArgs<UserFocusInfo>> GetFocus;
 

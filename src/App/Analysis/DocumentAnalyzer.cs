@@ -93,31 +93,31 @@ namespace App.Analysis
             }
         }
 
-        event Action<DocumentChange> _eventCleared = null;
-        public event Action<DocumentChange> Cleared
+        event Action<DocumentChange> _eventStarted = null;
+        public event Action<DocumentChange> Started
         {
             add
             {
-                Action<DocumentChange> a = _eventCleared;
+                Action<DocumentChange> a = _eventStarted;
                 Action<DocumentChange> b;
                 do
                 {
                     b = a;
                     Action<DocumentChange> c = (Action<DocumentChange>)Delegate.Combine(b, value);
-                    a = System.Threading.Interlocked.CompareExchange(ref _eventCleared, c, b);
+                    a = System.Threading.Interlocked.CompareExchange(ref _eventStarted, c, b);
                 }
                 while (a != b);
             }
 
             remove
             {
-                Action<DocumentChange> a = _eventCleared;
+                Action<DocumentChange> a = _eventStarted;
                 Action<DocumentChange> b;
                 do
                 {
                     b = a;
                     Action<DocumentChange> c = (Action<DocumentChange>)Delegate.Remove(b, value);
-                    a = System.Threading.Interlocked.CompareExchange(ref _eventCleared, c, b);
+                    a = System.Threading.Interlocked.CompareExchange(ref _eventStarted, c, b);
                 }
                 while (a != b);
             }
@@ -211,7 +211,7 @@ namespace App.Analysis
 
             OnAdded(analysisTask);
         }
-        public void Unregister(IChangeableDocument document)
+        public void AnalyseNow(IChangeableDocument document)
         {
             DocumentChange analysisTask = new DocumentChange(document, DocumentChangeType.Removed);
             analysisTask.IsSynced = true;
@@ -298,7 +298,7 @@ namespace App.Analysis
                     {
                         analysisTask = _queue.Peek();
 
-                        analysisTask.CompletedAt = DateTime.Now;
+                        analysisTask.StartedAt = DateTime.Now;
                         analysisTask.IsHandled = true;
                     }
                 }
@@ -435,8 +435,8 @@ namespace App.Analysis
         }
         protected virtual void OnStarted(DocumentChange analysisTask)
         {
-            if (_eventCleared != null)
-                _eventCleared(analysisTask);
+            if (_eventStarted != null)
+                _eventStarted(analysisTask);
         }
 
         private bool ForceIgnore(DocumentChange analysisTask)

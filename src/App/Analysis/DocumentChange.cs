@@ -16,7 +16,7 @@ namespace App.Analysis
 
         public bool IsSynced;
 
-        public System.DateTime CompletedAt = System.DateTime.MaxValue;
+        public System.DateTime StartedAt = System.DateTime.MaxValue;
 
 
         public DocumentChange(IChangeableDocument document, Krypton.DocumentChangeType changeType)
@@ -33,7 +33,7 @@ namespace App.Analysis
             Document = other.Document;
             ChangeType = other.ChangeType;
             Timestamp = other.Timestamp;
-            CompletedAt = other.CompletedAt;
+            StartedAt = other.StartedAt;
             IsHandled = other.IsHandled;
             Sequence = other.Sequence;
             IsSynced = other.IsSynced;

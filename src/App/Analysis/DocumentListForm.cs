@@ -21,7 +21,7 @@ namespace App.Analysis
             IDocumentCollection documents = DocumentAnalyzer.Instance;
             documents.Added += OnDocumentsChanged;
             documents.Removed += OnDocumentsChanged;
-            documents.Cleared += OnDocumentsChanged;
+            documents.Started += OnDocumentsChanged;
         }
 
         public static void InitializeStatics()
@@ -54,7 +54,7 @@ namespace App.Analysis
                     data.Document.DocumentName,
                     data.ChangeType.ToString(),
                     data.Timestamp.ToString(),
-                    (data.IsHandled)? "+"+data.CompletedAt.ToString() : " - ",
+                    (data.IsHandled)? "+"+data.StartedAt.ToString() : " - ",
                     data.Sequence.ToString() }));               
             }
         }
@@ -67,7 +67,7 @@ namespace App.Analysis
                 IDocumentCollection documents = DocumentAnalyzer.Instance;
                 documents.Added -= OnDocumentsChanged;
                 documents.Removed -= OnDocumentsChanged;
-                documents.Cleared -= OnDocumentsChanged;
+                documents.Started -= OnDocumentsChanged;
 
                 if (this.components != null)
                 {

@@ -7,8 +7,8 @@ namespace App.Analysis
 {
   interface IChangeableDocument : IKryptonDoc, IDisposableEx, IDisposable
 	{
-		event EventHandler Updated;
-		event EventHandler Refreshed;
+		event EventHandler DataOutOfDate;
+		event EventHandler DataUnavailable;
 		void NotifyChange(DocumentChangeType changeType);
 		void RefreshViews();
 	}

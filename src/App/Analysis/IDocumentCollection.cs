@@ -8,11 +8,11 @@ namespace App.Analysis
   {
     event Action<DocumentChange> Added;
     event Action<DocumentChange> Removed;
-    event Action<DocumentChange> Cleared;
+    event Action<DocumentChange> Started;
     event Action<DocumentChange> Ignored;
     void Register(IChangeableDocument document, DocumentChangeType changeType);
     void Register(DocumentChange change);
-    void Unregister(IChangeableDocument document);
+    void AnalyseNow(IChangeableDocument document);
     DocumentChange[] Documents { get; }
     bool Contains(IChangeableDocument document);
     bool IsIgnored(IChangeableDocument document);
