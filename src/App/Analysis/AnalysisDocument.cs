@@ -30,11 +30,11 @@ namespace App.Analysis
             mEngine = new MouldAnalyzer(this);
             mEngine.DocumentName = mDataProvider.DocumentName;
 
-            mRuleService = new HighlightController(mDataProvider);
-            mEngine.HighlightRequested += mRuleService.HandleRuleAction;
-            mEngine.ResultsRequested += mRuleService.HandleRuleAction;
-            this.AnalysisStarted += mRuleService.OnResumeRequested;
-            this.DataUnavailable += mRuleService.OnPartChanged;
+            mHighlightController = new HighlightController(mDataProvider);
+            mEngine.HighlightRequested += mHighlightController.HandleRuleAction;
+            mEngine.ResultsRequested += mHighlightController.HandleRuleAction;
+            this.AnalysisStarted += mHighlightController.OnResumeRequested;
+            this.DataUnavailable += mHighlightController.OnPartChanged;
 
             mMaterialSelector = new MaterialSelector();
             mMaterialSelector.Material = MaterialFromDataProvider();
@@ -43,10 +43,10 @@ namespace App.Analysis
             ITransactionManager transactionManager = mDataProvider.GetTransactionManager();
             if (transactionManager != null)
             {
-                transactionManager.TransactionApplied += mRuleService.OnRuleSelected;
-                transactionManager.AutoApplyHighlightersChanged += mRuleService.OnSuspendChanged;
-                mRuleService.ActionCompleted += transactionManager.CommandActioned;
-                mRuleService.ActionRaised += transactionManager.HighlightApplied;
+                transactionManager.TransactionApplied += mHighlightController.OnRuleSelected;
+                transactionManager.AutoApplyHighlightersChanged += mHighlightController.OnSuspendChanged;
+                mHighlightController.ActionCompleted += transactionManager.CommandActioned;
+                mHighlightController.ActionRaised += transactionManager.HighlightApplied;
             }
 
             mExportOptions = new List<IExternalMenuItem>();

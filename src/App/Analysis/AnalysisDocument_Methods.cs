@@ -72,32 +72,32 @@ namespace App.Analysis
             if (mDisposed)
                 return;
 
-            if (mRuleService != null)
+            if (mHighlightController != null)
             {
-                var inTransaction = mRuleService.TransactionInProgress;
-                mRuleService.TransactionInProgress = true;
+                var inTransaction = mHighlightController.TransactionInProgress;
+                mHighlightController.TransactionInProgress = true;
 
-                mRuleService.CancelHighlight();
+                mHighlightController.CancelHighlight();
 
                 var tm = mDataProvider.GetTransactionManager();
                 if (tm != null)
                 {
-                    tm.TransactionApplied -= mRuleService.OnRuleSelected;
-                    tm.AutoApplyHighlightersChanged -= mRuleService.OnSuspendChanged;
-                    mRuleService.ActionCompleted -= tm.CommandActioned;
-                    mRuleService.ActionRaised -= tm.HighlightApplied;
+                    tm.TransactionApplied -= mHighlightController.OnRuleSelected;
+                    tm.AutoApplyHighlightersChanged -= mHighlightController.OnSuspendChanged;
+                    mHighlightController.ActionCompleted -= tm.CommandActioned;
+                    mHighlightController.ActionRaised -= tm.HighlightApplied;
                 }
 
                 if (mEngine != null)
                 {
-                    mEngine.HighlightRequested -= mRuleService.HandleRuleAction;
-                    mEngine.ResultsRequested -= mRuleService.HandleRuleAction;
-                    AnalysisStarted -= mRuleService.OnResumeRequested;
+                    mEngine.HighlightRequested -= mHighlightController.HandleRuleAction;
+                    mEngine.ResultsRequested -= mHighlightController.HandleRuleAction;
+                    AnalysisStarted -= mHighlightController.OnResumeRequested;
                 }
-                DataUnavailable -= mRuleService.OnPartChanged;
-                mRuleService.Release();
+                DataUnavailable -= mHighlightController.OnPartChanged;
+                mHighlightController.Release();
 
-                mRuleService.TransactionInProgress = inTransaction;
+                mHighlightController.TransactionInProgress = inTransaction;
             }
 
             if (mMaterialSelector != null)
@@ -391,16 +391,16 @@ namespace App.Analysis
                 {
                     if (loopCount == 0 || this.mAnimateHWND == viewHandle) 
                     {
-                        this.mEngine.AnimationPlayRequested += this.mRuleService.OnAnimationRequested;
-                        this.mEngine.AnimationPauseRequested += this.mRuleService.OnPauseRequested;
-                        this.mEngine.AnimationStopRequested += this.mRuleService.OnStopRequested;
-                        this.mEngine.AnimationLoopRequested += this.mRuleService.OnLoopRequested;
-                        this.mEngine.AnimationHaltRequested += this.mRuleService.OnHaltRequested;
+                        this.mEngine.AnimationPlayRequested += this.mHighlightController.OnAnimationRequested;
+                        this.mEngine.AnimationPauseRequested += this.mHighlightController.OnPauseRequested;
+                        this.mEngine.AnimationStopRequested += this.mHighlightController.OnStopRequested;
+                        this.mEngine.AnimationLoopRequested += this.mHighlightController.OnLoopRequested;
+                        this.mEngine.AnimationHaltRequested += this.mHighlightController.OnHaltRequested;
                     }
 
                     this.mEngine.AnimationRequested += this.Engine_AnimationToolbarToggleRequested;
-                    this.mRuleService.AnimationFinished += animateProxy.FinishAnimation;
-                    this.mRuleService.FrameChanged += animateProxy.SetLastFrame;
+                    this.mHighlightController.AnimationFinished += animateProxy.FinishAnimation;
+                    this.mHighlightController.FrameChanged += animateProxy.SetLastFrame;
 
                     animateProxy.Play += this.mEngine.HandleAnimationPlay;
                     animateProxy.Pause += this.mEngine.HandleAnimationPause;
@@ -414,13 +414,13 @@ namespace App.Analysis
                 IFinishedPartViewProxy fvp = ui.FinishedPartViewProxy;
                 if (fvp != null)
                 {
-                    fvp.Show += this.mRuleService.OnSceneRequested;
-                    fvp.SaveImage += this.mRuleService.OnSaveImageRequested;
-                    fvp.ShowMaterialProperties += this.mRuleService.OnMaterialRequested;
-                    fvp.HighlightDefects += this.mRuleService.OnDefectsRequested;
-                    fvp.ShowEnvironment += this.mRuleService.OnEnvironmentRequested;
-                    fvp.CreateSceneControl += this.mRuleService.OnRefreshRequested;
-                    this.mRuleService.ViewCreated += fvp.FPVSceneControlCreated;
+                    fvp.Show += this.mHighlightController.OnSceneRequested;
+                    fvp.SaveImage += this.mHighlightController.OnSaveImageRequested;
+                    fvp.ShowMaterialProperties += this.mHighlightController.OnMaterialRequested;
+                    fvp.HighlightDefects += this.mHighlightController.OnDefectsRequested;
+                    fvp.ShowEnvironment += this.mHighlightController.OnEnvironmentRequested;
+                    fvp.CreateSceneControl += this.mHighlightController.OnRefreshRequested;
+                    this.mHighlightController.ViewCreated += fvp.FPVSceneControlCreated;
                 }
 
                 ++loopCount;
@@ -508,14 +508,14 @@ namespace App.Analysis
                 IAnimateProxy animateProxy = ui.AnimateProxy;
                 if (animateProxy != null)
                 {
-                    this.mEngine.AnimationPlayRequested -= this.mRuleService.OnAnimationRequested;
-                    this.mEngine.AnimationPauseRequested -= this.mRuleService.OnPauseRequested;
-                    this.mEngine.AnimationStopRequested -= this.mRuleService.OnStopRequested;
-                    this.mEngine.AnimationLoopRequested -= this.mRuleService.OnLoopRequested;
-                    this.mEngine.AnimationHaltRequested -= this.mRuleService.OnHaltRequested;
+                    this.mEngine.AnimationPlayRequested -= this.mHighlightController.OnAnimationRequested;
+                    this.mEngine.AnimationPauseRequested -= this.mHighlightController.OnPauseRequested;
+                    this.mEngine.AnimationStopRequested -= this.mHighlightController.OnStopRequested;
+                    this.mEngine.AnimationLoopRequested -= this.mHighlightController.OnLoopRequested;
+                    this.mEngine.AnimationHaltRequested -= this.mHighlightController.OnHaltRequested;
                     this.mEngine.AnimationRequested -= this.Engine_AnimationToolbarToggleRequested;
-                    this.mRuleService.AnimationFinished -= animateProxy.FinishAnimation;
-                    this.mRuleService.FrameChanged -= animateProxy.SetLastFrame;
+                    this.mHighlightController.AnimationFinished -= animateProxy.FinishAnimation;
+                    this.mHighlightController.FrameChanged -= animateProxy.SetLastFrame;
 
                     animateProxy.Play -= this.mEngine.HandleAnimationPlay;
                     animateProxy.Pause -= this.mEngine.HandleAnimationPause;
@@ -528,13 +528,13 @@ namespace App.Analysis
                 IFinishedPartViewProxy fvp = ui.FinishedPartViewProxy;
                 if (fvp != null)
                 {
-                    fvp.Show -= this.mRuleService.OnSceneRequested;
-                    fvp.SaveImage -= this.mRuleService.OnSaveImageRequested;
-                    fvp.ShowMaterialProperties -= this.mRuleService.OnMaterialRequested;
-                    fvp.HighlightDefects -= this.mRuleService.OnDefectsRequested;
-                    fvp.ShowEnvironment -= this.mRuleService.OnEnvironmentRequested;
-                    fvp.CreateSceneControl -= this.mRuleService.OnRefreshRequested;
-                    this.mRuleService.ViewCreated -= fvp.FPVSceneControlCreated;
+                    fvp.Show -= this.mHighlightController.OnSceneRequested;
+                    fvp.SaveImage -= this.mHighlightController.OnSaveImageRequested;
+                    fvp.ShowMaterialProperties -= this.mHighlightController.OnMaterialRequested;
+                    fvp.HighlightDefects -= this.mHighlightController.OnDefectsRequested;
+                    fvp.ShowEnvironment -= this.mHighlightController.OnEnvironmentRequested;
+                    fvp.CreateSceneControl -= this.mHighlightController.OnRefreshRequested;
+                    this.mHighlightController.ViewCreated -= fvp.FPVSceneControlCreated;
                 }
             }
         }
@@ -631,8 +631,8 @@ namespace App.Analysis
 
         private void AssemblyParts_CurrentChanged(IAssemblyData parts)
         {
-            if (mRuleService != null)
-                mRuleService.CancelHighlight();
+            if (mHighlightController != null)
+                mHighlightController.CancelHighlight();
 
             if ((parts.Current.Data as AnalysisDocument) != this)
                 return;
@@ -852,8 +852,8 @@ namespace App.Analysis
                 view.GetUserFocus -= this.AnalysisDocument_GetUserFocus;
 
                 if (mViewControllers.Count < 1)
-                    mRuleService.ActionRaised -= KryptonUI_HighlighterUsed;
-                view.HighlightWindowClosed -= mRuleService.OnHighlightReset;
+                    mHighlightController.ActionRaised -= KryptonUI_HighlighterUsed;
+                view.HighlightWindowClosed -= mHighlightController.OnHighlightReset;
 
                 // Dispose of the UI if it is not shared with another document of the assembly
                 if (!inAssemblyCached)
@@ -911,8 +911,8 @@ namespace App.Analysis
                         return;
                     }
 
-                    if (mRuleService.Model == null)
-                        mRuleService.Model = mEngine.Model;
+                    if (mHighlightController.Model == null)
+                        mHighlightController.Model = mEngine.Model;
 
                     string sCustomMaterial = mDataProvider.GetMaterial();
 
@@ -957,7 +957,7 @@ namespace App.Analysis
                                     UpdateModelGeometricData(model);
 
                                 mEngine.Model = model;
-                                mRuleService.Model = model;
+                                mHighlightController.Model = model;
                             }
 
                             model = null;
@@ -984,8 +984,8 @@ namespace App.Analysis
                             mEngine.Model.InjectionLocationNormals = locations.Item2;
                             mEngine.Model.OriginalInjectionLocations = locations.Item3;
                             mEngine.Model.OriginalInjectionNormals = locations.Item4;
-                            if (mRuleService.Model == null)
-                                mRuleService.Model = mEngine.Model;
+                            if (mHighlightController.Model == null)
+                                mHighlightController.Model = mEngine.Model;
 
                             state = MouldAnalyzer.AnalysisMode.Injection;
                         }
@@ -1126,10 +1126,10 @@ namespace App.Analysis
         {
             this.EnsureNotDisposed();
 
-            bool inTransaction = mRuleService.TransactionInProgress;
-            mRuleService.TransactionInProgress = true;
-            mRuleService.CancelHighlight();
-            mRuleService.TransactionInProgress = inTransaction;
+            bool inTransaction = mHighlightController.TransactionInProgress;
+            mHighlightController.TransactionInProgress = true;
+            mHighlightController.CancelHighlight();
+            mHighlightController.TransactionInProgress = inTransaction;
 
             if (!SimulationDfmService.FillingPreview)
             {
@@ -1249,7 +1249,7 @@ namespace App.Analysis
         {
             this.EnsureNotDisposed();
 
-            mRuleService.CancelHighlight();
+            mHighlightController.CancelHighlight();
 
             foreach (IntPtr handle in mViewControllers.Keys)
             {
@@ -1418,9 +1418,9 @@ namespace App.Analysis
 
             if (mEngine != null && mEngine.Document != null)
             {
-                if (mRuleService != null)
+                if (mHighlightController != null)
                 {
-                    mRuleService.OnRulesUpdated(mEngine, new EventArgs<RuleCollection>(mEngine.Document.Rules));
+                    mHighlightController.OnRulesUpdated(mEngine, new EventArgs<RuleCollection>(mEngine.Document.Rules));
                 }
 
                 foreach (IKryptonUI ui in mViewControllers.Values)
@@ -1487,10 +1487,10 @@ namespace App.Analysis
         {
             this.EnsureNotDisposed();
 
-            bool inTransaction = mRuleService.TransactionInProgress;
-            mRuleService.TransactionInProgress = true;
-            mRuleService.CancelHighlight();
-            mRuleService.TransactionInProgress = inTransaction;
+            bool inTransaction = mHighlightController.TransactionInProgress;
+            mHighlightController.TransactionInProgress = true;
+            mHighlightController.CancelHighlight();
+            mHighlightController.TransactionInProgress = inTransaction;
         }
 
         /// <summary>

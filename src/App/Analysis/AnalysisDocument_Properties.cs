@@ -14,7 +14,7 @@ namespace App.Analysis
         object mData;
         IDataProvider mDataProvider = null;
         MaterialSelector mMaterialSelector;
-        private readonly HighlightController mRuleService;
+        private readonly HighlightController mHighlightController;
         MouldAnalyzer mEngine;
 
         /// <summary>

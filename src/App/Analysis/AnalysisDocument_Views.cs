@@ -55,8 +55,8 @@ namespace App.Analysis
             view.GetUserFocus += this.AnalysisDocument_GetUserFocus;
 
             if (mViewControllers.Count == 1)
-                mRuleService.ActionRaised += KryptonUI_HighlighterUsed;
-            view.HighlightWindowClosed += mRuleService.OnHighlightReset;
+                mHighlightController.ActionRaised += KryptonUI_HighlighterUsed;
+            view.HighlightWindowClosed += mHighlightController.OnHighlightReset;
 
             if (mViewControllers.Count == 1)
             {
