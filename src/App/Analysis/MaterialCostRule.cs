@@ -66,28 +66,28 @@ namespace App.Analysis {
         }
         private List<KeyValuePair<string, string>> GetCostDetails() {
             var list = new List<KeyValuePair<string, string>>();
-            string text = KR.VeryLarge;
+            string sizeBand = KR.VeryLarge;
             if (this.model.Attribs.Volume < 0.000125) {
-                text = KR.VerySmall;
+                sizeBand = KR.VerySmall;
             } else if (this.model.Attribs.Volume < 0.00025) {
-                text = KR.Small;
+                sizeBand = KR.Small;
             } else if (this.model.Attribs.Volume < 0.0005) {
-                text = KR.Med;
+                sizeBand = KR.Med;
             } else if (this.model.Attribs.Volume < 0.001) {
-                text = KR.Large;
+                sizeBand = KR.Large;
             }
-            list.Add(new KeyValuePair<string, string>(KR.PartSize, text));
-            string text2 = KR.VeryHigh;
+            list.Add(new KeyValuePair<string, string>(KR.PartSize, sizeBand));
+            string costBand = KR.VeryHigh;
             if (this.model.Plastic.Cost < 2.0) {
-                text2 = KR.VeryLow;
+                costBand = KR.VeryLow;
             } else if (this.model.Plastic.Cost < 2.5) {
-                text2 = KR.Low;
+                costBand = KR.Low;
             } else if (this.model.Plastic.Cost < 3.0) {
-                text2 = KR.Med;
+                costBand = KR.Med;
             } else if (this.model.Plastic.Cost < 4.0) {
-                text2 = KR.High;
+                costBand = KR.High;
             }
-            list.Add(new KeyValuePair<string, string>(KR.RawCost, text2));
+            list.Add(new KeyValuePair<string, string>(KR.RawCost, costBand));
             return list;
         }
         public override bool HasAlerts {

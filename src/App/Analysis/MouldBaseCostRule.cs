@@ -149,49 +149,49 @@ namespace App.Analysis {
         }
         private List<KeyValuePair<string, string>> GetCostDetails() {
             var list = new List<KeyValuePair<string, string>>();
-            string text = KR.VeryLarge;
-            double num = this.PartHeight;
-            if (num < 0.05) {
-                text = KR.VerySmall;
-            } else if (num < 0.1) {
-                text = KR.Small;
-            } else if (num < 0.2) {
-                text = KR.Med;
-            } else if (num < 0.4) {
-                text = KR.Large;
+            string heightBand = KR.VeryLarge;
+            double partHeight = this.PartHeight;
+            if (partHeight < 0.05) {
+                heightBand = KR.VerySmall;
+            } else if (partHeight < 0.1) {
+                heightBand = KR.Small;
+            } else if (partHeight < 0.2) {
+                heightBand = KR.Med;
+            } else if (partHeight < 0.4) {
+                heightBand = KR.Large;
             }
-            list.Add(new KeyValuePair<string, string>(KR.PartHeight, text));
-            string text2 = KR.VeryLarge;
-            double num2 = this.ProjectedArea;
-            if (num2 < 0.025) {
-                text2 = KR.VerySmall;
-            } else if (num2 < 0.05) {
-                text2 = KR.Small;
-            } else if (num2 < 0.1) {
-                text2 = KR.Med;
-            } else if (num2 < 0.2) {
-                text2 = KR.Large;
+            list.Add(new KeyValuePair<string, string>(KR.PartHeight, heightBand));
+            string areaBand = KR.VeryLarge;
+            double projectedArea = this.ProjectedArea;
+            if (projectedArea < 0.025) {
+                areaBand = KR.VerySmall;
+            } else if (projectedArea < 0.05) {
+                areaBand = KR.Small;
+            } else if (projectedArea < 0.1) {
+                areaBand = KR.Med;
+            } else if (projectedArea < 0.2) {
+                areaBand = KR.Large;
             }
-            list.Add(new KeyValuePair<string, string>(KR.PartProjectedArea, text2));
-            string text3 = KR.Med;
+            list.Add(new KeyValuePair<string, string>(KR.PartProjectedArea, areaBand));
+            string complexityBand = KR.Med;
             switch (this.Complexity) {
                 case 0u:
-                    text3 = KR.VeryLow;
+                    complexityBand = KR.VeryLow;
                     break;
                 case 1u:
-                    text3 = KR.Low;
+                    complexityBand = KR.Low;
                     break;
                 case 2u:
-                    text3 = KR.Med;
+                    complexityBand = KR.Med;
                     break;
                 case 3u:
-                    text3 = KR.High;
+                    complexityBand = KR.High;
                     break;
                 case 4u:
-                    text3 = KR.VeryHigh;
+                    complexityBand = KR.VeryHigh;
                     break;
             }
-            list.Add(new KeyValuePair<string, string>(KR.PartComplexity, text3));
+            list.Add(new KeyValuePair<string, string>(KR.PartComplexity, complexityBand));
             return list;
         }
         public override bool HasAlerts => this.IndicatorValue <= 40u;
