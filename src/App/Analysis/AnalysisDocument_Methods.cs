@@ -234,7 +234,7 @@ namespace App.Analysis
             return plastic;
         }
 
-        private void HandleMaatDisabledCPRequired()
+        private void DisableViews()
         {
             if (!SimulationDfmService.FillingPreview)
             {
@@ -243,7 +243,7 @@ namespace App.Analysis
             }
         }
 
-        private void HandleMaatEnabledCPRequired()
+        private void EnableViews()
         {
             if (!SimulationDfmService.FillingPreview)
             {
@@ -260,7 +260,7 @@ namespace App.Analysis
             if (e.ChangedTo == null)
             {
                 mDataProvider.SetMaterial(string.Empty);
-                HandleMaatDisabledCPRequired();
+                DisableViews();
             }
             else
             {
@@ -273,7 +273,7 @@ namespace App.Analysis
                     mDataProvider.SetMaterial(e.ChangedTo.Id);
                 }
 
-                HandleMaatEnabledCPRequired();
+                EnableViews();
             }
             foreach (IKryptonUI userInterface in mViewControllers.Values)
                 userInterface.AddPartMaterial(mEngine.Document.DocumentName, mMaterialSelector.Material);
@@ -1386,7 +1386,7 @@ namespace App.Analysis
         {
             this.EnsureNotDisposed();
 
-            HandleMaatEnabledCPRequired();
+            EnableViews();
 
             if (mEngine != null && mEngine.Document != null)
             {
